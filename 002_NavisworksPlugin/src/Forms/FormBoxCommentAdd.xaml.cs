@@ -1,0 +1,139 @@
+using Newtonsoft.Json.Linq;
+using NavisworksPlugin.BoxComment;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace NavisworksPlugin.Forms
+{
+  /// <summary>
+  /// Interaction logic for FormBoxCommentAdd.xaml
+  /// </summary>
+  public partial class FormBoxCommentAdd : Window
+  {
+    private string _Base64url;
+    private bool _ReloadOnClose;
+    private readonly BoxCommentShared _BoxCommentShared;
+    private BoxCommentWebView _WebView;
+    private readonly string _Method;
+
+    public FormBoxCommentAdd(String base64url, BoxCommentShared boxCommentShared)
+    {
+      _Base64url = base64url;
+      _BoxCommentShared = boxCommentShared;
+      _Method = BoxCommentShared.WebAdd_Method;
+      _WebView = _BoxCommentShared.BoxCommentWebGeneric;
+
+      InitializeComponent();
+
+      this.Grid.Children.Add(_WebView.View);
+      _WebView.Displaying = true;
+      _WebView.CommandReceived += WebView_OnCommandReceived;
+
+      Refresh();
+    }
+
+    private void Refresh()
+    {
+      switch(_WebView.State)
+      {
+        case BoxCommentWebView.WebViewState.Undefined:
+        case BoxCommentWebView.WebViewState.Error:
+          string errorMessage = "An error occured in refresh for " + _Method;
+          _BoxCommentShared.HandleError(errorMessage, showMessage: true);
+          Close();
+
+          break;
+        case BoxCommentWebView.WebViewState.Ready:
+          WebView_OnStateChangeEvent(this, BoxCommentWebView.WebViewState.Ready);
+          _WebView.StateChangeEvent += WebView_OnStateChangeEvent;
+
+          break;
+        case BoxCommentWebView.WebViewState.Initializing:
+          _WebView.StateChangeEvent += WebView_OnStateChangeEvent;
+          break;
+      }
+    }
+    
+    private void WebView_OnStateChangeEvent(Object sender, BoxCommentWebView.WebViewState state)
+    {
+      switch(state)
+      {
+        case BoxCommentWebView.WebViewState.Undefined:
+        case BoxCommentWebView.WebViewState.Initializing:
+        case BoxCommentWebView.WebViewState.Error:
+          string errorMessage = "An error occured in ready for '" + _Method + "', webViewState: " + Enum.GetName(typeof(BoxCommentWebView.WebViewState), state);
+          _BoxCommentShared.HandleError(errorMessage, showMessage: true);
+          Close();
+
+          break;
+        case BoxCommentWebView.WebViewState.Ready:
+          var args = new JObject
+          {
+            ["ProjectID"] = BoxCommentShared.ProjectID.Value
+          };
+
+          _WebView.NavigateToComponent(_Method, args);
+
+          break;
+      }
+    }
+
+    private void WebView_OnCommandReceived(Object sender, CommandHandle e)
+    {
+      switch(e.Command)
+      {
+        case "Init":
+          Handle_Init();
+          break;
+        case "CloseWindow":
+          Handle_CloseWindow((bool)e.Arguments["refreshOnClose"].Value);
+          break;
+        default:
+          var errMessage = "Unknown command: " + e.Command + " in method: " + _Method;
+          _BoxCommentShared.HandleError(errMessage, showMessage: true);
+          break;
+      }
+    }
+    
+    private void Handle_Init()
+    {
+      Send_ReloadPage();
+    }
+
+    private void Handle_CloseWindow(bool refreshOnClose)
+    {
+      _ReloadOnClose = refreshOnClose;
+      Close();
+    }
+    
+    private void Send_ReloadPage()
+    {
+      var command = "reloadPage";
+      var args = new JObject
+      {
+        ["Base64url"] = _Base64url
+      };
+
+      _WebView.SendCustomCommand(_Method, command, args);
+    }
+    
+    public void DataWindow_OnClosing(Object sender, CancelEventArgs e)
+    {
+      _WebView.StateChangeEvent -= WebView_OnStateChangeEvent;
+      _WebView.CommandReceived -= WebView_OnCommandReceived;
+      Grid.Children.Remove(_WebView.View);
+      _WebView.Displaying = false;
+      _WebView.Dispose();
+
+      var closedArgs = new BoxCommentClosedArgs
+      {
+        ReloadRequired = _ReloadOnClose
+      };
+
+      OnClosed(closedArgs);
+    }
+  }
+}

@@ -1,0 +1,10 @@
+public enum DirectXTimer
+{
+	Reset,
+	Start,
+	Stop,
+	Advance,
+	GetAbsoluteTime,
+	GetApplicationTime,
+	GetElapsedTime
+}

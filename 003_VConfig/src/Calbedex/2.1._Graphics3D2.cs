@@ -1,0 +1,6 @@
+using VConfig.Data;
+
+namespace Calbedex
+{
+	public delegate void RootNodeEventHandler(RootNode sender, RootNodeEventArgs e);
+}
