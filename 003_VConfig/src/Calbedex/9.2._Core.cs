@@ -7,6 +7,7 @@ namespace Calbedex
 	{
 		DeleteElement,
 		DeleteModule,
+		SplitModule,
 		Cancel
 	}
 } // namespace Calbedex

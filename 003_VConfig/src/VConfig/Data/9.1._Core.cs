@@ -9,14 +9,16 @@ namespace VConfig.Data
 	{
 		GuiName,
 		ClassName,
-		Both
+		Both,
+		Name = GuiName
 	}
 	public enum ErrorLevel
 	{
 		Message,
 		Warning,
 		Error,
-		Exception
+		Exception,
+		Info
 	}
 	public enum FolderClassType
 	{
