@@ -4,7 +4,7 @@ using System.Drawing;
 using System.ComponentModel;
 using Microsoft.Win32;
 using System.IO;
-using VConfigData.DXUtils.FFHelpers;
+using static VConfigData.DXUtils.FFHelpers;
 
 
 

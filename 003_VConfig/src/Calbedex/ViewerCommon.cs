@@ -385,7 +385,7 @@ namespace Calbedex
                         return;
                     }
                     if ((DB.CurrentScene != null && DB.CurrentScene.show_auxiliary.visible) ||
-                        (node.geometry.GeometryType == GeometryType.Geometry))
+                        (node.geometry.GeometryType == GeometryTypeEnum.Normal))
                     {
                         ItemMaterial mtrl = node.Material.item_material;
 

@@ -107,7 +107,7 @@ namespace VConfig.Data
 		void RefreshView();
 	}
 
-	public interface IVisual :IVisualGroupItem, ISceneItem
+	public interface IVisual :IVisualGroupItem, ISceneItem, IVarContainer
 	{
 		VarInstanceBoolean Visible { get; set; }
 		VarInstanceBoolean Locked {get;set;}

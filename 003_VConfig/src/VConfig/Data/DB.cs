@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Collections;
 using System.Text;
-using VConfigData.DXUtils.FFHelpers;
+using static VConfigData.DXUtils.FFHelpers;
 using VConfigData.DXUtils.Lighting;
 using System.Globalization;
 using VConfig.Graphics3D;
@@ -319,7 +319,7 @@ namespace VConfig.Data
         public static bool stop_rendering = false;
 
         public static bool test_is_online = true;
-        public static PluginManager plugin_manager = new PluginManager();
+        public static Calbedex.Managers.PluginManager plugin_manager = new Calbedex.Managers.PluginManager();
 
         public static void ResetModel()
         {

@@ -1,5 +1,4 @@
 using System.Drawing;
-using VConfig.Graphics;
 
 namespace VConfig.Graphics3D
 {
