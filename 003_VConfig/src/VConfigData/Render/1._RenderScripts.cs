@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Render.DXGI;
 using SlimDX;
+using VConfigData.DXUtils;
 
 using System.Xml.Serialization;
 using VConfig.Data.Gui;

@@ -19,7 +19,8 @@ namespace VConfigData.Render
 		{
 			Ignore = 0,
 			UseFX = 1,
-			DontDraw = 2
+			DontDraw = 2,
+			UseFlip = 3
 		}
 		public enum SceneType : int
 		{

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using SlimDX;
+using VConfigData.DXUtils;
 
 namespace VConfigData.Render
 {

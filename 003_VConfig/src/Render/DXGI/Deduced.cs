@@ -1,0 +1,3 @@
+namespace Render.DXGI
+{
+} // namespace Render.DXGI

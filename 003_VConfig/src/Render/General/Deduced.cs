@@ -1,0 +1,3 @@
+namespace Render.General
+{
+} // namespace Render.General

@@ -1,0 +1,3 @@
+namespace VConfig.Data.RectangleF
+{
+} // namespace VConfig.Data.RectangleF

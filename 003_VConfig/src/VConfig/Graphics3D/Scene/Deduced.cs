@@ -1,0 +1,3 @@
+namespace VConfig.Graphics3D.Scene
+{
+} // namespace VConfig.Graphics3D.Scene
