@@ -111,8 +111,7 @@ namespace VConfig.Data
 		{
 			if (ib == null)
 				return;
-			if (ib is InstanceNode)
-				((InstanceNode)ib).ParentElementInstance = this;
+			ib.ParentElementInstance = this;
 			foreach (InstanceBase child in ib.Children)
 				SetParent(child);
 		}

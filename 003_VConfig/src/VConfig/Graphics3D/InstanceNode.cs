@@ -12,7 +12,6 @@ namespace VConfig.Graphics3D
 
         private VarInstanceMaterial _Material;
         public bool show_bounding_box;
-        public ElementInstance ParentElementInstance;
 
         #region Public Properties
 

@@ -104,44 +104,6 @@ namespace VConfig.Data.TypeConverters
 	}
 
 	/// <summary>
-	/// Vec2 as "x; y" with expandable X and Y.
-	/// </summary>
-	public class Vec2Converter : ExpandableObjectConverter
-	{
-		public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
-		{
-			return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
-		}
-
-		public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
-		{
-			if (destinationType == typeof(string) && value is Vec2)
-			{
-				Vec2 v = (Vec2)value;
-				return v.X.ToString(DB.nfi) + "; " + v.Y.ToString(DB.nfi);
-			}
-			return base.ConvertTo(context, culture, value, destinationType);
-		}
-
-		public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
-		{
-			if (value is string)
-			{
-				string[] p = ((string)value).Split(';');
-				if (p.Length != 2)
-					throw new ArgumentException("Expected two values separated by ';'");
-				Vec2 v = null;
-				if (context != null && context.PropertyDescriptor != null && context.Instance != null)
-					v = context.PropertyDescriptor.GetValue(context.Instance) as Vec2;
-				if (v == null) v = new Vec2();
-				v.SetValue(float.Parse(p[0].Trim(), DB.nfi), float.Parse(p[1].Trim(), DB.nfi));
-				return v;
-			}
-			return base.ConvertFrom(context, culture, value);
-		}
-	}
-
-	/// <summary>
 	/// A name picked from a list of the model's names.
 	/// </summary>
 	public abstract class NameListConverter : StringConverter
@@ -212,4 +174,46 @@ namespace VConfig.Data.TypeConverters
 			return base.ConvertFrom(context, culture, value);
 		}
 	}
+}
+
+namespace VConfig.Data
+{
+	/// <summary>
+	/// Vec2 as "x; y" with expandable X and Y.
+	/// </summary>
+	public class Vec2Converter : ExpandableObjectConverter
+	{
+		public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+		{
+			return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+		}
+
+		public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
+		{
+			if (destinationType == typeof(string) && value is Vec2)
+			{
+				Vec2 v = (Vec2)value;
+				return v.X.ToString(DB.nfi) + "; " + v.Y.ToString(DB.nfi);
+			}
+			return base.ConvertTo(context, culture, value, destinationType);
+		}
+
+		public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+		{
+			if (value is string)
+			{
+				string[] p = ((string)value).Split(';');
+				if (p.Length != 2)
+					throw new ArgumentException("Expected two values separated by ';'");
+				Vec2 v = null;
+				if (context != null && context.PropertyDescriptor != null && context.Instance != null)
+					v = context.PropertyDescriptor.GetValue(context.Instance) as Vec2;
+				if (v == null) v = new Vec2();
+				v.SetValue(float.Parse(p[0].Trim(), DB.nfi), float.Parse(p[1].Trim(), DB.nfi));
+				return v;
+			}
+			return base.ConvertFrom(context, culture, value);
+		}
+	}
+
 }
