@@ -1,0 +1,3 @@
+namespace VConfig.Content
+{
+} // namespace VConfig.Content

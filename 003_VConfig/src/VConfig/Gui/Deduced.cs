@@ -1,0 +1,3 @@
+namespace VConfig.Gui
+{
+} // namespace VConfig.Gui

@@ -1,0 +1,3 @@
+namespace VConfig.ModelUtil
+{
+} // namespace VConfig.ModelUtil
