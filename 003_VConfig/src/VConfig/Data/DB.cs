@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Collections;
 using System.Text;
+using VConfigData.DXUtils;
 using static VConfigData.DXUtils.FFHelpers;
 using VConfigData.DXUtils.Lighting;
 using System.Globalization;

@@ -82,32 +82,44 @@ namespace VConfig.Data
 		}
 
 		/// <summary>
-		/// Writes the sub folders of this folder, each as a Folder node naming its parent.
+		/// Writes this folder and its sub folders, each as a Folder node naming its parent (none for the root).
 		/// </summary>
 		public void Save(XmlWriter writer)
 		{
+			writer.WriteStartElement("Folder");
+			writer.WriteAttributeString("Name", Name);
+			writer.WriteAttributeString("guid", guid.ToString());
+			writer.WriteAttributeString("ParentFolder", _ParentFolder == null ? "" : _ParentFolder.guid.ToString());
+			writer.WriteEndElement();
 			foreach (object child in _Children)
-			{
-				ItemFolder folder = child as ItemFolder;
-				if (folder == null)
-					continue;
-				writer.WriteStartElement("Folder");
-				writer.WriteAttributeString("Name", folder.Name);
-				writer.WriteAttributeString("guid", folder.guid.ToString());
-				writer.WriteAttributeString("ParentFolder", guid.ToString());
-				writer.WriteEndElement();
-				folder.Save(writer);
-			}
+				if (child is ItemFolder)
+					((ItemFolder)child).Save(writer);
 		}
 
 		/// <summary>
-		/// Reads a Folder node written by Save and hangs this folder under its parent in the tree of root.
+		/// Reads a Folder node written by Save: a node without parent is the root and takes the place of root,
+		/// any other hangs under its parent in the tree of root.
 		/// </summary>
 		public void Load(XmlNode node, ref ItemFolder root)
 		{
 			Name = node.Attributes["Name"].Value;
 			guid = new Guid(node.Attributes["guid"].Value);
-			ItemFolder parent = Tools.FindFolder(root, new Guid(node.Attributes["ParentFolder"].Value));
+			string parent_id = node.Attributes["ParentFolder"].Value;
+			if (parent_id == "")
+			{
+				store_type = root.store_type;
+				IsRoot = root.IsRoot;
+				foreach (object child in new ArrayList(root.Children))
+				{
+					if (child is IFolder)
+						((IFolder)child).ParentFolder = this;
+					else
+						MakeChild(child);
+				}
+				root = this;
+				return;
+			}
+			ItemFolder parent = Tools.FindFolder(root, new Guid(parent_id));
 			ParentFolder = parent == null ? root : parent;
 		}
 

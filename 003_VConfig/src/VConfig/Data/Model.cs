@@ -1025,7 +1025,7 @@ namespace VConfig.Data
 			Dictionary<string, string> valid_classes = new Dictionary<string, string>();
 			foreach (ItemClassProxy icp in GetAllProxies())
 			{
-				string real_path = GetClassFullPath(icp.Name).ToLower().Replace("/", "\\");
+				string real_path = GetClassFullPath(icp.Name).ToLower().Replace('/', Path.DirectorySeparatorChar);
 				valid_classes[real_path] = "";
 			}
 

@@ -124,7 +124,7 @@ namespace VConfig.Data
 		{
             if (file == "")
 				return "";
-            int index = file.LastIndexOf("\\");
+            int index = file.LastIndexOfAny(new char[] { '\\', '/' });
             if (index == -1)
                 return file.Substring(0, Math.Max(file.Length, 0));
 			else
@@ -146,7 +146,7 @@ namespace VConfig.Data
             if (file == "")
 				return "";
 
-            int index = file.LastIndexOf("\\");
+            int index = file.LastIndexOfAny(new char[] { '\\', '/' });
             int craplength = file.Length - file.LastIndexOf(".");
             if (file.LastIndexOf(".") <= 0 || file.LastIndexOf(".") < index)
                 craplength = 0;
@@ -161,7 +161,7 @@ namespace VConfig.Data
 
         public static string GetFilePath(string filename)
         {
-            int index = filename.LastIndexOf("\\");
+            int index = filename.LastIndexOfAny(new char[] { '\\', '/' });
             if (index == -1)
                 return "";
             return filename.Substring(0, index);
@@ -170,68 +170,68 @@ namespace VConfig.Data
 
         public static string GetModelDir()
         {
-            return FileHandle.GetFilePath(_Filename) +"\\"+ GetRModelDir();
+            return FileHandle.GetFilePath(_Filename) +"/"+ GetRModelDir();
         }
         public static string GetMaterialDir()
         {
-            return GetFilePath(_Filename) +"\\"+ GetRMaterialDir();
+            return GetFilePath(_Filename) +"/"+ GetRMaterialDir();
         }
         public static string GetOutputDir()
         {
-            return GetFilePath(_Filename) + "\\" + GetROutputDir();
+            return GetFilePath(_Filename) + "/" + GetROutputDir();
         }
         public static string GetClassDir()
         {
-            return GetFilePath(Filename) + "\\" + GetRClassDir();
+            return GetFilePath(Filename) + "/" + GetRClassDir();
         }
         public static string GetAssetDir()
         {
-            return GetFilePath(Filename) + "\\" + GetRAssetDir();
+            return GetFilePath(Filename) + "/" + GetRAssetDir();
         }
         public static string GetSceneDir()
         {
-            return GetFilePath(Filename) + "\\" + GetRSceneDir();
+            return GetFilePath(Filename) + "/" + GetRSceneDir();
         }
         public static string GetCacheDir()
         {
-            return GetFilePath(Filename) + "\\" + GetRCacheDir();
+            return GetFilePath(Filename) + "/" + GetRCacheDir();
         }
         public static string GetDataViewDir()
         {
-            return GetFilePath(Filename) + "\\" + GetRDataViewDir();
+            return GetFilePath(Filename) + "/" + GetRDataViewDir();
         }
 
         public static string GetRModelDir()
         {
-            return GetFileName(Filename) + "\\";
+            return GetFileName(Filename) + "/";
         }
         public static string GetRMaterialDir()
         {
-            return GetFileName(Filename) + "\\Textures\\";
+            return GetFileName(Filename) + "/Textures/";
         }
         public static string GetROutputDir()
         {
-            return GetFileName(Filename) + "\\Output\\";
+            return GetFileName(Filename) + "/Output/";
         }
         public static string GetRClassDir()
         {
-            return GetFileName(Filename) + "\\Classes\\";
+            return GetFileName(Filename) + "/Classes/";
         }
         public static string GetRAssetDir()
         {
-            return GetFileName(Filename) + "\\Asset\\";
+            return GetFileName(Filename) + "/Asset/";
         }
         public static string GetRSceneDir()
         {
-            return GetFileName(Filename) + "\\Scenes\\";
+            return GetFileName(Filename) + "/Scenes/";
         }
         public static string GetRCacheDir()
         {
-            return GetFileName(Filename) + "\\Cache\\";
+            return GetFileName(Filename) + "/Cache/";
         }
         public static string GetRDataViewDir()
         {
-            return GetFileName(Filename) + "\\DataView\\";
+            return GetFileName(Filename) + "/DataView/";
         }
 
 
