@@ -77,7 +77,7 @@ namespace VConfig.Data
         {
             foreach (VarInstance vi in vars_to_remove.Keys)
             {
-                scene.item_class.AddVariable(vi);
+                vi.ParentContainer = scene.item_class;
 
                 if (vi is IVisual)
                     ((IVisual)vi).Undelete();

@@ -46,7 +46,7 @@ namespace VConfig.Data
 				List<IVisual> visuals = vis.ParentGroup.GetIVisuals();
 				foreach ( IVisual childvis in visuals )
 				{
-					if ( !selected.Contains( childvis ) )
+					if ( !selected.Contains( childvis ) && childvis != vis )
 						selected.Add( childvis );
 				}
 			}
