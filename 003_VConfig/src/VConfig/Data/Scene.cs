@@ -126,6 +126,20 @@ namespace VConfig.Data
 			return visuals;
 		}
 
+		/// <summary>
+		/// Names a visual across save and load: the guid of the scene's variable holding it and its place
+		/// among the visuals of that variable (visuals inside instances share the guids of their class's variables).
+		/// </summary>
+		private static string VisualKey(IVisual vis)
+		{
+			VarInstance top = (VarInstance)vis;
+			while (top.ParentContainer is VarInstance)
+				top = (VarInstance)top.ParentContainer;
+			List<IVisual> inside = new List<IVisual>();
+			Tools.FindIVisuals(top, ref inside);
+			return top.guid.ToString() + ":" + inside.IndexOf(vis);
+		}
+
 		public void Save(XmlWriter writer)
 		{
 			writer.WriteStartElement("Scene");
@@ -145,7 +159,7 @@ namespace VConfig.Data
 				foreach (IVisual v in g.GetMembers())
 				{
 					writer.WriteStartElement("Member");
-					writer.WriteAttributeString("guid", ((VarInstance)v).guid.ToString());
+					writer.WriteAttributeString("key", VisualKey(v));
 					writer.WriteEndElement();
 				}
 				writer.WriteEndElement();
@@ -185,11 +199,11 @@ namespace VConfig.Data
 			if (node.Attributes["clipping_normal"] != null)
 				clipping_plane = new Plane(ToolsIO.GetVector3(node, "clipping_normal"), ToolsIO.GetFloatValue(node, "clipping_d"));
 
-			Dictionary<Guid, IVisual> visuals = new Dictionary<Guid, IVisual>();
+			Dictionary<string, IVisual> visuals = new Dictionary<string, IVisual>();
 			List<IVisual> all = new List<IVisual>();
 			Tools.FindIVisuals(item_class.Variables, ref all);
 			foreach (IVisual v in all)
-				visuals[((VarInstance)v).guid] = v;
+				visuals[VisualKey(v)] = v;
 
 			Groups.Clear();
 			List<KeyValuePair<ItemGroup, int>> parents = new List<KeyValuePair<ItemGroup, int>>();
@@ -201,7 +215,7 @@ namespace VConfig.Data
 				foreach (XmlNode mn in gn.SelectNodes("Member"))
 				{
 					IVisual v;
-					if (visuals.TryGetValue(new Guid(mn.Attributes["guid"].Value), out v))
+					if (visuals.TryGetValue(mn.Attributes["key"].Value, out v))
 						members.Add(v);
 				}
 				g.AddIVisuals(members);

@@ -1,0 +1,102 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SlimDX;
+using VConfig.Data;
+using VConfig.Graphics3D;
+using Xunit;
+
+namespace Tests.Model
+{
+	public class SceneFileTests
+	{
+		[Fact]
+		public void ScenesAreSavedPackedOpenedAndPlaced()
+		{
+			ItemClassInitializer table = SceneEditingTests.TableModel();
+			ItemClassInitializer marker = new ItemClassInitializer(MarkerClass.Create().HolderProxy, "", "");
+			Scene scene = DB.CurrentScene;
+			Placer placer = new Placer(scene);
+			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, table, scene.item_class, new Vector3(1, 0, 0)));
+			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, table, scene.item_class, new Vector3(4, 0, 2)));
+			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, marker, scene.item_class, new Vector3(-2, 0, 0)));
+			List<IVisual> all = new List<IVisual>();
+			Tools.FindIVisuals(scene.GetVarInstances(), ref all);
+			scene.selection.SelectList(all);
+			CommandTools.GroupSelection(scene);
+			ItemViewPoint front = new ItemViewPoint(scene.folder_viewpoints, "Front");
+			front.InterestPoint = new Vector3(1, 2, 3);
+			scene.work_level = 0.5f;
+
+			string dir = FileHandle.GetSceneDir();
+			string dcs = Path.Combine(dir, "kitchen.dcs");
+			DB.model.SaveCurrentSceneToFile(dcs);
+			string dcz = Path.Combine(dir, "kitchen.dcz");
+			DB.scenemanager.CurrentSceneFileName = dcz;
+			DB.scenemanager.SaveCurrent();
+			Assert.True(File.Exists(dcz));
+			Assert.False(DB.scenemanager.SceneChangedSinceLastSave());
+
+			foreach (string file in new[] { dcz, dcs })
+			{
+				DB.scenemanager.NewScene(false);
+				Assert.Empty(DB.CurrentScene.GetVarInstances());
+				Assert.True(DB.scenemanager.OpenScene(file, true), file);
+				Scene opened = DB.CurrentScene;
+				Assert.Equal(new[] { "Marker", "Table", "Table1" }, opened.GetVarInstances().Select(v => v.Name).OrderBy(s => s));
+				Assert.Equal(-2f, ((IVisual)opened.GetVarInstances().Single(v => v is Marker)).GetPosition().X);
+				Assert.Equal(4f, opened.GetVarInstances().SelectMany(v => v.Variables.OfType<ElementInstance>()).Max(e => e.GetPosition().X));
+				Assert.Equal(3, opened.Groups.Single().GetIVisuals().Count);
+				Assert.Equal(new Vector3(1, 2, 3), opened.folder_viewpoints.Children.OfType<ItemViewPoint>().Single().InterestPoint);
+				Assert.Equal(0.5f, opened.work_level);
+			}
+
+			// the saved scene placed into the open one (through the view's renderer), moved by an offset
+			DB.CurrentSceneRender = new Placer(DB.CurrentScene);
+			Assert.True(DB.scenemanager.PlaceScene(dcs, new Vector3(10, 0, 0), false), "place");
+			Assert.Equal(4, DB.CurrentScene.GetVarInstances().Count);	// the scene's visual instance is placed
+			Assert.Equal(10f, DB.CurrentScene.selection.GetCurrent().GetPosition().X);
+		}
+
+		[Fact]
+		public void ViewpointsSnappingAndTheSceneAsData()
+		{
+			ItemClassInitializer table = SceneEditingTests.TableModel();
+			ItemClassInitializer marker = new ItemClassInitializer(MarkerClass.Create().HolderProxy, "", "");
+			Scene scene = DB.CurrentScene;
+			Placer placer = new Placer(scene);
+			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, table, scene.item_class, new Vector3(2, 0, 0)));
+			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, marker, scene.item_class, new Vector3(0, 0, 0)));
+			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, marker, scene.item_class, new Vector3(3, 0, 0)));
+			List<IVisual> markers = scene.GetVarInstances().OfType<IVisual>().ToList();
+
+			// the moved marker's side snaps onto the other's
+			GridSnap gs = new GridSnap();
+			scene.selection.Select(markers[1]);
+			Snapping3D.SetSnapAlign(markers, scene.selection, gs.snap_lines);
+			Vector3 to = new Vector3(1.04f, 0, 0.3f);
+			Snapping3D.DoSnapAlign(new Point3D(to + new Vector3(-0.5f, 0, -0.5f)), new Point3D(to + new Vector3(0.5f, 1, 0.5f)), new Point3D(to), gs.snap_lines);
+			markers[1].InitMove(markers[1].GetPosition());
+			markers[1].MoveTo(to, gs);
+			Assert.Equal(1f, markers[1].GetPosition().X, 4);
+			Assert.Equal(0.3f, markers[1].GetPosition().Z, 4);
+
+			ItemViewPoint top = ItemViewPoint.VP_TopView(scene.folder_viewpoints);
+			top.ZoomAll(markers, 1f);
+			Vector3 dir, orig;
+			top.GetRay(50, 50, 100, 100, out dir, out orig);
+			Assert.True(dir.Y < -0.99f * dir.Length());	// straight down through the middle
+			float dist = float.MaxValue;
+			Assert.True(markers[0].TestHit(ref dist, dir, orig, true, false) || markers[1].TestHit(ref dist, dir, orig, true, false));
+
+			string xml = new SceneExtractor(scene.item_class).GetSceneAsXML();
+			Assert.Contains("ClassName=\"Table\"", xml);
+			Assert.Contains("Name=\"Width\" Value=\"2\"", xml);
+			string err;
+			string html = new SceneExtractor(scene.item_class).XslTransform(
+				"<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:template match=\"/\">" +
+				"<p><xsl:value-of select=\"count(//Item[@ClassName='Table'])\"/></p></xsl:template></xsl:stylesheet>", out err);
+			Assert.Contains("<p>1</p>", html);
+		}
+	}
+}
