@@ -106,5 +106,16 @@ namespace Tests.Model
 			Tools3D.RemoveUnusedMaterials();
 			Assert.Equal(new[] { "A" }, DB.model.GetMaterialNames());
 		}
+
+		[Fact]
+		public void DisplayOptionsComeFromTheOptionsFile()
+		{
+			Assert.True(File.Exists(Options.OptionsFilePath));
+			Calbedex.DisplayOption.InitializeOptions();
+			Assert.True(Calbedex.DisplayOption.AntiAliasing);
+			Assert.Equal(60f, Calbedex.DisplayOption.GetMaxFPS());
+			Assert.Equal(0.1f, Calbedex.DisplayOption.NearPlane, 4);
+			Assert.True(RunmodeOption._SaveSceneBackupFiles);
+		}
 	}
 }
