@@ -1,0 +1,8 @@
+namespace Calbedex.Shared.Features.Geometry3D
+{
+} // namespace Calbedex.Shared.Features.Geometry3D
+
+
+namespace Calbedex.Shared.Extensions
+{
+} // namespace Calbedex.Shared.Extensions
