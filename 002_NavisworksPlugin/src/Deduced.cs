@@ -1,0 +1,3 @@
+namespace Autodesk.Navisworks.Api.Interop.ComApi
+{
+} // namespace Autodesk.Navisworks.Api.Interop.ComApi
