@@ -23,7 +23,9 @@ using NavisworksPlugin;
 
 namespace NavisworksPlugin
 {
-    public class Export
+    [Autodesk.Navisworks.Api.Plugins.Plugin("CalbedexExport", "CALB", DisplayName = "Calbedex Export", ToolTip = "Publish the open models to Calbedex")]
+    [Autodesk.Navisworks.Api.Plugins.AddInPlugin(Autodesk.Navisworks.Api.Plugins.AddInLocation.AddIn)]
+    public class Export : Autodesk.Navisworks.Api.Plugins.AddInPlugin
     {
         public const string PluginVersion = "1.2.2";
 
@@ -271,7 +273,7 @@ namespace NavisworksPlugin
             };
         }
 
-        public int Execute(params string[] parameters)
+        public override int Execute(params string[] parameters)
         {
             if (Autodesk.Navisworks.Api.Application.ActiveDocument.Models.Count == 0)
             {

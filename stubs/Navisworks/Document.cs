@@ -203,4 +203,8 @@ namespace Autodesk.Navisworks.Api.DocumentParts
 
 namespace Autodesk.Navisworks.Api.Data
 {
+    // The plug-in imports this namespace and calls nothing in it; a namespace reaches other assemblies only with a type in it.
+    internal static class NamespaceHolder
+    {
+    }
 }

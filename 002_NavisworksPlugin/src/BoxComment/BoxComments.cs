@@ -1,7 +1,7 @@
 using Autodesk.Navisworks.Api;
 using CalbedexID.ClientLib;
 using CalbedexID.ClientLib.UserService;
-using Export;
+using static NavisworksPlugin.Export;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Toolkit.Win32.UI.Controls.Interop.WinRT;
 using Microsoft.Toolkit.Wpf.UI.Controls;
@@ -56,7 +56,7 @@ namespace NavisworksPlugin.BoxComment
 
         public static void OpenBoxComments()
         {
-            var userLoginFunc = Export.Export.EnvToUserServiceEndpoint();
+            var userLoginFunc = Export.EnvToUserServiceEndpoint();
             var login_Info = CalbedexID.ClientLib.UserLogin.LoginUser("https://id.example/service.aspx", userLoginFunc, Process.GetCurrentProcess().MainWindowHandle);
             if (login_Info == null)
             {
@@ -76,7 +76,7 @@ namespace NavisworksPlugin.BoxComment
             var boxService = new BoxService(login_Info.Auth, 0, endpoints.BoxServiceEndpoint);
 
             var settings = boxService.GetBoxCommentInitialProjects(response.User.Guid);
-            var projectWindow = new FormBoxCommentProjectChooser(BoxCommentShared);
+            var projectWindow = new FormBoxCommentProjectChooser(BoxCommentShared, BoxCommentShared.ProjectID);
             ModalWindowHelper.Instance.ShowDialogCentered(projectWindow);
 
         }
@@ -175,10 +175,10 @@ namespace NavisworksPlugin.BoxComment
             return _AngularClient + _AngularPath + "/" + WebLoader_Method + "/";
         }
 
-        internal void HandleError(string customMessage, bool showUserError, string aditionalUserMsg = "", Exception e = null, bool isCritical = true)
+        internal void HandleError(string customMessage, bool showMessage, string aditionalUserMsg = "", Exception e = null, bool isCritical = true)
         {
             string userMessage = "";
-            if (showUserError)
+            if (showMessage)
             {
                 userMessage = (string.IsNullOrEmpty(aditionalUserMsg) ? "An error occured." : aditionalUserMsg) + "\nPlease reload the Calbedex Add-in and try again.";
                 System.Windows.MessageBox.Show(userMessage);

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using NavisworksPlugin.Box;
-using NavisworksPlugin.Wizard.BoxUpload;
+using static NavisworksPlugin.Wizard.BoxUpload;
 
 namespace NavisworksPlugin.Forms
 {

@@ -414,7 +414,7 @@ namespace NavisworksPlugin.Wizard
                     {
                         if (_Name != value)
                         {
-                            _Name = value; OnPropertyChanged("Name");
+                            _Name = value; OnPropertyChanged("FileName");
                         }
                     }
                 }
@@ -430,7 +430,7 @@ namespace NavisworksPlugin.Wizard
                     {
                         if (_NavisworksName != value)
                         {
-                            _NavisworksName = value; OnPropertyChanged("NavisworksName");
+                            _NavisworksName = value; OnPropertyChanged("Title");
                         }
                     }
                 }
