@@ -14,6 +14,9 @@ namespace Microsoft.Toolkit.Win32.UI.Controls.Interop.WinRT
     {
         static uint nextId = 1;
         public uint ProcessId { get; } = nextId++;
+        public bool IsTerminated { get; private set; }
+
+        public void Terminate() => IsTerminated = true;
     }
 
     public class WebViewControlNavigationCompletedEventArgs : EventArgs

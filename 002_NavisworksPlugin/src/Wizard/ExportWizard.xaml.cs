@@ -198,7 +198,7 @@ namespace NavisworksPlugin.Wizard
 
         private void ValuesChanged(object sender, EventArgs e)
         {
-            this.Dispatcher.Invoke((Forms.MethodInvoker)(() =>
+            this.Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)(() =>
             {
                 Context.NextEnabled = PWindow.NextEnabled;
                 Context.PrevEnabled = PWindow.PrevEnabled;

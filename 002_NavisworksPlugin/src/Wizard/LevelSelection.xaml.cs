@@ -305,7 +305,7 @@ namespace NavisworksPlugin.Wizard
                 lz = lz.Where(x => x.Elevation.HasValue && !double.IsNaN(x.Elevation.Value)).ToList();
                 existingLevels = lz.ToArray();
 
-                ((System.Windows.Threading.Dispatcher)odispatcher).Invoke((Forms.MethodInvoker)(() =>
+                ((System.Windows.Threading.Dispatcher)odispatcher).Invoke((System.Windows.Forms.MethodInvoker)(() =>
                 {
                     double tolerance = 0.2;
 
