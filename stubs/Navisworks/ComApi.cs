@@ -75,8 +75,9 @@ namespace Autodesk.Navisworks.Api.ComApi
 
             public InwOaPath path => new Path(item);
 
+            /// <summary>Triangles come with normals; points with colours when they have them.</summary>
             public nwEVertexProperty VertexProps =>
-                nwEVertexProperty.eNORMAL | (item.Geometry.Points.Exists(p => p.Color != null) ? nwEVertexProperty.eCOLOR : 0);
+                (item.Geometry.Triangles.Count > 0 ? nwEVertexProperty.eNORMAL : 0) | (item.Geometry.Points.Exists(p => p.Color != null) ? nwEVertexProperty.eCOLOR : 0);
 
             public InwLTransform3f GetLocalToWorldMatrix() => new Transform(item.Geometry.ActiveTransform);
 
