@@ -16,5 +16,10 @@ namespace VConfigData
 		{
 			return new SlimDX.Vector3((float)v.X, (float)v.Y, (float)v.Z);
 		}
+
+		public static Calbedex.Shared.Geometry2D.Double2 ToDouble2(this SlimDX.Vector2 v)
+		{
+			return new Calbedex.Shared.Geometry2D.Double2(v.X, v.Y);
+		}
 	}
 }

@@ -21,6 +21,7 @@ namespace VConfigData.DXUtils
 				Tu = u;
 				Tv = v;
 			}
+			public PositionNormalTextured(Vector3 pos, Vector3 nor) : this(pos, nor, 0, 0) { }
 			public PositionNormalTextured(float xvalue, float yvalue, float zvalue, float nxvalue, float nyvalue, float nzvalue,float u, float v) {
 				X = xvalue;
 				Y = yvalue;

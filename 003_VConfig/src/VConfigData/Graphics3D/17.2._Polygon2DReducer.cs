@@ -8,7 +8,8 @@ namespace VConfigData.Graphics3D
 		public enum VertexPlacement
 		{
 			SUBSET_PLACEMENT,
-			OPTIMAL_PLACEMENT
+			OPTIMAL_PLACEMENT,
+			MEMORYLESS_PLACEMENT
 		}
 	} // namespace Reducer
 } // namespace VConfigData.Graphics3D

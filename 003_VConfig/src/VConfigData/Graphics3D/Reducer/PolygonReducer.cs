@@ -3,7 +3,7 @@ using SlimDX;
 using System;
 using System.Collections.Generic;
 using VConfig.Graphics3D.GeoTools;
-using VConfigData.DXUtils.CustomVertex;
+using static VConfigData.DXUtils.CustomVertex;
 using VConfigData.Graphics3D.GeoTools;
 using VConfigData.Graphics3D.Reducer;
 
