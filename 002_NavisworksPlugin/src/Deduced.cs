@@ -1,3 +1,0 @@
-namespace Autodesk.Navisworks.Api.Interop.ComApi
-{
-} // namespace Autodesk.Navisworks.Api.Interop.ComApi
