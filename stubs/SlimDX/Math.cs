@@ -645,6 +645,8 @@ namespace SlimDX
 		public static implicit operator Color4(System.Drawing.Color c) { return new Color4(c); }
 		public static explicit operator System.Drawing.Color(Color4 c) { return c.ToColor(); }
 		public static implicit operator Color4(Vector4 v) { return new Color4(v); }
+		public static implicit operator Color4(Vector3 v) { return new Color4(v); }
+		public static implicit operator Color4(Color3 c) { return new Color4(c); }
 		public static explicit operator Vector4(Color4 c) { return c.ToVector4(); }
 		public bool Equals(Color4 o) { return this == o; }
 		public override bool Equals(object o) { return o is Color4 && this == (Color4)o; }
