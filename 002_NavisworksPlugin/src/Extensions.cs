@@ -1,3 +1,7 @@
 namespace NavisworksPlugin.Extensions
 {
 }
+
+namespace Calbedex.Shared.Extensions
+{
+}
