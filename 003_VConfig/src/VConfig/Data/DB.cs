@@ -13,6 +13,7 @@ using System.Globalization;
 using VConfig.Graphics3D;
 using VConfigData.Render;
 using Calbedex.Managers;
+using VConfigData.DXUtils;
 
 namespace VConfig.Data
 {

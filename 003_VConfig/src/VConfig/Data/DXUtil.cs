@@ -2,11 +2,6 @@ using System.Diagnostics;
 
 namespace VConfig.Data
 {
-	public enum DirectXTimer
-	{
-		Reset, Start, Stop, Advance, GetAbsoluteTime, GetApplicationTime, GetElapsedTime
-	}
-
 	/// <summary>
 	/// Timer of the render loop, in seconds
 	/// </summary>

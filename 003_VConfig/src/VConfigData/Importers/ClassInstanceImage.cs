@@ -10,6 +10,7 @@ using VConfig.Graphics3D;
 using VConfig.Data;
 using VConfigData.DXUtils;
 using Calbedex.Graphics3D;
+using GeoTools = VConfig.Graphics3D.GeoTools;
 
 namespace VConfigData.Importers
 {

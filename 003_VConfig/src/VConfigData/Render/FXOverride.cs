@@ -5,6 +5,7 @@ using SlimDX;
 using System.Windows.Forms;
 using SlimDX.DXGI;
 using SlimDX.D3DCompiler;
+using VConfigData.DXUtils;
 
 
 namespace VConfigData.Render

@@ -1,0 +1,7 @@
+namespace Calbedex.Analysis.Simulation
+{
+} // namespace Calbedex.Analysis.Simulation
+
+namespace Calbedex.Analysis.Simulation.KDTree
+{
+} // namespace Calbedex.Analysis.Simulation.KDTree
