@@ -3,6 +3,9 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
+using System.Drawing.Imaging;
+using SlimDX.Direct3D11;
+using SlimDX.DXGI;
 using Calbedex;
 using Calbedex.Interfaces;
 using SlimDX;
@@ -77,6 +80,89 @@ namespace Tests.Render
 				Assert.Equal(view.Size, listener.Size);
 				DB.rendermanager.RemoveRenderer(view);
 			}
+		}
+		[Fact]
+		public void RenderScriptRunsItsPassesInOrderAndHandsTheMatricesToTheEffect()
+		{
+			EnsureDevice();
+			if (DB.model == null) DB.SetModel(new Model());
+			string fx = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".fx");
+			File.WriteAllText(fx, "matrix V : VIEW;\nmatrix P : PROJECTION;\nfloat4 Tint;\n" +
+				"float4 VS(float3 p : POSITION) : SV_POSITION { return mul(mul(float4(p, 1), V), P) * Tint; }\n" +
+				"technique11 Main { pass P0 { SetVertexShader(CompileShader(vs_4_0, VS())); } }\n");
+			var script = new RenderScript("Glow");
+			script.Code = "var p = new Pass(); p.Color = DefaultPass.Color; p.FXFile = @\"" + fx + "\"; p.SceneToRender = Pass.SceneType.ViewMatrices;" +
+				" p.ViewMatrix = Matrix.Translation(1, 2, 3); p.ProjectionMatrix = DefaultPass.ProjectionMatrix; p.FX_Parameters[\"Tint\"] = new Vector4(1, 0, 0, 1);" +
+				" p.Run(); DefaultPass.Run();";
+			DB.model.render_scripts.Add(script);
+			var listener = new Listener();
+
+			Assert.True(script.Run(listener));
+			Assert.Equal(new[] { "Render(view, projection)", "Render" }, listener.Calls);
+			var effect = FXManager.GetEffect(fx).Effect;
+			Assert.Equal(Matrix.Translation(1, 2, 3), effect.GetVariableByName("V").AsMatrix().GetMatrix());
+			Assert.Equal(listener.Projection, effect.GetVariableByName("P").AsMatrix().GetMatrix());
+			Assert.Equal(new Vector4(1, 0, 0, 1), effect.GetVariableByName("Tint").AsVector().GetVector());
+
+			// save and load keep name and code; a second "glow" is renamed; a script that throws fails
+			var sw = new StringWriter();
+			using (var xw = XmlWriter.Create(sw)) script.Save(xw);
+			var doc = new XmlDocument();
+			doc.LoadXml(sw.ToString());
+			var loaded = new RenderScript("");
+			loaded.Load(doc.DocumentElement);
+			Assert.Equal(script.Code, loaded.Code);
+			var broken = new RenderScript("glow") { Code = "throw new System.Exception(\"broken\");" };
+			DB.model.render_scripts.Add(broken);
+			broken.MakeNameUnique(DB.model.render_scripts);
+			Assert.Equal("glow1", broken.Name);
+			Assert.False(broken.Run(listener));
+			Assert.Equal(RenderScript.CompileStatus.Failed, broken.Compiled);
+			DB.model.render_scripts.Remove(script);
+			DB.model.render_scripts.Remove(broken);
+			File.Delete(fx);
+		}
+
+		[Fact]
+		public void MeshesTexturesAndMaterialsReachTheDevice()
+		{
+			EnsureDevice();
+			var cpu = new CPUMesh()
+			{
+				Positions = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
+				Normals = new[] { Vector3.UnitZ, Vector3.UnitZ, Vector3.UnitZ },
+				Indices = new[] { 0, 1, 2 },
+				FaceIDs = new[] { 9 }
+			};
+			GPUMesh gpu = cpu.CreateGPUMesh();
+			Assert.Equal(1, gpu.NumFaces);
+			Assert.Equal(3, gpu.NumVertices);
+			Assert.True(gpu.Validate("NORMAL,POSITION,SV_Position"));
+			Assert.True(gpu.HasSemantic(GPUMesh.SEMANTIC_FACEID));
+			Assert.False(gpu.Validate("POSITION,TEXCOORD"));
+
+			var ctx = DB.device.ImmediateContext;
+			FFHelpers.Draw(gpu, new FFHelpers.State() { Material = new FFHelpers.Material() });
+			Assert.Equal(Format.R16_UInt, ctx.InputAssembler.IndexFormat);
+			Assert.NotNull(ctx.InputAssembler.InputLayout);
+			var vb = new SimpleVertexBuffer();
+			foreach (var p in cpu.Positions) vb.AddPosition(p);
+			FFHelpers.Draw(vb, new FFHelpers.State(), PrimitiveMode.LineStrip);
+			Assert.Equal(PrimitiveTopology.LineStrip, ctx.InputAssembler.PrimitiveTopology);
+
+			string png = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
+			using (var bmp = new Bitmap(4, 2)) bmp.Save(png, ImageFormat.Png);
+			Assert.Equal(new Size(4, 2), TextureWrapper.GetSize(png));
+			var tex = TextureWrapper.Load(png);
+			Assert.Equal(4, tex.Width);
+			Assert.NotNull(tex.GetView());
+
+			// a transparent textured material blends and does not write depth
+			var glass = new ItemMaterial(false, "glass") { TextureFilename = png, IsTransparent = true, TransparencyPercent = 40 };
+			glass.Draw(gpu, ctx, null);
+			Assert.NotNull(ctx.OutputMerger.BlendState);
+			Assert.Equal(DepthWriteMask.Zero, ctx.OutputMerger.DepthStencilState.Description.DepthWriteMask);
+			File.Delete(png);
 		}
 	}
 }
