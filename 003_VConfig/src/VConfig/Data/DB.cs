@@ -7,13 +7,13 @@ using System.Windows.Forms;
 using System.IO;
 using System.Collections;
 using System.Text;
+using VConfigData.DXUtils;
 using static VConfigData.DXUtils.FFHelpers;
 using VConfigData.DXUtils.Lighting;
 using System.Globalization;
 using VConfig.Graphics3D;
 using VConfigData.Render;
 using Calbedex.Managers;
-using VConfigData.DXUtils;
 
 namespace VConfig.Data
 {
