@@ -5,7 +5,7 @@ using VConfig.Data;
 using VConfig.Graphics3D;
 using Xunit;
 
-namespace Tests.Model
+namespace Tests.Editor
 {
 	/// <summary>The 3D view's part in placing: puts the visuals of a new instance at the point.</summary>
 	public class Placer : ISceneRenderer

@@ -4,7 +4,7 @@ using System.Linq;
 using VConfig.Data;
 using Xunit;
 
-namespace Tests.Model
+namespace Tests.Editor
 {
 	/// <summary>The editor's main form as the model sees it (it clears its views when a model is reset).</summary>
 	public class MainForm : System.Windows.Forms.Form, IMainForm

@@ -3,7 +3,7 @@ using SlimDX;
 using VConfig.Data;
 using VConfig.Graphics3D;
 
-namespace Tests.Model
+namespace Tests.Editor
 {
 	/// <summary>A plug-in's class of placeable items: unit boxes standing on their level.</summary>
 	public class MarkerClass : ItemClass

@@ -6,7 +6,7 @@ using VConfig.Data;
 using VConfig.Graphics3D;
 using Xunit;
 
-namespace Tests.Model
+namespace Tests.Editor
 {
 	/// <summary>An option a plug-in keeps in the model.</summary>
 	public class UnitsOption : IGlobalOption

@@ -6,7 +6,7 @@ using VConfig.Graphics3D;
 using VConfigData.FileFormats;
 using Xunit;
 
-namespace Tests.Model
+namespace Tests.Editor
 {
 	public class ElementTests
 	{
