@@ -1,15 +1,3 @@
-namespace VConfig.Gui
-{
-} // namespace VConfig.Gui
-
-namespace VConfig.Content
-{
-} // namespace VConfig.Content
-
-namespace VConfig.ModelUtil
-{
-} // namespace VConfig.ModelUtil
-
 namespace VConfig.Geometry
 {
 } // namespace VConfig.Geometry

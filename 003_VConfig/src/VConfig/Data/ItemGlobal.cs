@@ -12,10 +12,5 @@ namespace VConfig.Data
 		{
 			Name = "NewGlobal";
 		}
-
-		public override int ImageID
-		{
-			get { return 1; }
-		}
 	}
 }
