@@ -62,6 +62,7 @@ namespace Tests.Editor
 			view.ParentFolder = m.folder_dataviews.CreateChild("Reports");
 			ItemElement element = new ItemElement(m, "Box");
 			element.ParentFolder = m.folder_elements;
+			m.folder_organizer.CreateChild("Seating").Children.Add(new ItemClassInitializer(armchair.HolderProxy, "Height=1", "High chair"));
 
 			LoadSave.Save();
 			Assert.True(LoadSave.Load(file));
@@ -76,6 +77,10 @@ namespace Tests.Editor
 			Assert.Same(m.folder_materials, m.GetMaterial("Red").ParentFolder.ParentFolder);
 			Assert.Equal("Reports", m.GetDataViews().Single().ParentFolder.Name);
 			Assert.Equal("Box", m.GetElements().Single().Name);
+			ItemClassInitializer ici = ((ItemFolder)m.folder_organizer.Children[0]).Children.OfType<ItemClassInitializer>().Single();
+			Assert.Equal("High chair", ici.GUIName);
+			Assert.Equal("Height=1", ici.Initializer);
+			Assert.Equal("ArmChair", ici.ICP.Name);
 			Assert.NotNull(DB.CurrentScene);
 		}
 	}
