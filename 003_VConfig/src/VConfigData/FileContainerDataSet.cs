@@ -66,7 +66,7 @@ namespace VConfigData
 					case "list":
 						// return the handles
 						string outhandles = "";
-						string[] handles = SceneFileManager.ListHandles(class_instance);
+						string[] handles = SceneFileManager.ListHandles(class_instance).ToArray();
 						foreach (string handle in handles)
 						{
 							outhandles += (outhandles == "" ? "" : ";") + handle;
