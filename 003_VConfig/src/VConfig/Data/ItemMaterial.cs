@@ -247,11 +247,8 @@ namespace VConfig.Data
 			if (node.Attributes["ParentFolder"] != null && DB.model != null)
 			{
 				ItemFolder folder = Tools.FindFolder(DB.model.folder_materials, new Guid(node.Attributes["ParentFolder"].Value));
-				if (folder != null && folder != ParentFolder)
-				{
-					ParentFolder = null;
+				if (folder != null)
 					ParentFolder = folder;
-				}
 			}
 		}
 	}
