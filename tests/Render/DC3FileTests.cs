@@ -145,6 +145,14 @@ namespace Tests.Render
 			{
 				Assert.Equal(new[] { "red", "blue" }, geos.Select(g => g.Key.Material.item_material.Name));
 				Assert.All(geos[1].Value, v => Assert.Equal(1, v.Z, 2));
+				// compact load for the GPU: one packed mesh per material under the shape's render node
+				RenderTests.EnsureDevice();
+				InstanceBase compact;
+				DC3File.Load(file, out compact, false, DC3File.LoadFlags.LOADCOMPACTGPU);
+				var parts = ((InstanceBaseWithRenderNode)compact).RenderNode.Children[0].Children[0].Children;
+				Assert.Equal(new[] { "red", "blue" }, parts.Select(p => p.Material.Name));
+				Assert.All(parts, p => Assert.Equal(1, p.Mesh.NumFaces));
+				Assert.All(parts, p => Assert.Equal(RenderNode.CoordinateNormalization.BOUNDINGBOXMAXDIM, p.Normalization));
 			}
 			else
 				Assert.Equal("red", geos[0].Key.Material.item_material.Name);
