@@ -164,5 +164,24 @@ namespace Tests.Render
 			Assert.Equal(DepthWriteMask.Zero, ctx.OutputMerger.DepthStencilState.Description.DepthWriteMask);
 			File.Delete(png);
 		}
+		[Fact]
+		public void RenderNodeDrawCullsMeshesOutsideTheView()
+		{
+			EnsureDevice();
+			var cpu = new CPUMesh() { Positions = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) }, Indices = new[] { 0, 1, 2 } };
+			var node = new VConfigData.Graphics3D.RenderNode() { Mesh = cpu.CreateGPUMesh(), MeshLocalBoundingBox = new VConfig.Graphics3D.AABBox(Vector3.Zero, new Vector3(1, 1, 0)) };
+			var vf = new ViewFrustum();
+			vf.SetFrustum(-1, 1, -1, 1, 1, 100);
+			vf.SetView(new Calbedex.Shared.Geometry3D.Double3(0, 0, 10), new Calbedex.Shared.Geometry3D.Double3(0, 0, 0), new Calbedex.Shared.Geometry3D.Double3(0, 1, 0));
+			var ia = DB.device.ImmediateContext.InputAssembler;
+
+			// behind the eye: nothing is bound for drawing
+			ia.SetIndexBuffer(null, Format.Unknown, 0);
+			node.Draw(Matrix.Translation(0, 0, 50), vf, null);
+			Assert.Null(ia.IndexBuffer);
+			node.Draw(Matrix.Identity, vf, null);
+			Assert.NotNull(ia.IndexBuffer);
+			Assert.Equal(Matrix.Identity, DB.SceneRenderer.World);
+		}
 	}
 }

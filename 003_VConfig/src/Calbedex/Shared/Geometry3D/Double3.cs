@@ -51,7 +51,8 @@ namespace Calbedex.Shared.Geometry3D
 			double len = a.Length();
 			return len > 0 ? a / len : a;
 		}
-		public Double3 Normalize() { return Normalize(this); }
+		/// <summary>Normalizes this vector in place (callers use it as a statement) and returns it.</summary>
+		public Double3 Normalize() { this = Normalize(this); return this; }
 
 		/// <summary>"x y z" with invariant numbers, as ToString writes it (commas and semicolons also separate).</summary>
 		public static Double3 Parse(string s)
