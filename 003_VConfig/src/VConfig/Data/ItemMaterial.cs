@@ -172,7 +172,8 @@ namespace VConfig.Data
 		public void Draw(IDrawableMesh mesh, DeviceContext context, int[] indexranges)
 		{
 			if (mesh == null) return;
-			FXSignature fx = FXMaterial;
+			FXSignature own = FXMaterial;
+			FXSignature fx = own;
 			FXSignature.Style style = fx != null ? fx.GetDefault() : null;
 			FXOverride ov = FXOverride.CurrentOverride;
 			if (ov != null && !ov.Perform(this, ref fx, ref style))
@@ -182,8 +183,13 @@ namespace VConfig.Data
 			FFHelpers.StateBackup backup = null;
 			if (fx != null && style != null)
 			{
-				if (ov == null)
-					style = FXOverride.SimpleSetup(fx, style.Name, new System.Collections.Generic.Dictionary<string, object>());
+				if (fx == own)
+				{
+					// the material's own effect gets the scene matrices and the material's colours by their semantics
+					var setup = new FXOverride(fx, style.Name, new System.Collections.Generic.Dictionary<string, object>(), Pass.FXDecisionType.UseFX, true, false);
+					setup.ApplyDefaultParameters(DB.SceneRenderer.World, DB.SceneRenderer.View, DB.SceneRenderer.Projection);
+					setup.ApplyFixedFunctionParameters(this);
+				}
 				var match = style.GetMatch(mesh);
 				if (match == null) return;
 				match.Pass.Apply(context);
