@@ -20,7 +20,7 @@ namespace Tests.Render
 	class Listener : IFormsControl3DListener, IRenderer
 	{
 		public List<string> Calls = new List<string>();
-		public object TargetWhileRendering;
+		public List<object> Targets = new List<object>();
 		public Matrix View = Matrix.LookAtLH(new Vector3(0, 0, -5), Vector3.Zero, Vector3.UnitY);
 		public Matrix Projection = Matrix.PerspectiveFovRH(1, 1, 0.1f, 100);
 		public Size Size { get; set; }
@@ -28,8 +28,8 @@ namespace Tests.Render
 		public void PreRender() { Calls.Add("PreRender"); }
 		public void PostRender() { Calls.Add("PostRender"); }
 		public void GetMatrices(out Matrix matview, out Matrix matproj) { matview = View; matproj = Projection; }
-		public void Render() { Calls.Add("Render"); TargetWhileRendering = DeviceHelper.GetRenderTargetView(0); }
-		public void Render(Matrix matview, Matrix matproj) { Calls.Add("Render(view, projection)"); }
+		public void Render() { Calls.Add("Render"); Targets.Add(DeviceHelper.GetRenderTargetView(0)); }
+		public void Render(Matrix matview, Matrix matproj) { Calls.Add("Render(view, projection)"); Targets.Add(DeviceHelper.GetRenderTargetView(0)); }
 		public void Render(ItemViewPoint in_ivp, float aspectratio) { }
 		public void On6DOFInput(object sender, Vector3 rotation, Vector3 translation) { }
 		public void ResetView() { }
@@ -75,7 +75,7 @@ namespace Tests.Render
 				Assert.Equal(new[] { "PreRender", "Render", "PostRender" }, listener.Calls);
 				Assert.Same(view, DB.rendermanager.LastUsedRenderer);
 				// the swap chain's back buffer is the target while rendering; the previous one afterwards
-				Assert.NotNull(listener.TargetWhileRendering);
+				Assert.NotNull(listener.Targets[0]);
 				Assert.Null(DeviceHelper.GetRenderTargetView(0));
 				Assert.Equal(view.Size, listener.Size);
 				DB.rendermanager.RemoveRenderer(view);
@@ -90,10 +90,15 @@ namespace Tests.Render
 			File.WriteAllText(fx, "matrix V : VIEW;\nmatrix P : PROJECTION;\nfloat4 Tint;\n" +
 				"float4 VS(float3 p : POSITION) : SV_POSITION { return mul(mul(float4(p, 1), V), P) * Tint; }\n" +
 				"technique11 Main { pass P0 { SetVertexShader(CompileShader(vs_4_0, VS())); } }\n");
+			string fx2 = fx + "2.fx";
+			File.WriteAllText(fx2, "Texture2D Src;\nfloat4 VS(float3 p : POSITION) : SV_POSITION { return float4(p, 1); }\n" +
+				"technique11 Show { pass P0 { SetVertexShader(CompileShader(vs_4_0, VS())); } }\n");
 			var script = new RenderScript("Glow");
-			script.Code = "var p = new Pass(); p.Color = DefaultPass.Color; p.FXFile = @\"" + fx + "\"; p.SceneToRender = Pass.SceneType.ViewMatrices;" +
+			// the first pass draws into a target that the second reads through the effect
+			script.Code = "var glow = TargetManager.GetTarget(\"glow\", 8, 8, SlimDX.DXGI.Format.R8G8B8A8_UNorm);" +
+				" var p = new Pass(); p.Color = glow; p.FXFile = @\"" + fx + "\"; p.SceneToRender = Pass.SceneType.ViewMatrices;" +
 				" p.ViewMatrix = Matrix.Translation(1, 2, 3); p.ProjectionMatrix = DefaultPass.ProjectionMatrix; p.FX_Parameters[\"Tint\"] = new Vector4(1, 0, 0, 1);" +
-				" p.Run(); DefaultPass.Run();";
+				" p.Run(); DefaultPass.FXFile = @\"" + fx2 + "\"; DefaultPass.FX_Parameters[\"Src\"] = glow; DefaultPass.Run();";
 			DB.model.render_scripts.Add(script);
 			var listener = new Listener();
 
@@ -103,6 +108,10 @@ namespace Tests.Render
 			Assert.Equal(Matrix.Translation(1, 2, 3), effect.GetVariableByName("V").AsMatrix().GetMatrix());
 			Assert.Equal(listener.Projection, effect.GetVariableByName("P").AsMatrix().GetMatrix());
 			Assert.Equal(new Vector4(1, 0, 0, 1), effect.GetVariableByName("Tint").AsVector().GetVector());
+			var glow = TargetManager.GetTarget("glow", 8, 8, Format.R8G8B8A8_UNorm);
+			Assert.Same(glow.RenderTargetView, listener.Targets[0]);
+			Assert.NotSame(glow.RenderTargetView, listener.Targets[1]);
+			Assert.Same(glow.GetShaderResourceView(), FXManager.GetEffect(fx2).Effect.GetVariableByName("Src").AsResource().GetResource());
 
 			// save and load keep name and code; a second "glow" is renamed; a script that throws fails
 			var sw = new StringWriter();
@@ -121,6 +130,7 @@ namespace Tests.Render
 			DB.model.render_scripts.Remove(script);
 			DB.model.render_scripts.Remove(broken);
 			File.Delete(fx);
+			File.Delete(fx2);
 		}
 
 		[Fact]
