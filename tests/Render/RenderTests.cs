@@ -54,8 +54,7 @@ namespace Tests.Render
 	{
 		internal static void EnsureDevice()
 		{
-			if (DB.device == null)
-				ViewerCommon.Instance.ForceInit();
+			ViewerCommon.Instance.ForceInit();
 		}
 
 		[Fact]
@@ -63,6 +62,8 @@ namespace Tests.Render
 		{
 			EnsureDevice();
 			Assert.NotNull(DB.device);
+			Assert.Equal(Format.R8G8B8A8_UNorm, ViewerCommon.Instance.swapChainDesc.ModeDescription.Format);
+			Assert.Equal(DB.MaterialDefault.Diffuse.ToColor(), ViewerCommon.def_item_mtrl.Diffuse);
 			using (var form = new Form() { ClientSize = new Size(64, 48) })
 			{
 				var view = new uctControl3D();
