@@ -76,6 +76,10 @@ namespace Tests.Render
 			Assert.Contains(new Vector3(3, 1, 5), sets[1].Vertices);
 			Assert.Equal(6, sets[1].Indicies.Count);
 			File.Delete(file);
+
+			Assert.False(DC3File.Load(file, out loaded, false));
+			Assert.Null(loaded);
+			Assert.Null(DC3File.LoadIDVertexSets(file, Matrix.Identity));
 		}
 
 		[Fact]
