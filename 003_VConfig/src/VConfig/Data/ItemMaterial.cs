@@ -48,8 +48,9 @@ namespace VConfig.Data
 		public string TextureFilename2 = "";
 		public string fx_filename = "";
 
-		private Texture2D d3d_texture;
+		private Texture2D d3d_texture;              // last texture set, kept with its view while it stays the same
 		private TextureWrapper d3d_texture_wrapper;
+		private bool use_d3d_texture;
 
 		/// <param name="addtomodel">Adds the material to the current model (in the material root folder)</param>
 		public ItemMaterial(bool addtomodel) : this(addtomodel, "Material")
@@ -129,10 +130,11 @@ namespace VConfig.Data
 		/// </summary>
 		public void SetD3DTexture(Texture2D texture)
 		{
-			d3d_texture = texture;
-			d3d_texture_wrapper = null;
-			if (texture != null)
+			use_d3d_texture = texture != null;
+			if (texture != null && texture != d3d_texture)
 			{
+				// the wrapper that the fixed function state draws with, viewing the texture
+				d3d_texture = texture;
 				d3d_texture_wrapper = new TextureWrapper();
 				typeof(TextureWrapper).GetField("view", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
 					.SetValue(d3d_texture_wrapper, new ShaderResourceView(DB.device, texture));
@@ -153,7 +155,7 @@ namespace VConfig.Data
 			}
 			if (IsWireFrame)
 				state.FillMode = FFHelpers.FillMode.Wireframe;
-			if (d3d_texture_wrapper != null)
+			if (use_d3d_texture)
 				state.Texture = d3d_texture_wrapper;
 			else if (TextureFilename != "")
 			{
