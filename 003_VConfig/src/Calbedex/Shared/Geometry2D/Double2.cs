@@ -17,9 +17,7 @@ namespace Calbedex.Shared.Geometry2D
 
 		public static Double2 operator +(Double2 a, Double2 b) { return new Double2(a.X + b.X, a.Y + b.Y); }
 		public static Double2 operator -(Double2 a, Double2 b) { return new Double2(a.X - b.X, a.Y - b.Y); }
-		public static Double2 operator -(Double2 a) { return new Double2(-a.X, -a.Y); }
 		public static Double2 operator *(Double2 a, double s) { return new Double2(a.X * s, a.Y * s); }
-		public static Double2 operator *(double s, Double2 a) { return new Double2(a.X * s, a.Y * s); }
 		public static bool operator ==(Double2 a, Double2 b) { return a.X == b.X && a.Y == b.Y; }
 		public static bool operator !=(Double2 a, Double2 b) { return !(a == b); }
 
@@ -40,16 +38,11 @@ namespace Calbedex.Shared.Geometry2D
 			return len > 0 ? a * (1.0 / len) : a;
 		}
 
-		/// <summary>"x y" with invariant numbers, as the XML attributes hold it (commas and semicolons also separate).</summary>
+		/// <summary>"x y" with invariant numbers, as the XML attributes hold it.</summary>
 		public static Double2 Parse(string s)
 		{
-			string[] p = s.Split(new[] { ' ', ';', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] p = s.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 			return new Double2(double.Parse(p[0], CultureInfo.InvariantCulture), double.Parse(p[1], CultureInfo.InvariantCulture));
-		}
-
-		public override string ToString()
-		{
-			return X.ToString("R", CultureInfo.InvariantCulture) + " " + Y.ToString("R", CultureInfo.InvariantCulture);
 		}
 	}
 }

@@ -21,8 +21,6 @@ namespace Calbedex.Shared.Geometry3D
 		public static Double3 operator -(Double3 a, Double3 b) { return new Double3(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
 		public static Double3 operator -(Double3 a) { return new Double3(-a.X, -a.Y, -a.Z); }
 		public static Double3 operator *(Double3 a, double s) { return new Double3(a.X * s, a.Y * s, a.Z * s); }
-		public static Double3 operator *(double s, Double3 a) { return new Double3(a.X * s, a.Y * s, a.Z * s); }
-		public static Double3 operator /(Double3 a, double s) { return new Double3(a.X / s, a.Y / s, a.Z / s); }
 		public static bool operator ==(Double3 a, Double3 b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
 		public static bool operator !=(Double3 a, Double3 b) { return !(a == b); }
 
@@ -49,14 +47,19 @@ namespace Calbedex.Shared.Geometry3D
 		public static Double3 Normalize(Double3 a)
 		{
 			double len = a.Length();
-			return len > 0 ? a / len : a;
+			return len > 0 ? a * (1.0 / len) : a;
 		}
-		public Double3 Normalize() { return Normalize(this); }
+		/// <summary>Makes this vector unit length in place; returns the result.</summary>
+		public Double3 Normalize()
+		{
+			this = Normalize(this);
+			return this;
+		}
 
-		/// <summary>"x y z" with invariant numbers, as ToString writes it (commas and semicolons also separate).</summary>
+		/// <summary>"x y z" with invariant numbers, as ToString writes it.</summary>
 		public static Double3 Parse(string s)
 		{
-			string[] p = s.Split(new[] { ' ', ';', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] p = s.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 			return new Double3(double.Parse(p[0], CultureInfo.InvariantCulture), double.Parse(p[1], CultureInfo.InvariantCulture), double.Parse(p[2], CultureInfo.InvariantCulture));
 		}
 
