@@ -245,11 +245,13 @@ namespace LibTessDotNet
 		static void ClipEars(List<P> poly, List<int> tris)
 		{
 			var ring = new List<P>(poly);
+			int start = 0;
 			while (ring.Count > 3)
 			{
 				int n = ring.Count, ear = -1;
-				for (int i = 0; i < n && ear < 0; i++)
+				for (int j = 0; j < n && ear < 0; j++)
 				{
+					int i = (start + j) % n;
 					P a = ring[(i + n - 1) % n], b = ring[i], c = ring[(i + 1) % n];
 					if (Cross(a, b, c) <= 0) continue;
 					bool empty = true;
@@ -274,6 +276,7 @@ namespace LibTessDotNet
 				}
 				tris.Add(ring[(ear + n - 1) % n].Index); tris.Add(ring[ear].Index); tris.Add(ring[(ear + 1) % n].Index);
 				ring.RemoveAt(ear);
+				start = ear > 0 ? ear - 1 : 0;
 			}
 			if (ring.Count == 3 && Cross(ring[0], ring[1], ring[2]) > 0)
 			{
