@@ -21,6 +21,7 @@ namespace Calbedex.Shared.Geometry3D
 		public static Double3 operator -(Double3 a, Double3 b) { return new Double3(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
 		public static Double3 operator -(Double3 a) { return new Double3(-a.X, -a.Y, -a.Z); }
 		public static Double3 operator *(Double3 a, double s) { return new Double3(a.X * s, a.Y * s, a.Z * s); }
+		public static Double3 operator *(double s, Double3 a) { return new Double3(a.X * s, a.Y * s, a.Z * s); }
 		public static bool operator ==(Double3 a, Double3 b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
 		public static bool operator !=(Double3 a, Double3 b) { return !(a == b); }
 
