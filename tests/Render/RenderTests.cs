@@ -28,7 +28,8 @@ namespace Tests.Render
 		public void PreRender() { Calls.Add("PreRender"); }
 		public void PostRender() { Calls.Add("PostRender"); }
 		public void GetMatrices(out Matrix matview, out Matrix matproj) { matview = View; matproj = Projection; }
-		public void Render() { Calls.Add("Render"); Targets.Add(DeviceHelper.GetRenderTargetView(0)); }
+		public System.Action OnRender;
+		public void Render() { Calls.Add("Render"); Targets.Add(DeviceHelper.GetRenderTargetView(0)); if (OnRender != null) OnRender(); }
 		public void Render(Matrix matview, Matrix matproj) { Calls.Add("Render(view, projection)"); Targets.Add(DeviceHelper.GetRenderTargetView(0)); }
 		public void Render(ItemViewPoint in_ivp, float aspectratio) { }
 		public void On6DOFInput(object sender, Vector3 rotation, Vector3 translation) { }
@@ -193,6 +194,32 @@ namespace Tests.Render
 			node.Draw(Matrix.Identity, vf, null);
 			Assert.NotNull(ia.IndexBuffer);
 			Assert.Equal(Matrix.Identity, DB.SceneRenderer.World);
+		}
+		[Fact]
+		public void RenderPassesPickOrDropTheTechniqueOfPlainMaterials()
+		{
+			EnsureDevice();
+			if (DB.model == null) DB.SetModel(new Model());
+			var cpu = new CPUMesh() { Positions = new[] { Vector3.Zero, Vector3.UnitX, Vector3.UnitY }, Normals = new[] { Vector3.UnitZ, Vector3.UnitZ, Vector3.UnitZ }, Indices = new[] { 0, 1, 2 } };
+			GPUMesh mesh = cpu.CreateGPUMesh();
+			var ia = DB.device.ImmediateContext.InputAssembler;
+			var drawn = new List<bool>();
+			var listener = new Listener();
+			listener.OnRender = () =>
+			{
+				ia.SetIndexBuffer(null, Format.Unknown, 0);
+				new ItemMaterial(false, "plain").Draw(mesh, DB.device.ImmediateContext, null);
+				drawn.Add(ia.IndexBuffer != null);
+			};
+			// a technique of the fixed function effect is used; a missing one with DontDraw skips the material
+			var script = new RenderScript("Buffers");
+			script.Code = "var p = new Pass(); p.Color = DefaultPass.Color; p.FXTechnique = \"NormalBuffer\"; p.Run();" +
+				" var q = new Pass(); q.Color = DefaultPass.Color; q.FXTechnique = \"Missing\"; q.FXDecision = Pass.FXDecisionType.DontDraw; q.Run();" +
+				" DefaultPass.Run();";
+			DB.model.render_scripts.Add(script);
+			Assert.True(script.Run(listener));
+			Assert.Equal(new[] { true, false, true }, drawn);
+			DB.model.render_scripts.Remove(script);
 		}
 	}
 }

@@ -141,6 +141,23 @@ namespace VConfig.Data
 			}
 		}
 
+		private static FXSignature fixed_function_effect;
+		/// <summary>
+		/// The fixed function shaders (FFShaders.fx) as an effect that render passes can pick techniques of
+		/// </summary>
+		private static FXSignature FixedFunctionEffect
+		{
+			get
+			{
+				if (fixed_function_effect == null)
+				{
+					using (var s = new System.IO.StreamReader(typeof(FFHelpers).Assembly.GetManifestResourceStream("VConfigData.Graphics3D.DXUtils.FFShaders.fx")))
+						fixed_function_effect = new FXSignature(new Effect(DB.device, ShaderBytecode.Compile(s.ReadToEnd(), "fx_5_0", ShaderFlags.None, EffectFlags.None)));
+				}
+				return fixed_function_effect;
+			}
+		}
+
 		private FFHelpers.State GetState()
 		{
 			var state = new FFHelpers.State();
@@ -175,9 +192,11 @@ namespace VConfig.Data
 		{
 			if (mesh == null) return;
 			FXSignature own = FXMaterial;
-			FXSignature fx = own;
-			FXSignature.Style style = fx != null ? fx.GetDefault() : null;
 			FXOverride ov = FXOverride.CurrentOverride;
+			// under a render pass a plain material stands for the fixed function effect: the pass picks one of its
+			// techniques by name, or replaces it
+			FXSignature fx = own ?? (ov != null ? FixedFunctionEffect : null);
+			FXSignature.Style style = own != null ? own.GetDefault() : null;
 			if (ov != null && !ov.Perform(this, ref fx, ref style))
 				return;
 
@@ -185,12 +204,17 @@ namespace VConfig.Data
 			FFHelpers.StateBackup backup = null;
 			if (fx != null && style != null)
 			{
-				if (fx == own)
+				if (fx == own || fx == fixed_function_effect)
 				{
-					// the material's own effect gets the scene matrices and the material's colours by their semantics
+					// the material's effect gets the scene matrices and the material's colours by their semantics
 					var setup = new FXOverride(fx, style.Name, new System.Collections.Generic.Dictionary<string, object>(), Pass.FXDecisionType.UseFX, true, false);
 					setup.ApplyDefaultParameters(DB.SceneRenderer.World, DB.SceneRenderer.View, DB.SceneRenderer.Projection);
 					setup.ApplyFixedFunctionParameters(this);
+				}
+				if (fx == fixed_function_effect)
+				{
+					TextureWrapper texture = GetState().Texture;
+					fx.Effect.GetVariableByName("Texture").AsResource().SetResource(texture != null ? texture.GetView() : null);
 				}
 				var match = style.GetMatch(mesh);
 				if (match == null) return;

@@ -1,11 +1,12 @@
 // Fixed function replacement shaders: vertex colour, lit (normal) and textured variants.
 
-matrix WorldView;
-matrix WorldViewProj;
-float4 Ambient = float4(0, 0, 0, 1);
-float4 Diffuse = float4(0.5, 0.5, 0.5, 1);
-float4 Specular = float4(0.06, 0.06, 0.06, 1);
-float Power = 16;
+// Set by name by the fixed function helpers, and by semantic when a render pass picks a technique for a material.
+matrix WorldView : WORLDVIEW;
+matrix WorldViewProj : WORLDVIEWPROJECTION;
+float4 Ambient : AMBIENTCOLOR = float4(0, 0, 0, 1);
+float4 Diffuse : DIFFUSECOLOR = float4(0.5, 0.5, 0.5, 1);
+float4 Specular : SPECULARCOLOR = float4(0.06, 0.06, 0.06, 1);
+float Power : POWER = 16;
 Texture2D Texture;
 SamplerState TextureSampler
 {
