@@ -36,16 +36,17 @@ namespace VConfig.Data
 		public Guid material_id = Guid.NewGuid();
 		public int version = 1; // revision of the material
 
-		public Color Ambient = Color.DarkGray;
-		public Color Diffuse = Color.Gray;
-		public Color Specular = Color.DarkGray;
-		public Color Emission = Color.Black;
-		public int Power = 16;
-		public float TransparencyPercent;
-		public bool IsTransparent;
-		public bool IsWireFrame;
-		public string TextureFilename = "";
-		public string TextureFilename2 = "";
+		// properties, as the editor's property grid shows them
+		public Color Ambient { get; set; } = Color.DarkGray;
+		public Color Diffuse { get; set; } = Color.Gray;
+		public Color Specular { get; set; } = Color.DarkGray;
+		public Color Emission { get; set; } = Color.Black;
+		public int Power { get; set; } = 16;
+		public float TransparencyPercent { get; set; }
+		public bool IsTransparent { get; set; }
+		public bool IsWireFrame { get; set; }
+		public string TextureFilename { get; set; } = "";
+		public string TextureFilename2 { get; set; } = "";
 		public string fx_filename = "";
 
 		private Texture2D d3d_texture;              // last texture set, kept with its view while it stays the same
