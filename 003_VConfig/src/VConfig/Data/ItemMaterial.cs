@@ -36,20 +36,22 @@ namespace VConfig.Data
 		public Guid material_id = Guid.NewGuid();
 		public int version = 1; // revision of the material
 
-		public Color Ambient = Color.DarkGray;
-		public Color Diffuse = Color.Gray;
-		public Color Specular = Color.DarkGray;
-		public Color Emission = Color.Black;
-		public int Power = 16;
-		public float TransparencyPercent;
-		public bool IsTransparent;
-		public bool IsWireFrame;
-		public string TextureFilename = "";
-		public string TextureFilename2 = "";
+		// properties, as the editor's property grid shows them
+		public Color Ambient { get; set; } = Color.DarkGray;
+		public Color Diffuse { get; set; } = Color.Gray;
+		public Color Specular { get; set; } = Color.DarkGray;
+		public Color Emission { get; set; } = Color.Black;
+		public int Power { get; set; } = 16;
+		public float TransparencyPercent { get; set; }
+		public bool IsTransparent { get; set; }
+		public bool IsWireFrame { get; set; }
+		public string TextureFilename { get; set; } = "";
+		public string TextureFilename2 { get; set; } = "";
 		public string fx_filename = "";
 
-		private Texture2D d3d_texture;
+		private Texture2D d3d_texture;              // last texture set, kept with its view while it stays the same
 		private TextureWrapper d3d_texture_wrapper;
+		private bool use_d3d_texture;
 
 		/// <param name="addtomodel">Adds the material to the current model (in the material root folder)</param>
 		public ItemMaterial(bool addtomodel) : this(addtomodel, "Material")
@@ -129,13 +131,31 @@ namespace VConfig.Data
 		/// </summary>
 		public void SetD3DTexture(Texture2D texture)
 		{
-			d3d_texture = texture;
-			d3d_texture_wrapper = null;
-			if (texture != null)
+			use_d3d_texture = texture != null;
+			if (texture != null && texture != d3d_texture)
 			{
+				// the wrapper that the fixed function state draws with, viewing the texture
+				d3d_texture = texture;
 				d3d_texture_wrapper = new TextureWrapper();
 				typeof(TextureWrapper).GetField("view", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
 					.SetValue(d3d_texture_wrapper, new ShaderResourceView(DB.device, texture));
+			}
+		}
+
+		private static FXSignature fixed_function_effect;
+		/// <summary>
+		/// The fixed function shaders (FFShaders.fx) as an effect that render passes can pick techniques of
+		/// </summary>
+		private static FXSignature FixedFunctionEffect
+		{
+			get
+			{
+				if (fixed_function_effect == null)
+				{
+					using (var s = new System.IO.StreamReader(typeof(FFHelpers).Assembly.GetManifestResourceStream("VConfigData.Graphics3D.DXUtils.FFShaders.fx")))
+						fixed_function_effect = new FXSignature(new Effect(DB.device, ShaderBytecode.Compile(s.ReadToEnd(), "fx_5_0", ShaderFlags.None, EffectFlags.None)));
+				}
+				return fixed_function_effect;
 			}
 		}
 
@@ -153,7 +173,7 @@ namespace VConfig.Data
 			}
 			if (IsWireFrame)
 				state.FillMode = FFHelpers.FillMode.Wireframe;
-			if (d3d_texture_wrapper != null)
+			if (use_d3d_texture)
 				state.Texture = d3d_texture_wrapper;
 			else if (TextureFilename != "")
 			{
@@ -172,9 +192,12 @@ namespace VConfig.Data
 		public void Draw(IDrawableMesh mesh, DeviceContext context, int[] indexranges)
 		{
 			if (mesh == null) return;
-			FXSignature fx = FXMaterial;
-			FXSignature.Style style = fx != null ? fx.GetDefault() : null;
+			FXSignature own = FXMaterial;
 			FXOverride ov = FXOverride.CurrentOverride;
+			// under a render pass a plain material stands for the fixed function effect: the pass picks one of its
+			// techniques by name, or replaces it
+			FXSignature fx = own ?? (ov != null ? FixedFunctionEffect : null);
+			FXSignature.Style style = own != null ? own.GetDefault() : null;
 			if (ov != null && !ov.Perform(this, ref fx, ref style))
 				return;
 
@@ -182,8 +205,18 @@ namespace VConfig.Data
 			FFHelpers.StateBackup backup = null;
 			if (fx != null && style != null)
 			{
-				if (ov == null)
-					style = FXOverride.SimpleSetup(fx, style.Name, new System.Collections.Generic.Dictionary<string, object>());
+				if (fx == own || fx == fixed_function_effect)
+				{
+					// the material's effect gets the scene matrices and the material's colours by their semantics
+					var setup = new FXOverride(fx, style.Name, new System.Collections.Generic.Dictionary<string, object>(), Pass.FXDecisionType.UseFX, true, false);
+					setup.ApplyDefaultParameters(DB.SceneRenderer.World, DB.SceneRenderer.View, DB.SceneRenderer.Projection);
+					setup.ApplyFixedFunctionParameters(this);
+				}
+				if (fx == fixed_function_effect)
+				{
+					TextureWrapper texture = GetState().Texture;
+					fx.Effect.GetVariableByName("Texture").AsResource().SetResource(texture != null ? texture.GetView() : null);
+				}
 				var match = style.GetMatch(mesh);
 				if (match == null) return;
 				match.Pass.Apply(context);
@@ -247,11 +280,8 @@ namespace VConfig.Data
 			if (node.Attributes["ParentFolder"] != null && DB.model != null)
 			{
 				ItemFolder folder = Tools.FindFolder(DB.model.folder_materials, new Guid(node.Attributes["ParentFolder"].Value));
-				if (folder != null && folder != ParentFolder)
-				{
-					ParentFolder = null;
+				if (folder != null)
 					ParentFolder = folder;
-				}
 			}
 		}
 	}
