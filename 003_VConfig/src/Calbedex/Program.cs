@@ -49,7 +49,7 @@ namespace Calbedex
 			else
 			{
 				if (model_file == null)
-					model_file = Path.Combine(Path.Combine(DB.TempDir, "NewModel_" + DateTime.Now.Ticks), "NewModel.dcm");
+					model_file = Path.Combine(Path.Combine(Path.GetTempPath(), "CalbedexConfig_NewModel_" + DateTime.Now.Ticks), "NewModel.dcm");
 				Directory.CreateDirectory(Path.GetDirectoryName(model_file));
 				LoadSave.NewModel(model_file);
 			}

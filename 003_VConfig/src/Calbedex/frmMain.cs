@@ -131,6 +131,8 @@ namespace Calbedex
 			foreach (RootNode rn in DBGUI.GetRootNodes())
 				AddRootNode(tree.Nodes, rn);
 			FillScenes();
+			foreach (TreeNode tn in tree.Nodes)
+				tn.Expand();
 			tree.EndUpdate();
 		}
 
