@@ -52,8 +52,8 @@ namespace Tests.Render
 		[Fact]
 		public void MaterialsOfTheModelGetUniqueNamesFoldersAndRoundTrip()
 		{
-			var model = new Model();
-			DB.SetModel(model);
+			Tests.Editor.Fixture.NewModel();
+			var model = DB.model;
 			var steel = new ItemMaterial(true, "steel") { Diffuse = System.Drawing.Color.FromArgb(1, 2, 3), TransparencyPercent = 25, IsTransparent = true, fx_filename = "metal.fx" };
 			var steel2 = new ItemMaterial(true, "Steel");
 			Assert.Equal("Steel1", steel2.Name);
