@@ -1,8 +1,3 @@
 namespace Calbedex.Shared.Features.Geometry3D
 {
 } // namespace Calbedex.Shared.Features.Geometry3D
-
-
-namespace Calbedex.Shared.Extensions
-{
-} // namespace Calbedex.Shared.Extensions
