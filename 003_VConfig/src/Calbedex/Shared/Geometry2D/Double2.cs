@@ -23,7 +23,7 @@ namespace Calbedex.Shared.Geometry2D
 
 		public bool Equals(Double2 other) { return this == other; }
 		public override bool Equals(object obj) { return obj is Double2 && this == (Double2)obj; }
-		public override int GetHashCode() { unchecked { return X.GetHashCode() * 397 ^ Y.GetHashCode(); } }
+		public override int GetHashCode() { unchecked { return (X + 0.0).GetHashCode() * 397 ^ (Y + 0.0).GetHashCode(); } }
 
 		public static double Dot(Double2 a, Double2 b) { return a.X * b.X + a.Y * b.Y; }
 		public double Dot(Double2 b) { return Dot(this, b); }

@@ -29,7 +29,8 @@ namespace Calbedex.Shared.Geometry3D
 		public override bool Equals(object obj) { return obj is Double3 && this == (Double3)obj; }
 		public override int GetHashCode()
 		{
-			unchecked { return (X.GetHashCode() * 397 ^ Y.GetHashCode()) * 397 ^ Z.GetHashCode(); }
+			// + 0.0 turns -0.0 into 0.0, which == counts as equal
+			unchecked { return ((X + 0.0).GetHashCode() * 397 ^ (Y + 0.0).GetHashCode()) * 397 ^ (Z + 0.0).GetHashCode(); }
 		}
 
 		public static double Dot(Double3 a, Double3 b) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z; }
