@@ -17,15 +17,13 @@ namespace Calbedex.Shared.Geometry2D
 
 		public static Double2 operator +(Double2 a, Double2 b) { return new Double2(a.X + b.X, a.Y + b.Y); }
 		public static Double2 operator -(Double2 a, Double2 b) { return new Double2(a.X - b.X, a.Y - b.Y); }
-		public static Double2 operator -(Double2 a) { return new Double2(-a.X, -a.Y); }
 		public static Double2 operator *(Double2 a, double s) { return new Double2(a.X * s, a.Y * s); }
-		public static Double2 operator *(double s, Double2 a) { return new Double2(a.X * s, a.Y * s); }
 		public static bool operator ==(Double2 a, Double2 b) { return a.X == b.X && a.Y == b.Y; }
 		public static bool operator !=(Double2 a, Double2 b) { return !(a == b); }
 
 		public bool Equals(Double2 other) { return this == other; }
 		public override bool Equals(object obj) { return obj is Double2 && this == (Double2)obj; }
-		public override int GetHashCode() { unchecked { return X.GetHashCode() * 397 ^ Y.GetHashCode(); } }
+		public override int GetHashCode() { unchecked { return (X + 0.0).GetHashCode() * 397 ^ (Y + 0.0).GetHashCode(); } }
 
 		public static double Dot(Double2 a, Double2 b) { return a.X * b.X + a.Y * b.Y; }
 		public double Dot(Double2 b) { return Dot(this, b); }
@@ -40,16 +38,11 @@ namespace Calbedex.Shared.Geometry2D
 			return len > 0 ? a * (1.0 / len) : a;
 		}
 
-		/// <summary>"x y" with invariant numbers, as the XML attributes hold it (commas and semicolons also separate).</summary>
+		/// <summary>"x y" with invariant numbers, as the XML attributes hold it.</summary>
 		public static Double2 Parse(string s)
 		{
-			string[] p = s.Split(new[] { ' ', ';', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] p = s.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 			return new Double2(double.Parse(p[0], CultureInfo.InvariantCulture), double.Parse(p[1], CultureInfo.InvariantCulture));
-		}
-
-		public override string ToString()
-		{
-			return X.ToString("R", CultureInfo.InvariantCulture) + " " + Y.ToString("R", CultureInfo.InvariantCulture);
 		}
 	}
 }
