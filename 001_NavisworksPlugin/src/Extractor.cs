@@ -537,7 +537,7 @@ namespace NavisworksPlugin
         {
             if (progress.IsCanceled)
             {
-                if ((System.Windows.MessageBox.Show("Do you want to cancel the export?\nAny progress will be lost", "Cancel Export?", System.Windows.MessageBoxButton.YesNo)) == System.Windows.MessageBoxResult.Yes)
+                if ((System.Windows.Forms.MessageBox.Show("Do you want to cancel the export?\nAny progress will be lost", "Cancel Export?", System.Windows.Forms.MessageBoxButtons.YesNo)) == System.Windows.Forms.DialogResult.Yes)
                 {
                     throw new ExportCanceled();
                 }
