@@ -85,6 +85,27 @@ namespace Tests.Navisworks
         }
 
         [Fact]
+        public void AModelWithoutGuidsIsOneElementNamedAfterItsFile()
+        {
+            var model = doc.AddModel("site.dwg");
+            var item = model.RootItem.AddChild("Layer 0", "Layer").AddChild("Line", "Polyline");
+            item.Geometry = new ModelGeometry();
+            Floor(item.Geometry, 1, 1, 0);
+
+            var extractor = new Extractor();
+            var progress = Application.BeginProgress("test");
+            extractor.WriteModel(model, Path.Combine(dir, "model"), out string bv, out string globalbv,
+                new Calbedex.Shared.Geometry3D.Double3(0, 0, 0), 1.0, 0.0005, FileType.none, ref progress);
+            extractor.WriteProperties(dir);
+
+            var props = XDocument.Load(Path.Combine(dir, "properties.xml")).Root;
+            Assert.Equal("site.dwg", (string)props.Element("elements").Elements("e").Single().Attribute("n"));
+            Assert.Equal("File", (string)props.Element("enums").Elements("enum").ElementAt(1).Element("e").Attribute("n"));
+            Assert.True(VConfigData.FileFormats.DC3File.Load(Path.Combine(dir, "model.dc3"), out var root, false));
+            Assert.Equal(new[] { 1, 1 }, ((InstanceNode)root.Children.Single()).geometry.faceids);
+        }
+
+        [Fact]
         public void WriteRoomsWritesTheFloorOfAnIfcModelsSpaces()
         {
             var model = doc.AddModel("house.ifc");
