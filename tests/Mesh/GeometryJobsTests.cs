@@ -78,16 +78,28 @@ namespace Tests.Mesh
 		public void PlaneCutKeepsThePositiveSideAndCapsIt()
 		{
 			var plane = new Plane(new Vector3(0, -1, 0), 1);  // keeps y < 1
-			var cpu = Box(0, 0, 0, 2).ToMeshBuilder().GenerateCPUMesh(true, true);
-			var cut = new CPUMeshPlaneCut(plane).Cut(cpu);
-			Assert.All(cut.Positions, p => Assert.True(p.Y <= 1.0001f));
-			Assert.Equal(cut.Positions.Length, cut.Normals.Length);
-			Assert.Contains(cut.Positions, p => p.Y == 1f);
-
 			var mb = Box(0, 0, 0, 2).ToMeshBuilder();
 			mb.CalcNormals();
-			new MeshBuilderPlaneCut(plane).Cut(mb, true);
-			Assert.Equal(4, Volume(mb), 3);
+			var node = new InstanceNode() { geometry = mb.ToItemGeometry(), transform = Matrix.Translation(0, 0, 5) };
+
+			var open = (InstanceNode)PlaneCut.Cut(node, plane, false);
+			Assert.All(open.geometry.vertices, p => Assert.True(p.Y <= 1.0001f));
+			Assert.Contains(open.geometry.vertices, p => p.Y == 1f);
+			Assert.Equal(open.geometry.vertices.Length, open.geometry.normals.Length);
+
+			var capped = (InstanceNode)PlaneCut.Cut(node, plane, true);
+			Assert.Equal(4, Volume(ToMeshBuilder(capped.geometry)), 3);
+			Assert.Equal(Matrix.Translation(0, 0, 5), capped.transform);
+
+			Assert.Same(node, PlaneCut.Cut(node, new Plane(new Vector3(0, -1, 0), 3), true));
+			Assert.Null(PlaneCut.Cut(node, new Plane(new Vector3(0, 1, 0), -3), true));
+		}
+
+		static MeshBuilder ToMeshBuilder(ItemGeometry g)
+		{
+			var mb = new MeshBuilder();
+			mb.AddCPUMesh(g.CreateCPUMesh(true, false), Matrix.Identity);
+			return mb;
 		}
 
 		[Fact]
