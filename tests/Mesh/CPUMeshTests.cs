@@ -141,4 +141,30 @@ namespace Tests.Mesh
 			Assert.Equal(0, dist);
 		}
 	}
+
+	public class PointOctreeTests
+	{
+		[Fact]
+		public void NearbyLookupsMatchDistancesAfterGrowingAndRemoving()
+		{
+			var tree = new VConfigData.Graphics3D.GeoTools.PointOctree<int>(1, Vector3.Zero, 0.01f);
+			var points = new List<Vector3>();
+			var random = new System.Random(3);
+			for (int i = 0; i < 500; i++)
+			{
+				points.Add(new Vector3((float)random.NextDouble() * 20 - 5, (float)random.NextDouble() * 3, (float)random.NextDouble() * -8));
+				tree.Add(i, points[i]);
+			}
+			for (int i = 0; i < 500; i += 2)
+				tree.Remove(i);
+			var found = new List<int>() { -1 };
+			foreach (var c in new[] { new Vector3(0, 1, -2), new Vector3(14, 0, -7), new Vector3(30, 0, 0) })
+			{
+				tree.GetNearbyNonAlloc(c, 2.5f, found);
+				var expected = Enumerable.Range(0, 500).Where(i => i % 2 == 1 && (points[i] - c).Length() <= 2.5f);
+				Assert.Equal(expected, found.OrderBy(i => i));
+				Assert.Equal(expected, tree.GetNearby(c, 2.5f).OrderBy(i => i));
+			}
+		}
+	}
 }

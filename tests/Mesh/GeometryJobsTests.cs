@@ -132,6 +132,12 @@ namespace Tests.Mesh
 			Assert.Equal(4 * 8 * 0.25 * Math.Sin(Math.PI / 8), Volume(mb), 4);
 			Assert.Equal(1, mb.AABBox.min.Z, 4);
 			Assert.Equal(5, mb.AABBox.max.Z, 4);
+
+			// a concave L of three unit squares
+			var l = new MeshBuilder();
+			engine.Profile = new[] { new Vector2(0, 0), new Vector2(2, 0), new Vector2(2, 1), new Vector2(1, 1), new Vector2(1, 2), new Vector2(0, 2) };
+			engine.Extrude(new[] { new Vector3(0, 0, 1), new Vector3(0, 0, 3) }, l);
+			Assert.Equal(6, Volume(l), 4);
 		}
 
 		[Fact]
