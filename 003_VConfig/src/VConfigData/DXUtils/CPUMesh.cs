@@ -159,6 +159,7 @@ namespace VConfigData.DXUtils
                 List<int> list;
                 if (!copies.TryGetValue(v, out list))
                     copies[v] = list = new List<int>();
+                // copies are numbered after the original vertices, so 0 means none with this normal yet
                 int copy = list.Find(x => (normals[x] - n).LengthSquared() < 1e-10f);
                 if (copy == 0)
                 {
