@@ -34,7 +34,6 @@ namespace Tests.Start
 		public void MenuCommandsOpenEditUndoAndSaveAModel()
 		{
 			DB.CurrentRunMode = DB.eRunMode.WEBSERVER;
-			DB.scenemanager.GetClassScenes().Clear();	// scenes of models that other tests set directly
 			string dir = Path.Combine(Path.GetTempPath(), "vcs_" + Path.GetRandomFileName());
 			Directory.CreateDirectory(dir);
 			string small = Path.Combine(dir, "small.dcm"), other = Path.Combine(dir, "other.dcm");
