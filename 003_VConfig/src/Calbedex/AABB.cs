@@ -9,11 +9,5 @@ namespace Calbedex
 	{
 		public Double3 Min;
 		public Double3 Max;
-
-		public AABB(Double3 min, Double3 max)
-		{
-			Min = min;
-			Max = max;
-		}
 	}
 }

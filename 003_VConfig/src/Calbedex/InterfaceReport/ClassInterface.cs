@@ -7,7 +7,5 @@ namespace Calbedex.InterfaceReport
 	/// </summary>
 	public class ClassInterface
 	{
-		public string ClassName = "";
-		public Dictionary<string, VarType> Variables = new Dictionary<string, VarType>();
 	}
 }

@@ -19,7 +19,7 @@ namespace VConfig.Data
 		}
 
 		public abstract object[] GetDiscreetValues();
-		public abstract int GetDiscreetValueIndex(string val);
+		public virtual int GetDiscreetValueIndex(string val) { return -1; }
 		public abstract void FromString(string str);
 		public abstract bool ValidValue(object o);
 		public abstract override string ToString();
@@ -31,7 +31,6 @@ namespace VConfig.Data
 	public class DefaultDomain : IDomain
 	{
 		public override object[] GetDiscreetValues() { return new object[] { }; }
-		public override int GetDiscreetValueIndex(string val) { return -1; }
 		public override void FromString(string str) { OnDomainChanged(); }
 		public override bool ValidValue(object o) { return true; }
 		public override string ToString() { return ""; }
@@ -51,11 +50,6 @@ namespace VConfig.Data
 			object[] ret = new object[_DiscreetValues.Length];
 			_DiscreetValues.CopyTo(ret, 0);
 			return ret;
-		}
-
-		public override int GetDiscreetValueIndex(string val)
-		{
-			return Array.IndexOf(_DiscreetValues, val);
 		}
 
 		public override string ToString()
@@ -127,13 +121,6 @@ namespace VConfig.Data
 			for (int i = 0; i < _DiscreetValues.Length; i++)
 				ret[i] = _DiscreetValues[i];
 			return ret;
-		}
-
-		public override int GetDiscreetValueIndex(string val)
-		{
-			for (int i = 0; i < _DiscreetValues.Length; i++)
-				if (_DiscreetValues[i].ToString(CultureInfo.InvariantCulture) == val) return i;
-			return -1;
 		}
 
 		public override string ToString()

@@ -12,7 +12,6 @@ namespace VConfig.Data
 	{
 		public Guid guid = Guid.NewGuid();
 		public Type store_type;
-		public bool IsRoot;
 		private string _Name = "Folder";
 		private ItemFolder _ParentFolder;
 		private ArrayList _Children = new ArrayList();
@@ -20,7 +19,6 @@ namespace VConfig.Data
 		public ItemFolder(Type store_type, bool is_root)
 		{
 			this.store_type = store_type;
-			IsRoot = is_root;
 			if (is_root)
 				_Name = "Root";
 		}
@@ -108,7 +106,6 @@ namespace VConfig.Data
 			if (parent_id == "")
 			{
 				store_type = root.store_type;
-				IsRoot = root.IsRoot;
 				foreach (object child in new ArrayList(root.Children))
 				{
 					if (child is IFolder)

@@ -12,12 +12,6 @@ namespace VConfig.Data
 
 		public ObjectList() { }
 
-		public ObjectList(string name, ItemClass class_type)
-		{
-			Name = name;
-			ClassType = class_type;
-		}
-
 		public int Count
 		{
 			get { return Variables.Count; }

@@ -90,20 +90,12 @@ namespace VConfig.Data
 	{
 		private static int depth;
 		private static int min, max, step, current;
-		private static string title = "";
 		private static string message = "";
-
-		public static event EventHandler ProgressChanged;
-
-		public static int Position { get { return current; } }
-		public static int Maximum { get { return max; } }
-		public static string Title { get { return title; } }
-		public static bool Active { get { return depth > 0; } }
 
 		public static string ProgressMessage
 		{
 			get { return message; }
-			set { message = value; Changed(); }
+			set { message = value; }
 		}
 
 		public static void BeginProgress(int in_min, int in_max, int in_step, string in_title)
@@ -114,10 +106,8 @@ namespace VConfig.Data
 				max = in_max;
 				step = in_step;
 				current = in_min;
-				title = in_title;
 				message = "";
 			}
-			Changed();
 		}
 
 		public static void StepProgress()
@@ -127,7 +117,6 @@ namespace VConfig.Data
 			current += step;
 			if (max > min && current > max)
 				current = max;
-			Changed();
 		}
 
 		public static void EndProgress()
@@ -139,13 +128,6 @@ namespace VConfig.Data
 				current = max;
 				message = "";
 			}
-			Changed();
-		}
-
-		private static void Changed()
-		{
-			if (ProgressChanged != null)
-				ProgressChanged(null, new EventArgs());
 		}
 	}
 }

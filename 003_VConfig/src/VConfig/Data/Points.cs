@@ -33,11 +33,9 @@ namespace VConfig.Data
 		}
 
 		public static float Dot(Point2D a, Point2D b) { return a.X * b.X + a.Y * b.Y; }
-		public static Point2D operator +(Point2D a, Point2D b) { return new Point2D(a.X + b.X, a.Y + b.Y); }
 		public static Point2D operator -(Point2D a, Point2D b) { return new Point2D(a.X - b.X, a.Y - b.Y); }
 		public static Point2D operator -(Point2D a) { return new Point2D(-a.X, -a.Y); }
 		public static Point2D operator *(Point2D a, float f) { return new Point2D(a.X * f, a.Y * f); }
-		public static Point2D operator *(float f, Point2D a) { return new Point2D(a.X * f, a.Y * f); }
 		public static bool operator ==(Point2D a, Point2D b) { return a.X == b.X && a.Y == b.Y; }
 		public static bool operator !=(Point2D a, Point2D b) { return !(a == b); }
 		public override bool Equals(object obj) { return obj is Point2D && this == (Point2D)obj; }
@@ -69,7 +67,6 @@ namespace VConfig.Data
 		}
 
 		public static Point3D operator +(Point3D a, Point3D b) { return new Point3D(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
-		public static Point3D operator -(Point3D a, Point3D b) { return new Point3D(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
 		public static Point3D operator *(Point3D a, float f) { return new Point3D(a.X * f, a.Y * f, a.Z * f); }
 		public override string ToString() { return "(" + X.ToString(DB.nfi) + "," + Y.ToString(DB.nfi) + "," + Z.ToString(DB.nfi) + ")"; }
 	}

@@ -33,7 +33,6 @@ namespace VConfig.Data
 		public bool clipping_plane_enabled = false;
 
 		public event SceneChange SceneStructureChanged;
-		public event SceneChange ElementAdded;
 
 		public Scene(ItemClass item_class)
 		{
@@ -53,10 +52,12 @@ namespace VConfig.Data
 				SceneStructureChanged(this, new EventArgs());
 		}
 
+		/// <summary>
+		/// A variable was added to or taken from the scene: its listeners rebuild.
+		/// </summary>
 		public void OnElementAdded()
 		{
-			if (ElementAdded != null)
-				ElementAdded(this, new EventArgs());
+			MarkSceneStructureChanged();
 		}
 
 		public List<VarInstance> GetVarInstances()

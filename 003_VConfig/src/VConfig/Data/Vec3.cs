@@ -52,11 +52,6 @@ namespace VConfig.Data
 			Set(val.X, val.Y, val.Z);
 		}
 
-		public void SetValue(double x, double y, double z)
-		{
-			Set(x, y, z);
-		}
-
 		public Vec3() : this(0, 0, 0) { }
 
 		public Vec3(double x, double y, double z)

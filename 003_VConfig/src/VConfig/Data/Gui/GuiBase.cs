@@ -12,12 +12,6 @@ namespace VConfig.Data.Gui
 		public int Y;
 		public VarInstance link_variable;
 
-		protected GuiBase(int x, int y)
-		{
-			X = x;
-			Y = y;
-		}
-
 		public virtual object Clone()
 		{
 			GuiBase clone = (GuiBase)MemberwiseClone();
