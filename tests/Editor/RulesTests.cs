@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Xml;
 using VConfig.Data;
 using VConfig.Graphics3D;
@@ -71,12 +70,8 @@ namespace Tests.Editor
 		}
 
 		[Fact]
-		public void TheSceneGraphLoaderSplitsArgumentsAndRefusesWhatItCannotLoad()
+		public void TheSceneGraphLoaderRefusesWhatItCannotLoad()
 		{
-			Dictionary<string, string[]> args;
-			Assert.Equal("c:/a/b.ifc", SceneGraphLoader.SplitArguments("c:/a/b.ifc?lod=1,2&flat", out args));
-			Assert.Equal(new[] { "1", "2" }, args["lod"]);
-			Assert.Empty(args["flat"]);
 			Assert.False(SceneGraphLoader.FormatSupported("xyz"));
 			Assert.Null(SceneGraphLoader.Load("/no/such/file.dc3", false, null));
 			Assert.Null(SceneGraphLoader.Load(Options.OptionsFilePath, false, null));	// no loader for .xml

@@ -7,30 +7,6 @@ using Xunit;
 
 namespace Tests.Editor
 {
-	/// <summary>The 3D view's part in placing: puts the visuals of a new instance at the point.</summary>
-	public class Placer : ISceneRenderer
-	{
-		public Scene scene;
-		public Placer(Scene scene) { this.scene = scene; }
-		public Selection selection { get { return scene.selection; } }
-		public Mode mode { get; set; }
-		public List<IVisual> PlaceVisuals(VarInstance var, Vector3 point)
-		{
-			return PlaceVisuals(new List<VarInstance> { var }, point);
-		}
-		public List<IVisual> PlaceVisuals(List<VarInstance> vars, Vector3 point)
-		{
-			List<IVisual> visuals = new List<IVisual>();
-			Tools.FindIVisuals(vars, ref visuals);
-			foreach (IVisual v in visuals)
-			{
-				v.InitMove(v.GetPosition());
-				v.MoveTo(point, new GridSnap());
-			}
-			return visuals;
-		}
-	}
-
 	public class SceneEditingTests
 	{
 		/// <summary>A model with class "Table" holding the element "Box", and a new scene.</summary>
@@ -58,7 +34,7 @@ namespace Tests.Editor
 		{
 			ItemClassInitializer table = TableModel();
 			Scene scene = DB.CurrentScene;
-			Placer placer = new Placer(scene);
+			Calbedex.SceneView3D placer = new Calbedex.SceneView3D(null);
 
 			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, table, scene.item_class, new Vector3(1, 0, 0)));
 			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, table, scene.item_class, new Vector3(3, 0, 0)));
@@ -133,7 +109,7 @@ namespace Tests.Editor
 		{
 			ItemClassInitializer table = TableModel();
 			Scene scene = DB.CurrentScene;
-			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, new Placer(scene), table, scene.item_class, new Vector3(0, 0, 0)));
+			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, new Calbedex.SceneView3D(null), table, scene.item_class, new Vector3(0, 0, 0)));
 			VarInstanceFloat width = (VarInstanceFloat)((ClassInstance)scene.GetVarInstances()[0]).FindVariable("Width");
 			Transaction t = new Transaction(new List<VarInstance> { width });
 			t.Start();

@@ -16,7 +16,7 @@ namespace Tests.Editor
 			ItemClassInitializer table = SceneEditingTests.TableModel();
 			ItemClassInitializer marker = new ItemClassInitializer(MarkerClass.Create().HolderProxy, "", "");
 			Scene scene = DB.CurrentScene;
-			Placer placer = new Placer(scene);
+			Calbedex.SceneView3D placer = new Calbedex.SceneView3D(null);
 			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, table, scene.item_class, new Vector3(1, 0, 0)));
 			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, table, scene.item_class, new Vector3(4, 0, 2)));
 			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, marker, scene.item_class, new Vector3(-2, 0, 0)));
@@ -52,7 +52,7 @@ namespace Tests.Editor
 			}
 
 			// the saved scene placed into the open one (through the view's renderer), moved by an offset
-			DB.CurrentSceneRender = new Placer(DB.CurrentScene);
+			DB.CurrentSceneRender = placer;
 			Assert.True(DB.scenemanager.PlaceScene(dcs, new Vector3(10, 0, 0), false), "place");
 			Assert.Equal(4, DB.CurrentScene.GetVarInstances().Count);	// the scene's visual instance is placed
 			Assert.Equal(10f, DB.CurrentScene.selection.GetCurrent().GetPosition().X);
@@ -64,7 +64,7 @@ namespace Tests.Editor
 			ItemClassInitializer table = SceneEditingTests.TableModel();
 			ItemClassInitializer marker = new ItemClassInitializer(MarkerClass.Create().HolderProxy, "", "");
 			Scene scene = DB.CurrentScene;
-			Placer placer = new Placer(scene);
+			Calbedex.SceneView3D placer = new Calbedex.SceneView3D(null);
 			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, table, scene.item_class, new Vector3(2, 0, 0)));
 			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, marker, scene.item_class, new Vector3(0, 0, 0)));
 			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, placer, marker, scene.item_class, new Vector3(3, 0, 0)));
