@@ -1,9 +1,7 @@
-using System.Collections.Generic;
-
 namespace Calbedex.InterfaceReport
 {
 	/// <summary>
-	/// The interface of a class as reported: its name and its variables with their types.
+	/// The interface of a class as reported (the model keeps a list of them).
 	/// </summary>
 	public class ClassInterface
 	{
