@@ -81,14 +81,7 @@ namespace LibTessDotNet
 
 		static bool IsInside(WindingRule rule, int w)
 		{
-			switch (rule)
-			{
-				case WindingRule.EvenOdd: return (w & 1) != 0;
-				case WindingRule.NonZero: return w != 0;
-				case WindingRule.Positive: return w > 0;
-				case WindingRule.Negative: return w < 0;
-				default: return Math.Abs(w) >= 2;
-			}
+			return rule == WindingRule.EvenOdd ? (w & 1) != 0 : w != 0;
 		}
 
 		// Onto the plane across the largest component of the Newell normal, turned so that the total area is positive.

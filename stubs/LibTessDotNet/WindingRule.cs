@@ -6,8 +6,5 @@ namespace LibTessDotNet
 	{
 		EvenOdd,
 		NonZero,
-		Positive,
-		Negative,
-		AbsGeqTwo,
 	}
 }
