@@ -118,7 +118,7 @@ namespace VConfig.Graphics3D
 			string t = ToolsIO.GetStringValue(node, "Transform");
 			if (t != "")
 			{
-				float[] v = System.Array.ConvertAll(t.Split(' '), s => float.Parse(s, CultureInfo.InvariantCulture));
+				float[] v = SceneGraphLoaderUtil.ParseFloatList(t);
 				transform = new Matrix() { M11 = v[0], M12 = v[1], M13 = v[2], M14 = v[3], M21 = v[4], M22 = v[5], M23 = v[6], M24 = v[7],
 					M31 = v[8], M32 = v[9], M33 = v[10], M34 = v[11], M41 = v[12], M42 = v[13], M43 = v[14], M44 = v[15] };
 			}
