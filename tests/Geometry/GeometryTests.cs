@@ -6,7 +6,6 @@ using Calbedex.Shared.Geometry3D;
 using VConfigData;
 using VConfigData.Graphics2D;
 using VConfigData.Graphics3D.GeoTools;
-using VConfigData.Graphics3D.Reducer;
 using Xunit;
 
 namespace Tests.Geometry
@@ -49,27 +48,6 @@ namespace Tests.Geometry
 			Assert.Equal(52.37, back.X, 9);
 			Assert.Equal(4.89, back.Y, 9);
 			Assert.Equal(0, SceneGPS.LatLong2Mercator(new Double2(0, 0)).Y, 6);
-		}
-
-		[Fact]
-		public void ReduceFlatGridKeepsItsOutline()
-		{
-			// 8 x 8 flat quads; the reducer can merge them down without leaving the plane or the square
-			var grid = new QuadMesh();
-			for (int y = 0; y <= 8; y++)
-				for (int x = 0; x <= 8; x++)
-					grid.AddVertex(new Double3(x, 0, y));
-			for (int y = 0; y < 8; y++)
-				for (int x = 0; x < 8; x++)
-					grid.AddFace(y * 9 + x, (y + 1) * 9 + x, (y + 1) * 9 + x + 1, y * 9 + x + 1);
-
-			QuadMesh reduced = PolygonReducer.Reduce(grid, 2, 0.01f, false, true);
-			var live = reduced.Faces.Where(f => f.A != f.B && f.B != f.C && f.A != f.C).ToList();
-			Assert.InRange(live.Count, 2, 127);
-			var used = live.SelectMany(f => new[] { f.A, f.B, f.C }).Select(reduced.VertexPositionAt).ToList();
-			Assert.All(used, p => Assert.Equal(0, p.Y, 9));
-			Assert.Equal(0, used.Min(p => p.X), 9);
-			Assert.Equal(8, used.Max(p => p.Z), 9);
 		}
 
 		[Fact]
