@@ -251,15 +251,7 @@ namespace VConfigData.DXUtils
         public void OrderAndCleanDuplicateFaces()
         {
             int count = Indices.Length / 3;
-            for (int f = 0; f < count; f++)
-            {
-                int a = Indices[f * 3], b = Indices[f * 3 + 1], c = Indices[f * 3 + 2];
-                while (a > b || a > c)
-                {
-                    int t = a; a = b; b = c; c = t;
-                }
-                Indices[f * 3] = a; Indices[f * 3 + 1] = b; Indices[f * 3 + 2] = c;
-            }
+            TurnFacesLowestFirst();
             var order = Enumerable.Range(0, count).ToArray();
             var idx = Indices;
             Array.Sort(order, (x, y) =>
@@ -521,6 +513,15 @@ namespace VConfigData.DXUtils
             for (int v = 0; v < remap.Length; v++)
                 if (remap[v] < 0)
                     from.Add(v);
+            TurnFacesLowestFirst();
+            PickVertices(from);
+        }
+
+        /// <summary>
+        /// Turns each face so that its lowest index comes first, keeping its winding.
+        /// </summary>
+        void TurnFacesLowestFirst()
+        {
             for (int f = 0; f < Indices.Length; f += 3)
             {
                 while (Indices[f] > Indices[f + 1] || Indices[f] > Indices[f + 2])
@@ -528,7 +529,6 @@ namespace VConfigData.DXUtils
                     int t = Indices[f]; Indices[f] = Indices[f + 1]; Indices[f + 1] = Indices[f + 2]; Indices[f + 2] = t;
                 }
             }
-            PickVertices(from);
         }
     }
 }
