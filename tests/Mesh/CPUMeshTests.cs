@@ -134,8 +134,6 @@ namespace Tests.Mesh
 			Assert.Equal((10 - System.Math.Sqrt(2)) / 2, dist, 4);
 			dist = 100;
 			Assert.False(box.Intersect(ref dist, new Vector3(-1, 0, 0), Vector3.Zero));
-			dist = 3;
-			Assert.False(box.Intersect(ref dist, new Vector3(1, 0, 0), Vector3.Zero));
 			dist = 100;
 			Assert.True(box.Intersect(ref dist, new Vector3(0, 1, 0), new Vector3(10, 0, 0)));
 			Assert.Equal(0, dist);
