@@ -1,7 +1,5 @@
 // Stand-in for SlimDX (managed DirectX), which does not run on Linux: SlimDX.D3DCompiler; "compiling" keeps the source text, which the Effect stand-in reads.
 using System;
-using System.Collections.Generic;
-using System.IO;
 
 namespace SlimDX.D3DCompiler
 {
@@ -23,50 +21,26 @@ namespace SlimDX.D3DCompiler
 		ByteAddressBuffer = 46, RWByteAddressBuffer = 47, StructuredBuffer = 48, RWStructuredBuffer = 49, AppendStructuredBuffer = 50, ConsumeStructuredBuffer = 51
 	}
 
-	public class CompilationException : SlimDXException
-	{
-		public CompilationException(string message) : base(message) { }
-	}
-
 	public struct ShaderParameterDescription
 	{
 		public string SemanticName { get; internal set; }
-		public int SemanticIndex { get; internal set; }
-		public int Register { get; internal set; }
 	}
 
 	// Holds the shader source it was "compiled" from.
 	public class ShaderBytecode : ComObject
 	{
-		public ShaderBytecode(string source, string profile) { Source = source; Profile = profile; }
-		public string Source { get; }
-		public string Profile { get; }
+		ShaderBytecode(string source) { Source = source; }
+		internal string Source { get; }
 		public static ShaderBytecode Compile(string shaderSource, string profile, ShaderFlags shaderFlags, EffectFlags effectFlags)
 		{
 			if (shaderSource == null) throw new ArgumentNullException("shaderSource");
-			return new ShaderBytecode(shaderSource, profile);
-		}
-		public static ShaderBytecode Compile(string shaderSource, string profile) { return Compile(shaderSource, profile, ShaderFlags.None, EffectFlags.None); }
-		public static ShaderBytecode Compile(string shaderSource, string entryPoint, string profile, ShaderFlags shaderFlags, EffectFlags effectFlags) { return Compile(shaderSource, profile, shaderFlags, effectFlags); }
-		public static ShaderBytecode Compile(byte[] shaderSource, string profile, ShaderFlags shaderFlags, EffectFlags effectFlags)
-		{
-			return Compile(new StreamReader(new MemoryStream(shaderSource)).ReadToEnd(), profile, shaderFlags, effectFlags);
-		}
-		public static ShaderBytecode CompileFromFile(string fileName, string profile, ShaderFlags shaderFlags, EffectFlags effectFlags)
-		{
-			if (!File.Exists(fileName)) throw new FileNotFoundException("Could not open the shader or effect file.", fileName);
-			return Compile(File.ReadAllText(fileName), profile, shaderFlags, effectFlags);
-		}
-		public static ShaderBytecode CompileFromFile(string fileName, string entryPoint, string profile, ShaderFlags shaderFlags, EffectFlags effectFlags)
-		{
-			return CompileFromFile(fileName, profile, shaderFlags, effectFlags);
+			return new ShaderBytecode(shaderSource);
 		}
 	}
 
-	// The input signature of a vertex shader: the semantics it reads.
+	// The input signature of a vertex shader.
 	public class ShaderSignature : ComObject
 	{
-		internal ShaderSignature(IList<ShaderParameterDescription> inputs) { Inputs = new List<ShaderParameterDescription>(inputs).AsReadOnly(); }
-		internal IList<ShaderParameterDescription> Inputs { get; }
+		internal ShaderSignature() { }
 	}
 }

@@ -42,9 +42,8 @@ namespace SlimDX.DXGI
 
 	public struct SampleDescription
 	{
-		public SampleDescription(int count, int quality) : this() { Count = count; Quality = quality; }
+		public SampleDescription(int count, int quality) : this() { Count = count; }
 		public int Count { get; set; }
-		public int Quality { get; set; }
 	}
 
 	public struct SwapChainDescription
@@ -63,12 +62,6 @@ namespace SlimDX.DXGI
 	{
 		public string Description { get; internal set; }
 		public int VendorId { get; internal set; }
-		public int DeviceId { get; internal set; }
-		public int SubsystemId { get; internal set; }
-		public int Revision { get; internal set; }
-		public long DedicatedVideoMemory { get; internal set; }
-		public long DedicatedSystemMemory { get; internal set; }
-		public long SharedSystemMemory { get; internal set; }
 	}
 
 	public class DXGIException : SlimDXException
@@ -83,7 +76,7 @@ namespace SlimDX.DXGI
 	{
 		internal Adapter(int index) { Index = index; }
 		internal int Index { get; }
-		public AdapterDescription Description { get { return new AdapterDescription { Description = "SlimDX stand-in adapter (draws nothing)", VendorId = 0 }; } }
+		public AdapterDescription Description { get { return new AdapterDescription { Description = "SlimDX stand-in adapter (draws nothing)" }; } }
 	}
 
 	public class Factory : DXGIObject
@@ -95,27 +88,16 @@ namespace SlimDX.DXGI
 			if (index < 0 || index >= GetAdapterCount()) throw new DXGIException("DXGI_ERROR_NOT_FOUND: no adapter " + index);
 			return new Adapter(index);
 		}
-		public IntPtr WindowAssociation { get; private set; }
-		public WindowAssociationFlags WindowAssociationFlags { get; private set; }
-		public Result SetWindowAssociation(IntPtr handle, WindowAssociationFlags flags) { WindowAssociation = handle; WindowAssociationFlags = flags; return new Result(0); }
+		public Result SetWindowAssociation(IntPtr handle, WindowAssociationFlags flags) { return new Result(0); }
 	}
 
 	public class SwapChain : DXGIObject
 	{
 		public SwapChain(Factory factory, ComObject device, SwapChainDescription description) { Description = description; }
 		public SwapChainDescription Description { get; private set; }
-		public int PresentCount { get; private set; }
 		public Result Present(int syncInterval, PresentFlags flags)
 		{
 			if (Disposed) throw new DXGIException("The swap chain is disposed.");
-			PresentCount++;
-			return new Result(0);
-		}
-		public Result ResizeBuffers(int count, int width, int height, Format format, SwapChainFlags flags)
-		{
-			SwapChainDescription d = Description;
-			d.BufferCount = count; d.ModeDescription = new ModeDescription(width, height, d.ModeDescription.RefreshRate, format); d.Flags = flags;
-			Description = d;
 			return new Result(0);
 		}
 	}

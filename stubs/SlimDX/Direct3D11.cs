@@ -10,7 +10,6 @@ namespace SlimDX.Direct3D11
 {
 	[Flags]
 	public enum DeviceCreationFlags { None = 0, SingleThreaded = 1, Debug = 2, SwitchToRef = 4, PreventThreadingOptimizations = 8, BgraSupport = 32 }
-	public enum DriverType { Unknown = 0, Hardware = 1, Reference = 2, Null = 3, Software = 4, Warp = 5 }
 	public enum FeatureLevel { Level_9_1 = 0x9100, Level_9_2 = 0x9200, Level_9_3 = 0x9300, Level_10_0 = 0xa000, Level_10_1 = 0xa100, Level_11_0 = 0xb000 }
 	[Flags]
 	public enum BindFlags { None = 0, VertexBuffer = 1, IndexBuffer = 2, ConstantBuffer = 4, ShaderResource = 8, StreamOutput = 16, RenderTarget = 32, DepthStencil = 64, UnorderedAccess = 128 }
@@ -43,12 +42,9 @@ namespace SlimDX.Direct3D11
 	public enum ShaderResourceViewDimension { Unknown = 0, Buffer = 1, Texture1D = 2, Texture1DArray = 3, Texture2D = 4, Texture2DArray = 5, Texture2DMultisampled = 6, Texture2DMultisampledArray = 7, Texture3D = 8, TextureCube = 9, TextureCubeArray = 10, ExtendedBuffer = 11 }
 	[Flags]
 	public enum ShaderResourceViewExtendedBufferFlags { None = 0, RawData = 1 }
-	public enum DepthStencilViewDimension { Unknown = 0, Texture1D = 1, Texture1DArray = 2, Texture2D = 3, Texture2DArray = 4, Texture2DMultisampled = 5, Texture2DMultisampledArray = 6 }
 	[Flags]
 	public enum FilterFlags { None = 1, Point = 2, Linear = 3, Triangle = 4, Box = 5, MirrorU = 0x10000, MirrorV = 0x20000, MirrorW = 0x40000, Mirror = 0x70000, Dither = 0x80000, DitherDiffusion = 0x100000, SRgbIn = 0x200000, SRgbOut = 0x400000, SRgb = 0x600000 }
 	public enum ImageFileFormat { Bmp = 0, Jpg = 1, Png = 3, Dds = 4, Tiff = 10, Gif = 11, Wmp = 12 }
-	public enum ResourceDimension { Unknown = 0, Buffer = 1, Texture1D = 2, Texture2D = 3, Texture3D = 4 }
-	public enum InputClassification { PerVertexData = 0, PerInstanceData = 1 }
 
 	public class Direct3D11Exception : SlimDXException
 	{
@@ -80,20 +76,10 @@ namespace SlimDX.Direct3D11
 
 	public struct InputElement
 	{
-		public const int AppendAligned = -1;
-		public InputElement(string name, int index, Format format, int slot) : this(name, index, format, AppendAligned, slot) { }
-		public InputElement(string name, int index, Format format, int offset, int slot) : this(name, index, format, offset, slot, InputClassification.PerVertexData, 0) { }
-		public InputElement(string name, int index, Format format, int offset, int slot, InputClassification slotClass, int stepRate) : this()
-		{
-			SemanticName = name; SemanticIndex = index; Format = format; AlignedByteOffset = offset; Slot = slot; Classification = slotClass; InstanceDataStepRate = stepRate;
-		}
+		public InputElement(string name, int index, Format format, int slot) : this() { SemanticName = name; Format = format; Slot = slot; }
 		public string SemanticName { get; set; }
-		public int SemanticIndex { get; set; }
 		public Format Format { get; set; }
 		public int Slot { get; set; }
-		public int AlignedByteOffset { get; set; }
-		public InputClassification Classification { get; set; }
-		public int InstanceDataStepRate { get; set; }
 	}
 
 	public struct VertexBufferBinding
@@ -207,12 +193,7 @@ namespace SlimDX.Direct3D11
 		public TextureAddressMode AddressU { get; set; }
 		public TextureAddressMode AddressV { get; set; }
 		public TextureAddressMode AddressW { get; set; }
-		public float MipLodBias { get; set; }
 		public int MaximumAnisotropy { get; set; }
-		public Comparison ComparisonFunction { get; set; }
-		public Color4 BorderColor { get; set; }
-		public float MinimumLod { get; set; }
-		public float MaximumLod { get; set; }
 	}
 
 	public struct QueryDescription
@@ -225,24 +206,16 @@ namespace SlimDX.Direct3D11
 	{
 		public Format Format { get; set; }
 		public ShaderResourceViewDimension Dimension { get; set; }
-		public int ElementOffset { get; set; }
 		public int ElementWidth { get; set; }
 		public int FirstElement { get; set; }
-		public int ElementCount { get; set; }
 		public ShaderResourceViewExtendedBufferFlags Flags { get; set; }
-		public int MostDetailedMip { get; set; }
 		public int MipLevels { get; set; }
-		public int FirstArraySlice { get; set; }
 		public int ArraySize { get; set; }
 	}
 
 	public struct DepthStencilViewDescription
 	{
 		public Format Format { get; set; }
-		public DepthStencilViewDimension Dimension { get; set; }
-		public int MipSlice { get; set; }
-		public int FirstArraySlice { get; set; }
-		public int ArraySize { get; set; }
 	}
 
 	public struct ImageInformation
@@ -252,8 +225,6 @@ namespace SlimDX.Direct3D11
 		public int Depth { get; set; }
 		public int ArraySize { get; set; }
 		public int MipLevels { get; set; }
-		public ResourceOptionFlags OptionFlags { get; set; }
-		public ResourceDimension Dimension { get; set; }
 		public Format Format { get; set; }
 		public ImageFileFormat FileFormat { get; set; }
 
@@ -266,7 +237,7 @@ namespace SlimDX.Direct3D11
 		}
 		public static ImageInformation? FromMemory(byte[] memory)
 		{
-			var info = new ImageInformation { Depth = 1, ArraySize = 1, MipLevels = 1, Dimension = ResourceDimension.Texture2D, Format = Format.R8G8B8A8_UNorm };
+			var info = new ImageInformation { Depth = 1, ArraySize = 1, MipLevels = 1, Format = Format.R8G8B8A8_UNorm };
 			if (memory.Length >= 32 && memory[0] == 'D' && memory[1] == 'D' && memory[2] == 'S' && memory[3] == ' ')
 			{
 				info.Height = BitConverter.ToInt32(memory, 12);
@@ -335,20 +306,15 @@ namespace SlimDX.Direct3D11
 	// The stand-in device: one adapter, feature level 11.0, nothing drawn.
 	public class Device : ComObject
 	{
-		public Device(DeviceCreationFlags flags) : this(DriverType.Hardware, flags) { }
-		public Device(DriverType driverType, DeviceCreationFlags flags) : this(new DXGI.Factory().GetAdapter(0), flags) { }
 		public Device(Adapter adapter, DeviceCreationFlags flags)
 		{
 			if (adapter == null) throw new ArgumentNullException("adapter");
-			CreationFlags = flags;
 			Factory = new DXGI.Factory();
 			ImmediateContext = new DeviceContext(this);
 		}
 		public DeviceContext ImmediateContext { get; }
 		public DXGI.Factory Factory { get; }
-		public DeviceCreationFlags CreationFlags { get; }
 		public FeatureLevel FeatureLevel { get { return FeatureLevel.Level_11_0; } }
-		public static FeatureLevel GetSupportedFeatureLevel() { return FeatureLevel.Level_11_0; }
 		public static FeatureLevel GetSupportedFeatureLevel(Adapter adapter) { return FeatureLevel.Level_11_0; }
 		// Multisampling of 1, 2, 4 and 8 samples, one quality level each.
 		public int CheckMultisampleQualityLevels(Format format, int sampleCount) { return sampleCount >= 1 && sampleCount <= 8 && (sampleCount & (sampleCount - 1)) == 0 ? 1 : 0; }
@@ -362,36 +328,20 @@ namespace SlimDX.Direct3D11
 
 	public class InputAssemblerWrapper
 	{
-		internal VertexBufferBinding[] vertexBuffers = new VertexBufferBinding[32];
 		public InputLayout InputLayout { get; set; }
 		public PrimitiveTopology PrimitiveTopology { get; set; }
 		public Buffer IndexBuffer { get; private set; }
 		public Format IndexFormat { get; private set; }
-		public void SetVertexBuffers(int firstSlot, params VertexBufferBinding[] vertexBufferBindings)
-		{
-			for (int i = 0; i < vertexBufferBindings.Length; i++) vertexBuffers[firstSlot + i] = vertexBufferBindings[i];
-		}
+		public void SetVertexBuffers(int firstSlot, params VertexBufferBinding[] vertexBufferBindings) { }
 		public void SetIndexBuffer(Buffer indexBuffer, Format format, int offset) { IndexBuffer = indexBuffer; IndexFormat = format; }
 	}
 
 	public class OutputMergerWrapper
 	{
-		DepthStencilView depthStencilView;
-		RenderTargetView[] renderTargets = new RenderTargetView[8];
 		public BlendState BlendState { get; set; }
 		public DepthStencilState DepthStencilState { get; set; }
 		public Color4 BlendFactor { get; set; }
-		public int BlendSampleMask { get; set; } = -1;
-		public int DepthStencilReference { get; set; }
-		public void SetTargets(params RenderTargetView[] renderTargetViews) { SetTargets(null, renderTargetViews); }
-		public void SetTargets(DepthStencilView depthStencilView, params RenderTargetView[] renderTargetViews)
-		{
-			this.depthStencilView = depthStencilView;
-			renderTargets = new RenderTargetView[8];
-			if (renderTargetViews != null) Array.Copy(renderTargetViews, renderTargets, renderTargetViews.Length);
-		}
-		public DepthStencilView GetDepthStencilView() { return depthStencilView; }
-		public RenderTargetView[] GetRenderTargets(int count) { RenderTargetView[] r = new RenderTargetView[count]; Array.Copy(renderTargets, r, Math.Min(count, 8)); return r; }
+		public void SetTargets(DepthStencilView depthStencilView, params RenderTargetView[] renderTargetViews) { }
 	}
 
 	public class RasterizerWrapper
@@ -402,16 +352,11 @@ namespace SlimDX.Direct3D11
 		public Viewport[] GetViewports() { return (Viewport[])viewports.Clone(); }
 	}
 
-	// The resources, samplers and constant buffers bound to one shader stage.
+	// One shader stage: takes the resources bound to it.
 	public class CommonShaderWrapper
 	{
-		readonly ShaderResourceView[] resources = new ShaderResourceView[128];
-		readonly SamplerState[] samplers = new SamplerState[16];
-		public void SetShaderResource(ShaderResourceView resourceView, int slot) { resources[slot] = resourceView; }
-		public void SetShaderResources(ShaderResourceView[] resourceViews, int startSlot, int count) { for (int i = 0; i < count; i++) resources[startSlot + i] = resourceViews[i]; }
-		public ShaderResourceView[] GetShaderResources(int startSlot, int count) { ShaderResourceView[] r = new ShaderResourceView[count]; Array.Copy(resources, startSlot, r, 0, count); return r; }
-		public void SetSampler(SamplerState sampler, int slot) { samplers[slot] = sampler; }
-		public SamplerState[] GetSamplers(int startSlot, int count) { SamplerState[] r = new SamplerState[count]; Array.Copy(samplers, startSlot, r, 0, count); return r; }
+		public void SetShaderResource(ShaderResourceView resourceView, int slot) { }
+		public void SetShaderResources(ShaderResourceView[] resourceViews, int startSlot, int count) { }
 	}
 
 	public class DeviceContext : DeviceChild
@@ -423,21 +368,16 @@ namespace SlimDX.Direct3D11
 		public CommonShaderWrapper VertexShader { get; private set; }
 		public CommonShaderWrapper PixelShader { get; private set; }
 		public CommonShaderWrapper GeometryShader { get; private set; }
-		public CommonShaderWrapper HullShader { get; private set; }
-		public CommonShaderWrapper DomainShader { get; private set; }
-		public CommonShaderWrapper ComputeShader { get; private set; }
-		internal int DrawCallCount;
 
 		public void ClearState()
 		{
 			InputAssembler = new InputAssemblerWrapper(); OutputMerger = new OutputMergerWrapper(); Rasterizer = new RasterizerWrapper();
 			VertexShader = new CommonShaderWrapper(); PixelShader = new CommonShaderWrapper(); GeometryShader = new CommonShaderWrapper();
-			HullShader = new CommonShaderWrapper(); DomainShader = new CommonShaderWrapper(); ComputeShader = new CommonShaderWrapper();
 		}
 		public void ClearRenderTargetView(RenderTargetView view, Color4 color) { if (view == null) throw new ArgumentNullException("view"); }
 		public void ClearDepthStencilView(DepthStencilView view, DepthStencilClearFlags flags, float depth, byte stencil) { if (view == null) throw new ArgumentNullException("view"); }
-		public void Draw(int vertexCount, int startVertexLocation) { DrawCallCount++; }
-		public void DrawIndexed(int indexCount, int startIndexLocation, int baseVertexLocation) { DrawCallCount++; }
+		public void Draw(int vertexCount, int startVertexLocation) { }
+		public void DrawIndexed(int indexCount, int startIndexLocation, int baseVertexLocation) { }
 		public void CopyResource(Resource source, Resource destination)
 		{
 			if (source == null || destination == null) throw new ArgumentNullException(source == null ? "source" : "destination");
@@ -447,11 +387,9 @@ namespace SlimDX.Direct3D11
 		{
 			if (source == null || destination == null) throw new ArgumentNullException(source == null ? "source" : "destination");
 		}
-		public void Begin(Asynchronous data) { }
 		public void End(Asynchronous data) { data.Ended = true; }
 		// Nothing is queued, so what has ended is done.
 		public bool IsDataAvailable(Asynchronous data) { return data.Ended; }
-		public void Flush() { }
 	}
 
 	public abstract class Resource : DeviceChild
@@ -561,13 +499,8 @@ namespace SlimDX.Direct3D11
 		public DepthStencilView(Device device, Resource resource) : base(device, resource)
 		{
 			Texture2D t = resource as Texture2D;
-			Description = new DepthStencilViewDescription
-			{
-				Format = t != null ? t.Description.Format : Format.Unknown, ArraySize = 1,
-				Dimension = t != null && t.Description.SampleDescription.Count > 1 ? DepthStencilViewDimension.Texture2DMultisampled : DepthStencilViewDimension.Texture2D
-			};
+			Description = new DepthStencilViewDescription { Format = t != null ? t.Description.Format : Format.Unknown };
 		}
-		public DepthStencilView(Device device, Resource resource, DepthStencilViewDescription description) : base(device, resource) { Description = description; }
 		public DepthStencilViewDescription Description { get; }
 	}
 
@@ -604,9 +537,7 @@ namespace SlimDX.Direct3D11
 		public InputLayout(Device device, InputElement[] elements, ShaderSignature shaderSignature) : base(device)
 		{
 			if (shaderSignature == null) throw new ArgumentNullException("shaderSignature");
-			Elements = (InputElement[])elements.Clone();
 		}
-		internal InputElement[] Elements { get; }
 	}
 
 	public abstract class Asynchronous : DeviceChild

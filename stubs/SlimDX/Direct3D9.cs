@@ -30,9 +30,7 @@ namespace SlimDX.Direct3D9
 		public int BackBufferWidth { get; set; }
 		public int BackBufferHeight { get; set; }
 		public Format BackBufferFormat { get; set; }
-		public int BackBufferCount { get; set; } = 1;
 		public bool Windowed { get; set; } = true;
-		public IntPtr DeviceWindowHandle { get; set; }
 	}
 
 	public class Device : ComObject
@@ -41,21 +39,14 @@ namespace SlimDX.Direct3D9
 		{
 			if (direct3D == null) throw new ArgumentNullException("direct3D");
 			if (adapter != 0) throw new Direct3D9Exception("D3DERR_INVALIDCALL: no adapter " + adapter);
-			DeviceType = deviceType;
-			PresentParameters = presentParameters.Length > 0 ? presentParameters[0] : new PresentParameters();
 		}
-		public DeviceType DeviceType { get; }
-		public PresentParameters PresentParameters { get; }
 	}
 
 	[StructLayout(LayoutKind.Sequential)]
 	public struct GlyphMetricsFloat
 	{
-		public float BlackBoxX { get; set; }
 		public float BlackBoxY { get; set; }
-		public Vector2 GlyphOrigin { get; set; }
 		public float CellIncX { get; set; }
-		public float CellIncY { get; set; }
 	}
 
 	public static class D3DX
@@ -124,7 +115,7 @@ namespace SlimDX.Direct3D9
 					}
 					float advance = g.MeasureString(s, measure, PointF.Empty, format).Width / em;
 					float left = box.Left / em, top = (ascent - box.Top) / em, w = box.Width / em, h = box.Height / em;
-					glyphMetrics[c] = new GlyphMetricsFloat { BlackBoxX = w, BlackBoxY = h, GlyphOrigin = new Vector2(left, top), CellIncX = advance };
+					glyphMetrics[c] = new GlyphMetricsFloat { BlackBoxY = h, CellIncX = advance };
 					if (w > 0 && h > 0) Box(v, idx, new Vector3(x + left, top - h, -extrusion), new Vector3(x + left + w, top, 0));
 					x += advance;
 				}

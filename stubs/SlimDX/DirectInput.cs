@@ -29,17 +29,13 @@ namespace SlimDX.DirectInput
 
 	public class DeviceInstance
 	{
-		internal DeviceInstance(DeviceType type, string name) { Type = type; InstanceName = ProductName = name; InstanceGuid = ProductGuid = Guid.NewGuid(); }
+		internal DeviceInstance(DeviceType type) { Type = type; }
 		public DeviceType Type { get; }
-		public string InstanceName { get; }
-		public string ProductName { get; }
-		public Guid InstanceGuid { get; }
-		public Guid ProductGuid { get; }
 	}
 
 	public class DirectInput : ComObject
 	{
-		public IList<DeviceInstance> GetDevices() { return new[] { new DeviceInstance(DeviceType.Keyboard, "Keyboard"), new DeviceInstance(DeviceType.Mouse, "Mouse") }; }
+		public IList<DeviceInstance> GetDevices() { return new[] { new DeviceInstance(DeviceType.Keyboard), new DeviceInstance(DeviceType.Mouse) }; }
 	}
 
 	public class KeyboardState
@@ -48,8 +44,6 @@ namespace SlimDX.DirectInput
 		public KeyboardState() { pressed = new HashSet<Key>(); }
 		internal KeyboardState(IEnumerable<Key> keys) { pressed = new HashSet<Key>(keys); }
 		public bool IsPressed(Key key) { return pressed.Contains(key); }
-		public bool IsReleased(Key key) { return !pressed.Contains(key); }
-		public IList<Key> PressedKeys { get { return new List<Key>(pressed); } }
 	}
 
 	public class MouseState
@@ -61,8 +55,6 @@ namespace SlimDX.DirectInput
 		public int Y { get; }
 		public int Z { get; }
 		public bool IsPressed(int button) { return buttons[button]; }
-		public bool IsReleased(int button) { return !buttons[button]; }
-		public bool[] GetButtons() { return (bool[])buttons.Clone(); }
 	}
 
 	// An input device bound to a control by SetCooperativeLevel; it reads its state once acquired.
@@ -71,7 +63,6 @@ namespace SlimDX.DirectInput
 		protected Control control;
 		protected InputDevice(DirectInput directInput) { if (directInput == null) throw new ArgumentNullException("directInput"); }
 		public bool Acquired { get; private set; }
-		public Result SetCooperativeLevel(IntPtr handle, CooperativeLevel flags) { return SetCooperativeLevel(Control.FromHandle(handle), flags); }
 		public Result SetCooperativeLevel(Control control, CooperativeLevel flags)
 		{
 			if (this.control != null) Unhook(this.control);
@@ -80,7 +71,6 @@ namespace SlimDX.DirectInput
 			return new Result(0);
 		}
 		public Result Acquire() { Acquired = true; return new Result(0); }
-		public Result Unacquire() { Acquired = false; return new Result(0); }
 		protected void CheckAcquired() { if (!Acquired || Disposed) throw new DirectInputException("DIERR_NOTACQUIRED: the device is not acquired."); }
 		protected abstract void Hook(Control c);
 		protected abstract void Unhook(Control c);

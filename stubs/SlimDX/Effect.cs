@@ -10,12 +10,7 @@ namespace SlimDX.Direct3D11
 {
 	public struct EffectDescription
 	{
-		public bool IsChildEffect { get; internal set; }
-		public int ConstantBufferCount { get; internal set; }
-		public int SharedConstantBufferCount { get; internal set; }
 		public int GlobalVariableCount { get; internal set; }
-		public int InterfaceVariableCount { get; internal set; }
-		public int SharedVariableCount { get; internal set; }
 		public int TechniqueCount { get; internal set; }
 	}
 
@@ -23,7 +18,6 @@ namespace SlimDX.Direct3D11
 	{
 		public string Name { get; internal set; }
 		public int PassCount { get; internal set; }
-		public int AnnotationCount { get; internal set; }
 	}
 
 	public struct EffectPassDescription
@@ -31,8 +25,6 @@ namespace SlimDX.Direct3D11
 		public string Name { get; internal set; }
 		public int AnnotationCount { get; internal set; }
 		public ShaderSignature Signature { get; internal set; }
-		public int StencilReference { get; internal set; }
-		public int SampleMask { get; internal set; }
 	}
 
 	public struct EffectPassShaderDescription
@@ -44,49 +36,38 @@ namespace SlimDX.Direct3D11
 	public struct EffectShaderDescription
 	{
 		public ShaderBytecode Bytecode { get; internal set; }
-		public bool IsInline { get; internal set; }
 		public int InputParameterCount { get; internal set; }
-		public int OutputParameterCount { get; internal set; }
 	}
 
 	public struct EffectVariableDescription
 	{
 		public string Name { get; internal set; }
 		public string Semantic { get; internal set; }
-		public int AnnotationCount { get; internal set; }
-		public int BufferOffset { get; internal set; }
-		public int ExplicitBindPoint { get; internal set; }
 	}
 
 	public struct EffectTypeDescription
 	{
-		public string TypeName { get; internal set; }
 		public ShaderVariableClass Class { get; internal set; }
 		public ShaderVariableType Type { get; internal set; }
-		public int Elements { get; internal set; }
-		public int Members { get; internal set; }
-		public int Rows { get; internal set; }
 		public int Columns { get; internal set; }
 	}
 
 	public class EffectType
 	{
-		internal EffectType(EffectTypeDescription d, bool valid) { Description = d; IsValid = valid; }
+		internal EffectType(EffectTypeDescription d) { Description = d; }
 		public EffectTypeDescription Description { get; }
-		public bool IsValid { get; }
 	}
 
 	// What the fx source declares of one variable or annotation, and the value set on it.
 	internal class FxVariable
 	{
-		public string Name, Semantic = "", TypeName;
+		public string Name, Semantic = "";
 		public EffectTypeDescription Type;
 		public List<FxVariable> Annotations = new List<FxVariable>();
 		public float[] Numbers = new float[16];
 		public string Text;
 		public Matrix Matrix;
 		public ShaderResourceView Resource;
-		public SamplerState[] Samplers = new SamplerState[16];
 		public List<ShaderParameterDescription> ShaderInputs;
 	}
 
@@ -101,7 +82,6 @@ namespace SlimDX.Direct3D11
 	internal class FxTechnique
 	{
 		public string Name;
-		public List<FxVariable> Annotations = new List<FxVariable>();
 		public List<FxPass> Passes = new List<FxPass>();
 	}
 
@@ -113,10 +93,9 @@ namespace SlimDX.Direct3D11
 		public bool IsValid { get { return v != null && Fits; } }
 		public EffectVariableDescription Description
 		{
-			get { return v == null ? new EffectVariableDescription { Name = "", Semantic = "" } : new EffectVariableDescription { Name = v.Name, Semantic = v.Semantic, AnnotationCount = v.Annotations.Count, ExplicitBindPoint = -1 }; }
+			get { return v == null ? new EffectVariableDescription { Name = "", Semantic = "" } : new EffectVariableDescription { Name = v.Name, Semantic = v.Semantic }; }
 		}
-		public EffectType GetVariableType() { return new EffectType(v == null ? new EffectTypeDescription() : v.Type, v != null); }
-		public EffectVariable GetAnnotationByIndex(int index) { return new EffectVariable(v != null && index >= 0 && index < v.Annotations.Count ? v.Annotations[index] : null); }
+		public EffectType GetVariableType() { return new EffectType(v == null ? new EffectTypeDescription() : v.Type); }
 		public EffectVariable GetAnnotationByName(string name) { return new EffectVariable(v == null ? null : v.Annotations.FirstOrDefault(a => a.Name == name)); }
 		public EffectScalarVariable AsScalar() { return new EffectScalarVariable(v); }
 		public EffectVectorVariable AsVector() { return new EffectVectorVariable(v); }
@@ -179,8 +158,7 @@ namespace SlimDX.Direct3D11
 	{
 		internal EffectSamplerVariable(FxVariable v) : base(v) { }
 		internal override bool Fits { get { return v.Type.Type == ShaderVariableType.Sampler; } }
-		public void SetSamplerState(int index, SamplerState sampler) { Check(); v.Samplers[index] = sampler; }
-		public SamplerState GetSamplerState(int index) { Check(); return v.Samplers[index]; }
+		public void SetSamplerState(int index, SamplerState sampler) { Check(); }
 	}
 
 	// The vertex shader of a pass: its input parameters are those of the function the pass compiles.
@@ -191,7 +169,7 @@ namespace SlimDX.Direct3D11
 		public EffectShaderDescription GetShaderDescription(int shaderIndex)
 		{
 			if (!IsValid || shaderIndex != 0) throw new ArgumentOutOfRangeException("shaderIndex");
-			return new EffectShaderDescription { IsInline = true, InputParameterCount = v.ShaderInputs.Count };
+			return new EffectShaderDescription { InputParameterCount = v.ShaderInputs.Count };
 		}
 		public ShaderParameterDescription GetInputParameterDescription(int shaderIndex, int parameterIndex)
 		{
@@ -209,11 +187,10 @@ namespace SlimDX.Direct3D11
 		public bool IsValid { get { return p != null; } }
 		public EffectPassDescription Description
 		{
-			get { return p == null ? new EffectPassDescription() : new EffectPassDescription { Name = p.Name, AnnotationCount = p.Annotations.Count, Signature = p.Signature, SampleMask = -1 }; }
+			get { return p == null ? new EffectPassDescription() : new EffectPassDescription { Name = p.Name, AnnotationCount = p.Annotations.Count, Signature = p.Signature }; }
 		}
 		public EffectPassShaderDescription VertexShaderDescription { get { return new EffectPassShaderDescription { Variable = new EffectShaderVariable(p == null ? null : p.Shader) }; } }
 		public EffectVariable GetAnnotationByIndex(int index) { return new EffectVariable(p != null && index >= 0 && index < p.Annotations.Count ? p.Annotations[index] : null); }
-		public EffectVariable GetAnnotationByName(string name) { return new EffectVariable(p == null ? null : p.Annotations.FirstOrDefault(a => a.Name == name)); }
 		public Result Apply(DeviceContext context)
 		{
 			if (p == null || effect.Disposed) throw new Direct3D11Exception("E_FAIL: the pass is not valid.");
@@ -230,12 +207,9 @@ namespace SlimDX.Direct3D11
 		public bool IsValid { get { return t != null; } }
 		public EffectTechniqueDescription Description
 		{
-			get { return t == null ? new EffectTechniqueDescription() : new EffectTechniqueDescription { Name = t.Name, PassCount = t.Passes.Count, AnnotationCount = t.Annotations.Count }; }
+			get { return t == null ? new EffectTechniqueDescription() : new EffectTechniqueDescription { Name = t.Name, PassCount = t.Passes.Count }; }
 		}
 		public EffectPass GetPassByIndex(int index) { return new EffectPass(effect, t != null && index >= 0 && index < t.Passes.Count ? t.Passes[index] : null); }
-		public EffectPass GetPassByName(string name) { return new EffectPass(effect, t == null ? null : t.Passes.FirstOrDefault(x => x.Name == name)); }
-		public EffectVariable GetAnnotationByIndex(int index) { return new EffectVariable(t != null && index >= 0 && index < t.Annotations.Count ? t.Annotations[index] : null); }
-		public EffectVariable GetAnnotationByName(string name) { return new EffectVariable(t == null ? null : t.Annotations.FirstOrDefault(a => a.Name == name)); }
 	}
 
 	public class Effect : ComObject
@@ -246,19 +220,15 @@ namespace SlimDX.Direct3D11
 		public Effect(Device device, ShaderBytecode data)
 		{
 			if (data == null) throw new ArgumentNullException("data");
-			Device = device;
 			var parser = new FxParser(data.Source);
 			techniques = parser.Techniques;
 			globals = parser.Globals;
 		}
-		public Device Device { get; }
-		public bool IsValid { get { return !Disposed; } }
 		public EffectDescription Description { get { return new EffectDescription { GlobalVariableCount = globals.Count, TechniqueCount = techniques.Count }; } }
 		public EffectTechnique GetTechniqueByIndex(int index) { return new EffectTechnique(this, index >= 0 && index < techniques.Count ? techniques[index] : null); }
 		public EffectTechnique GetTechniqueByName(string name) { return new EffectTechnique(this, techniques.FirstOrDefault(t => t.Name == name)); }
 		public EffectVariable GetVariableByIndex(int index) { return new EffectVariable(index >= 0 && index < globals.Count ? globals[index] : null); }
 		public EffectVariable GetVariableByName(string name) { return new EffectVariable(globals.FirstOrDefault(g => g.Name == name)); }
-		public EffectVariable GetVariableBySemantic(string semantic) { return new EffectVariable(globals.FirstOrDefault(g => string.Equals(g.Semantic, semantic, StringComparison.OrdinalIgnoreCase))); }
 	}
 
 	// Reads the declarations of an fx file: techniques with their passes, structs, functions, and the global variables
@@ -302,8 +272,8 @@ namespace SlimDX.Direct3D11
 			foreach (FxPass p in Techniques.SelectMany(x => x.Passes))
 			{
 				List<ShaderParameterDescription> inputs = p.VertexShader == null ? null : Inputs(p.VertexShader);
-				p.Shader = new FxVariable { Name = "", ShaderInputs = inputs, Type = new EffectTypeDescription { TypeName = "VertexShader", Class = ShaderVariableClass.Object, Type = ShaderVariableType.VertexShader } };
-				if (inputs != null) p.Signature = new ShaderSignature(inputs);
+				p.Shader = new FxVariable { Name = "", ShaderInputs = inputs, Type = new EffectTypeDescription { Class = ShaderVariableClass.Object, Type = ShaderVariableType.VertexShader } };
+				if (inputs != null) p.Signature = new ShaderSignature();
 			}
 		}
 
@@ -334,7 +304,7 @@ namespace SlimDX.Direct3D11
 		{
 			var t = new FxTechnique { Name = Tok(i + 1) };
 			i += 2;
-			if (Tok(i) == "<") Annotations(t.Annotations);
+			if (Tok(i) == "<") Annotations(new List<FxVariable>());
 			if (Tok(i) != "{") return;
 			i++;
 			while (i < toks.Count && toks[i] != "}")
@@ -411,8 +381,8 @@ namespace SlimDX.Direct3D11
 					else if (Tok(i) == ";") i++;
 					return;
 				}
-				var v = new FxVariable { Name = name, TypeName = type, Type = TypeOf(type, rowMajor) };
-				if (Tok(i) == "[") { int.TryParse(Tok(i + 1), out int n); v.Type.Elements = n; Skip("[", "]"); }
+				var v = new FxVariable { Name = name, Type = TypeOf(type, rowMajor) };
+				if (Tok(i) == "[") Skip("[", "]");
 				while (Tok(i) == ":")
 				{
 					if (Tok(i + 1) == "register" || Tok(i + 1) == "packoffset") { i += 2; Skip("(", ")"); }
@@ -454,7 +424,7 @@ namespace SlimDX.Direct3D11
 
 		EffectTypeDescription TypeOf(string type, bool rowMajor)
 		{
-			var d = new EffectTypeDescription { TypeName = type, Class = ShaderVariableClass.Object, Rows = 1, Columns = 1 };
+			var d = new EffectTypeDescription { Class = ShaderVariableClass.Object, Columns = 1 };
 			if (type == "matrix") type = "float4x4";
 			if (type == "vector") type = "float4";
 			Match m = numeric.Match(type);
@@ -465,13 +435,13 @@ namespace SlimDX.Direct3D11
 				if (m.Groups[3].Success)
 				{
 					d.Class = rowMajor ? ShaderVariableClass.MatrixRows : ShaderVariableClass.MatrixColumns;
-					d.Rows = int.Parse(m.Groups[2].Value); d.Columns = int.Parse(m.Groups[3].Value);
+					d.Columns = int.Parse(m.Groups[3].Value);
 				}
 				else if (m.Groups[2].Success) { d.Class = ShaderVariableClass.Vector; d.Columns = int.Parse(m.Groups[2].Value); }
 				else d.Class = ShaderVariableClass.Scalar;
 				return d;
 			}
-			if (structs.ContainsKey(type)) { d.Class = ShaderVariableClass.Struct; d.Members = structs[type].Count; return d; }
+			if (structs.ContainsKey(type)) { d.Class = ShaderVariableClass.Struct; return d; }
 			string lower = type.ToLowerInvariant();
 			if (lower.StartsWith("sampler")) d.Type = ShaderVariableType.Sampler;
 			else if (lower == "rasterizerstate") d.Type = ShaderVariableType.Rasterizer;
@@ -509,9 +479,7 @@ namespace SlimDX.Direct3D11
 
 		static ShaderParameterDescription Parameter(string semantic)
 		{
-			string name = semantic.TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
-			int.TryParse(semantic.Substring(name.Length), out int index);
-			return new ShaderParameterDescription { SemanticName = name, SemanticIndex = index, Register = -1 };
+			return new ShaderParameterDescription { SemanticName = semantic.TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9') };
 		}
 	}
 }

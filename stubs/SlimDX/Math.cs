@@ -66,12 +66,8 @@ namespace SlimDX
 		public static float Dot(Vector3 a, Vector3 b) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z; }
 		public static Vector3 Cross(Vector3 a, Vector3 b) { return new Vector3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X); }
 		public static float Distance(Vector3 a, Vector3 b) { return (a - b).Length(); }
-		public static float DistanceSquared(Vector3 a, Vector3 b) { return (a - b).LengthSquared(); }
 		public static Vector3 Add(Vector3 a, Vector3 b) { return a + b; }
-		public static Vector3 Subtract(Vector3 a, Vector3 b) { return a - b; }
 		public static Vector3 Multiply(Vector3 a, float s) { return a * s; }
-		public static Vector3 Modulate(Vector3 a, Vector3 b) { return new Vector3(a.X * b.X, a.Y * b.Y, a.Z * b.Z); }
-		public static Vector3 Negate(Vector3 a) { return -a; }
 		public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { return a + (b - a) * t; }
 		public static Vector3 Minimize(Vector3 a, Vector3 b) { return new Vector3(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)); }
 		public static Vector3 Maximize(Vector3 a, Vector3 b) { return new Vector3(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)); }
@@ -82,7 +78,6 @@ namespace SlimDX
 			Vector4 r = Transform(v, m);
 			return new Vector3(r.X / r.W, r.Y / r.W, r.Z / r.W);
 		}
-		public static void TransformCoordinate(ref Vector3 v, ref Matrix m, out Vector3 result) { result = TransformCoordinate(v, m); }
 		public static Vector3[] TransformCoordinate(Vector3[] coordinates, ref Matrix m)
 		{
 			Vector3[] r = new Vector3[coordinates.Length];
@@ -93,7 +88,6 @@ namespace SlimDX
 		{
 			return new Vector3(v.X * m.M11 + v.Y * m.M21 + v.Z * m.M31, v.X * m.M12 + v.Y * m.M22 + v.Z * m.M32, v.X * m.M13 + v.Y * m.M23 + v.Z * m.M33);
 		}
-		public static void TransformNormal(ref Vector3 v, ref Matrix m, out Vector3 result) { result = TransformNormal(v, m); }
 		public static Vector3[] TransformNormal(Vector3[] normals, ref Matrix m)
 		{
 			Vector3[] r = new Vector3[normals.Length];
@@ -157,7 +151,6 @@ namespace SlimDX
 		public float M11, M12, M13, M14, M21, M22, M23, M24, M31, M32, M33, M34, M41, M42, M43, M44;
 
 		public static Matrix Identity { get { return new Matrix { M11 = 1, M22 = 1, M33 = 1, M44 = 1 }; } }
-		public bool IsIdentity { get { return this == Identity; } }
 
 		public float this[int row, int column]
 		{
@@ -175,7 +168,6 @@ namespace SlimDX
 		}
 
 		public void Invert() { this = Invert(this); }
-		public void Transpose() { this = Transpose(this); }
 
 		// General inverse by cofactors (adjugate / determinant), computed in double.
 		public static Matrix Invert(Matrix m)
@@ -229,11 +221,6 @@ namespace SlimDX
 		public static Matrix Scaling(float x, float y, float z) { return new Matrix { M11 = x, M22 = y, M33 = z, M44 = 1 }; }
 		public static Matrix Scaling(Vector3 v) { return Scaling(v.X, v.Y, v.Z); }
 
-		public static Matrix RotationX(float angle)
-		{
-			float c = (float)Math.Cos(angle), s = (float)Math.Sin(angle);
-			Matrix m = Identity; m.M22 = c; m.M23 = s; m.M32 = -s; m.M33 = c; return m;
-		}
 		public static Matrix RotationY(float angle)
 		{
 			float c = (float)Math.Cos(angle), s = (float)Math.Sin(angle);
@@ -244,8 +231,6 @@ namespace SlimDX
 			float c = (float)Math.Cos(angle), s = (float)Math.Sin(angle);
 			Matrix m = Identity; m.M11 = c; m.M12 = s; m.M21 = -s; m.M22 = c; return m;
 		}
-		public static Matrix RotationAxis(Vector3 axis, float angle) { return RotationQuaternion(Quaternion.RotationAxis(axis, angle)); }
-		public static Matrix RotationYawPitchRoll(float yaw, float pitch, float roll) { return RotationQuaternion(Quaternion.RotationYawPitchRoll(yaw, pitch, roll)); }
 		public static Matrix RotationQuaternion(Quaternion q)
 		{
 			float xx = q.X * q.X, yy = q.Y * q.Y, zz = q.Z * q.Z, xy = q.X * q.Y, zw = q.Z * q.W, zx = q.Z * q.X, yw = q.Y * q.W, yz = q.Y * q.Z, xw = q.X * q.W;
@@ -279,14 +264,10 @@ namespace SlimDX
 				M43 = znear * zfar / (znear - zfar)
 			};
 		}
-		public static Matrix PerspectiveRH(float width, float height, float znear, float zfar)
-		{
-			return PerspectiveOffCenterRH(-width / 2, width / 2, -height / 2, height / 2, znear, zfar);
-		}
 		public static Matrix PerspectiveFovRH(float fov, float aspect, float znear, float zfar)
 		{
-			float h = 2 * znear * (float)Math.Tan(fov / 2);
-			return PerspectiveRH(h * aspect, h, znear, zfar);
+			float h = znear * (float)Math.Tan(fov / 2), w = h * aspect;
+			return PerspectiveOffCenterRH(-w, w, -h, h, znear, zfar);
 		}
 		public static Matrix OrthoOffCenterRH(float left, float right, float bottom, float top, float znear, float zfar)
 		{
@@ -330,10 +311,8 @@ namespace SlimDX
 		public float Length() { return (float)Math.Sqrt(LengthSquared()); }
 		public float LengthSquared() { return X * X + Y * Y + Z * Z + W * W; }
 		public void Normalize() { this = Normalize(this); }
-		public void Conjugate() { X = -X; Y = -Y; Z = -Z; }
 		public void Invert() { this = Invert(this); }
 		public static Quaternion Normalize(Quaternion q) { float l = q.Length(); return l == 0 ? q : new Quaternion(q.X / l, q.Y / l, q.Z / l, q.W / l); }
-		public static Quaternion Conjugate(Quaternion q) { q.Conjugate(); return q; }
 		public static Quaternion Invert(Quaternion q) { float l = q.LengthSquared(); return new Quaternion(-q.X / l, -q.Y / l, -q.Z / l, q.W / l); }
 		public static float Dot(Quaternion a, Quaternion b) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z + a.W * b.W; }
 		// As D3DXQuaternionMultiply: the rotation of a followed by that of b.
@@ -350,11 +329,6 @@ namespace SlimDX
 			Vector3 n = Vector3.Normalize(axis);
 			float s = (float)Math.Sin(angle / 2);
 			return new Quaternion(n * s, (float)Math.Cos(angle / 2));
-		}
-		public static Quaternion RotationYawPitchRoll(float yaw, float pitch, float roll)
-		{
-			double sy = Math.Sin(yaw / 2), cy = Math.Cos(yaw / 2), sp = Math.Sin(pitch / 2), cp = Math.Cos(pitch / 2), sr = Math.Sin(roll / 2), cr = Math.Cos(roll / 2);
-			return new Quaternion((float)(cy * sp * cr + sy * cp * sr), (float)(sy * cp * cr - cy * sp * sr), (float)(cy * cp * sr - sy * sp * cr), (float)(cy * cp * cr + sy * sp * sr));
 		}
 		public static Quaternion RotationMatrix(Matrix m)
 		{
@@ -376,19 +350,6 @@ namespace SlimDX
 			}
 			float s3 = (float)Math.Sqrt(1 + m.M33 - m.M11 - m.M22), h3 = 0.5f / s3;
 			return new Quaternion((m.M31 + m.M13) * h3, (m.M32 + m.M23) * h3, 0.5f * s3, (m.M12 - m.M21) * h3);
-		}
-		public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-		{
-			float d = Dot(a, b), sign = 1;
-			if (d < 0) { d = -d; sign = -1; }
-			float wa, wb;
-			if (d > 0.9999f) { wa = 1 - t; wb = t * sign; }
-			else
-			{
-				double th = Math.Acos(d), st = Math.Sin(th);
-				wa = (float)(Math.Sin((1 - t) * th) / st); wb = (float)(Math.Sin(t * th) / st) * sign;
-			}
-			return new Quaternion(a.X * wa + b.X * wb, a.Y * wa + b.Y * wb, a.Z * wa + b.Z * wb, a.W * wa + b.W * wb);
 		}
 		public static Quaternion operator *(Quaternion a, Quaternion b) { return Multiply(a, b); }
 		public static bool operator ==(Quaternion a, Quaternion b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W; }
@@ -416,7 +377,6 @@ namespace SlimDX
 		public static Plane Normalize(Plane p) { float l = p.Normal.Length(); return l == 0 ? p : new Plane(p.Normal / l, p.D / l); }
 		public static float Dot(Plane p, Vector4 v) { return Vector3.Dot(p.Normal, new Vector3(v.X, v.Y, v.Z)) + p.D * v.W; }
 		public static float DotCoordinate(Plane p, Vector3 v) { return Vector3.Dot(p.Normal, v) + p.D; }
-		public static float DotNormal(Plane p, Vector3 v) { return Vector3.Dot(p.Normal, v); }
 		// The plane that holds the points of p moved by m.
 		public static Plane Transform(Plane p, Matrix m)
 		{
@@ -437,7 +397,6 @@ namespace SlimDX
 			intersectPoint = start - dir * (DotCoordinate(p, start) / den);
 			return true;
 		}
-		public static bool Intersects(Plane p, Ray ray, out float distance) { return Ray.Intersects(ray, p, out distance); }
 		public static PlaneIntersectionType Intersects(Plane p, BoundingBox box)
 		{
 			Vector3 min, max;
@@ -547,13 +506,10 @@ namespace SlimDX
 			foreach (Vector3 p in points) { min = Vector3.Minimize(min, p); max = Vector3.Maximize(max, p); }
 			return new BoundingBox(min, max);
 		}
-		public static BoundingBox FromSphere(BoundingSphere s) { return new BoundingBox(s.Center - new Vector3(s.Radius), s.Center + new Vector3(s.Radius)); }
-		public static BoundingBox Merge(BoundingBox a, BoundingBox b) { return new BoundingBox(Vector3.Minimize(a.Minimum, b.Minimum), Vector3.Maximize(a.Maximum, b.Maximum)); }
 		public static bool Intersects(BoundingBox a, BoundingBox b)
 		{
 			return a.Maximum.X >= b.Minimum.X && a.Minimum.X <= b.Maximum.X && a.Maximum.Y >= b.Minimum.Y && a.Minimum.Y <= b.Maximum.Y && a.Maximum.Z >= b.Minimum.Z && a.Minimum.Z <= b.Maximum.Z;
 		}
-		public static bool Intersects(BoundingBox box, Ray ray, out float distance) { return Ray.Intersects(ray, box, out distance); }
 		public static ContainmentType Contains(BoundingBox box, Vector3 v)
 		{
 			return v.X >= box.Minimum.X && v.X <= box.Maximum.X && v.Y >= box.Minimum.Y && v.Y <= box.Maximum.Y && v.Z >= box.Minimum.Z && v.Z <= box.Maximum.Z
@@ -582,7 +538,6 @@ namespace SlimDX
 			foreach (Vector3 p in points) r = Math.Max(r, Vector3.Distance(c, p));
 			return new BoundingSphere(c, r);
 		}
-		public static BoundingSphere FromBox(BoundingBox b) { return new BoundingSphere((b.Minimum + b.Maximum) * 0.5f, Vector3.Distance(b.Minimum, b.Maximum) * 0.5f); }
 		public static BoundingSphere Merge(BoundingSphere a, BoundingSphere b)
 		{
 			Vector3 d = b.Center - a.Center;
@@ -592,9 +547,6 @@ namespace SlimDX
 			float r = (len + a.Radius + b.Radius) / 2;
 			return new BoundingSphere(a.Center + d * ((r - a.Radius) / len), r);
 		}
-		public static bool Intersects(BoundingSphere a, BoundingSphere b) { return Vector3.Distance(a.Center, b.Center) <= a.Radius + b.Radius; }
-		public static bool Intersects(BoundingSphere s, Ray ray, out float distance) { return Ray.Intersects(ray, s, out distance); }
-		public static ContainmentType Contains(BoundingSphere s, Vector3 v) { return Vector3.Distance(s.Center, v) <= s.Radius ? ContainmentType.Contains : ContainmentType.Disjoint; }
 		public static bool operator ==(BoundingSphere a, BoundingSphere b) { return a.Center == b.Center && a.Radius == b.Radius; }
 		public static bool operator !=(BoundingSphere a, BoundingSphere b) { return !(a == b); }
 		public bool Equals(BoundingSphere o) { return this == o; }
@@ -611,7 +563,6 @@ namespace SlimDX
 		public Color3(System.Drawing.Color c) : this(c.R / 255f, c.G / 255f, c.B / 255f) { }
 		public Color3(Vector3 v) : this(v.X, v.Y, v.Z) { }
 		public int ToArgb() { return new Color4(this).ToArgb(); }
-		public Vector3 ToVector3() { return new Vector3(Red, Green, Blue); }
 		public static bool operator ==(Color3 a, Color3 b) { return a.Red == b.Red && a.Green == b.Green && a.Blue == b.Blue; }
 		public static bool operator !=(Color3 a, Color3 b) { return !(a == b); }
 		public bool Equals(Color3 o) { return this == o; }
@@ -635,8 +586,6 @@ namespace SlimDX
 		static int Byte(float f) { return (int)(Math.Max(0, Math.Min(1, f)) * 255); }
 		public int ToArgb() { return (Byte(Alpha) << 24) | (Byte(Red) << 16) | (Byte(Green) << 8) | Byte(Blue); }
 		public System.Drawing.Color ToColor() { return System.Drawing.Color.FromArgb(ToArgb()); }
-		public Color3 ToColor3() { return new Color3(Red, Green, Blue); }
-		public Vector3 ToVector3() { return new Vector3(Red, Green, Blue); }
 		public Vector4 ToVector4() { return new Vector4(Red, Green, Blue, Alpha); }
 		public static Color4 operator *(Color4 a, float s) { return new Color4(a.Alpha * s, a.Red * s, a.Green * s, a.Blue * s); }
 		public static Color4 operator +(Color4 a, Color4 b) { return new Color4(a.Alpha + b.Alpha, a.Red + b.Red, a.Green + b.Green, a.Blue + b.Blue); }

@@ -10,7 +10,6 @@ namespace SlimDX
 	public static class Configuration
 	{
 		public static bool EnableObjectTracking { get; set; }
-		public static bool ThrowOnError { get; set; } = true;
 	}
 
 	// The live objects, kept while Configuration.EnableObjectTracking is on.
@@ -27,13 +26,9 @@ namespace SlimDX
 		protected ComObject() { ObjectTable.Add(this); }
 		public bool Disposed { get; private set; }
 		public virtual bool IsDefaultPool { get { return false; } }
-		public object Tag { get; set; }
-		public string DebugName { get; set; }
-		public event EventHandler<EventArgs> Disposing;
 		public void Dispose()
 		{
 			if (Disposed) return;
-			if (Disposing != null) Disposing(this, EventArgs.Empty);
 			Disposed = true;
 			ObjectTable.Remove(this);
 		}
@@ -43,9 +38,6 @@ namespace SlimDX
 	{
 		public Result(int code) { Code = code; }
 		public int Code { get; }
-		public bool IsSuccess { get { return Code >= 0; } }
-		public bool IsFailure { get { return Code < 0; } }
-		public static Result Last { get; internal set; }
 		public bool Equals(Result o) { return Code == o.Code; }
 		public override bool Equals(object o) { return o is Result && Equals((Result)o); }
 		public override int GetHashCode() { return Code; }
@@ -54,10 +46,7 @@ namespace SlimDX
 
 	public class SlimDXException : Exception
 	{
-		public SlimDXException() { }
 		public SlimDXException(string message) : base(message) { }
-		public SlimDXException(Result result) : base(result.ToString()) { ResultCode = result; }
-		public Result ResultCode { get; }
 	}
 
 	[Serializable, StructLayout(LayoutKind.Sequential)]
@@ -75,11 +64,6 @@ namespace SlimDX
 		long position;
 		readonly bool canRead, canWrite;
 
-		public DataStream(long sizeInBytes, bool canRead, bool canWrite)
-		{
-			buffer = new byte[sizeInBytes];
-			this.canRead = canRead; this.canWrite = canWrite;
-		}
 		public DataStream(Array userBuffer, bool canRead, bool canWrite)
 		{
 			int size = userBuffer.Length * Marshal.SizeOf(userBuffer.GetType().GetElementType());
@@ -95,7 +79,6 @@ namespace SlimDX
 		public override bool CanSeek { get { return true; } }
 		public override long Length { get { return buffer.Length; } }
 		public override long Position { get { return position; } set { Seek(value, SeekOrigin.Begin); } }
-		public long RemainingLength { get { return buffer.Length - position; } }
 		public override void Flush() { }
 		public override void SetLength(long value) { throw new NotSupportedException("DataStream objects cannot be resized."); }
 		public override long Seek(long offset, SeekOrigin origin)
@@ -120,18 +103,6 @@ namespace SlimDX
 			position += count;
 		}
 
-		public T Read<T>() where T : struct
-		{
-			T[] one = new T[1];
-			ReadRange(one, 0, 1);
-			return one[0];
-		}
-		public T[] ReadRange<T>(int count) where T : struct
-		{
-			T[] r = new T[count];
-			ReadRange(r, 0, count);
-			return r;
-		}
 		public int ReadRange<T>(T[] data, int offset, int count) where T : struct
 		{
 			if (!canRead) throw new NotSupportedException();
@@ -142,18 +113,6 @@ namespace SlimDX
 			finally { h.Free(); }
 			position += count * size;
 			return count;
-		}
-		public void Write<T>(T value) where T : struct { WriteRange(new[] { value }, 0, 1); }
-		public void WriteRange<T>(T[] data) where T : struct { WriteRange(data, 0, data.Length); }
-		public void WriteRange<T>(T[] data, int offset, int count) where T : struct
-		{
-			if (!canWrite) throw new NotSupportedException();
-			int size = Marshal.SizeOf(typeof(T));
-			if (position + count * size > buffer.Length) throw new EndOfStreamException();
-			GCHandle h = GCHandle.Alloc(data, GCHandleType.Pinned);
-			try { Marshal.Copy(h.AddrOfPinnedObject() + offset * size, buffer, (int)position, count * size); }
-			finally { h.Free(); }
-			position += count * size;
 		}
 		internal byte[] ToArray() { return (byte[])buffer.Clone(); }
 	}

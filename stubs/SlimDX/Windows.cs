@@ -1,12 +1,6 @@
-// Stand-in for SlimDX (managed DirectX), which does not run on Linux: SlimDX.Windows, whose window for rendering is a plain form here.
-using System.Drawing;
-using System.Windows.Forms;
-
+// Stand-in for SlimDX (managed DirectX), which does not run on Linux: the namespace SlimDX.Windows, which the project names in its usings and takes nothing from.
 namespace SlimDX.Windows
 {
-	public class RenderForm : Form
-	{
-		public RenderForm() : this("SlimDX") { }
-		public RenderForm(string text) { Text = text; ClientSize = new Size(800, 600); }
-	}
+	// Gives the namespace a type, so that it exists for the assemblies that name it.
+	static class NamespaceHolder { }
 }
