@@ -8,31 +8,21 @@ namespace CalbedexID.ClientLib
     {
         public string Auth { get; set; }
         public string Environment { get; set; }
-        public string UserServiceEndpoint { get; set; }
     }
 
     public static class UserLogin
     {
-        public static LoginInfo Current { get; private set; }
-
         public static LoginInfo LoginUser(string defaultUserServiceEndpoint, Func<object, string> environmentToUserServiceEndpoint, IntPtr owner)
         {
             var auth = System.Environment.GetEnvironmentVariable("CALBEDEXID_AUTH");
             if (string.IsNullOrEmpty(auth))
                 return null;
-            var environment = System.Environment.GetEnvironmentVariable("CALBEDEXID_ENVIRONMENT");
-            Current = new LoginInfo
-            {
-                Auth = auth,
-                Environment = environment,
-                UserServiceEndpoint = environmentToUserServiceEndpoint?.Invoke(environment) ?? defaultUserServiceEndpoint
-            };
-            return Current;
+            return new LoginInfo { Auth = auth, Environment = System.Environment.GetEnvironmentVariable("CALBEDEXID_ENVIRONMENT") };
         }
 
+        /// <summary>Nothing is kept between sign-ins: the next one reads the settings again.</summary>
         public static void Logout()
         {
-            Current = null;
         }
     }
 
@@ -54,7 +44,6 @@ namespace CalbedexID.ClientLib.UserService
     public class User
     {
         public string Guid { get; set; }
-        public string EMail { get; set; }
     }
 
     public class UserResponse
@@ -66,10 +55,7 @@ namespace CalbedexID.ClientLib.UserService
     {
         public BackendServiceClient(string serviceUrl)
         {
-            ServiceUrl = serviceUrl;
         }
-
-        public string ServiceUrl { get; }
 
         /// <summary>The user of a token: its e-mail part, and a guid derived from it.</summary>
         public UserResponse GetUserFromAuth(string auth)
@@ -78,7 +64,7 @@ namespace CalbedexID.ClientLib.UserService
             using (var md5 = System.Security.Cryptography.MD5.Create())
             {
                 var guid = new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(email)));
-                return new UserResponse { User = new User { Guid = guid.ToString(), EMail = email } };
+                return new UserResponse { User = new User { Guid = guid.ToString() } };
             }
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for Autodesk.Navisworks.Api.ComApi (ComApiBridge) and the COM objects it hands out: an item's path, its fragments,
-// their local-to-world matrix and their triangles, lines and points passed to an InwSimplePrimitivesCB, as the host does.
+// their local-to-world matrix and their triangles and points passed to an InwSimplePrimitivesCB, as the host does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -86,8 +86,6 @@ namespace Autodesk.Navisworks.Api.ComApi
                 var g = item.Geometry;
                 foreach (var t in g.Triangles)
                     cb.Triangle(new Vertex(t[0]), new Vertex(t[1]), new Vertex(t[2]));
-                foreach (var l in g.Lines)
-                    cb.Line(new Vertex(l[0]), new Vertex(l[1]));
                 foreach (var p in g.Points)
                     cb.Point(new Vertex(p));
             }

@@ -1,4 +1,4 @@
-// Stand-in for the Navisworks geometry types: an item's geometry (triangles, lines, points), its colour and transform, points and vectors.
+// Stand-in for the Navisworks geometry types: an item's geometry (triangles, points), its colour and transform, points and vectors.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,23 +23,21 @@ namespace Autodesk.Navisworks.Api
         public Transform3D ActiveTransform { get; set; } = Transform3D.Identity;
 
         internal List<Vertex[]> Triangles { get; } = new List<Vertex[]>();
-        internal List<Vertex[]> Lines { get; } = new List<Vertex[]>();
         internal List<Vertex> Points { get; } = new List<Vertex>();
 
         public void AddTriangle(Point3D a, Point3D b, Point3D c) => Triangles.Add(new[] { V(a, null), V(b, null), V(c, null) });
-        public void AddLine(Point3D a, Point3D b) => Lines.Add(new[] { V(a, null), V(b, null) });
         public void AddPoint(Point3D p, Color color = null) => Points.Add(V(p, color));
 
         static Vertex V(Point3D p, Color c) => new Vertex { Position = p, Color = c };
 
         public PrimitiveTypes PrimitiveTypes =>
-            (Triangles.Count > 0 ? PrimitiveTypes.Triangles : 0) | (Lines.Count > 0 ? PrimitiveTypes.Lines : 0) | (Points.Count > 0 ? PrimitiveTypes.Points : 0);
+            (Triangles.Count > 0 ? PrimitiveTypes.Triangles : 0) | (Points.Count > 0 ? PrimitiveTypes.Points : 0);
 
-        public int PrimitiveCount => Triangles.Count + Lines.Count + Points.Count;
+        public int PrimitiveCount => Triangles.Count + Points.Count;
         public int FragmentCount => PrimitiveCount > 0 ? 1 : 0;
 
         internal IEnumerable<Point3D> WorldPositions() =>
-            Triangles.SelectMany(t => t).Concat(Lines.SelectMany(l => l)).Concat(Points).Select(v => ActiveTransform.Apply(v.Position));
+            Triangles.SelectMany(t => t).Concat(Points).Select(v => ActiveTransform.Apply(v.Position));
     }
 
     public class Color

@@ -20,11 +20,9 @@ namespace Autodesk.Navisworks.Api.Plugins
         public PluginAttribute(string name, string developerId)
         {
             Name = name;
-            DeveloperId = developerId;
         }
 
         public string Name { get; }
-        public string DeveloperId { get; }
         public string DisplayName { get; set; }
         public string ToolTip { get; set; }
     }
@@ -38,7 +36,5 @@ namespace Autodesk.Navisworks.Api.Plugins
         }
 
         public AddInLocation Location { get; }
-        public string Icon { get; set; }
-        public string LargeIcon { get; set; }
     }
 }

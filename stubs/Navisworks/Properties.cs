@@ -85,16 +85,7 @@ namespace Autodesk.Navisworks.Api
 
         public static VariantData FromBoolean(bool value) => new VariantData(VariantDataType.Boolean, value);
         public static VariantData FromDisplayString(string value) => new VariantData(VariantDataType.DisplayString, value);
-        public static VariantData FromIdentifierString(string value) => new VariantData(VariantDataType.IdentifierString, value);
-        public static VariantData FromInt32(int value) => new VariantData(VariantDataType.Int32, value);
-        public static VariantData FromDouble(double value) => new VariantData(VariantDataType.Double, value);
         public static VariantData FromDoubleLength(double value) => new VariantData(VariantDataType.DoubleLength, value);
-        public static VariantData FromDoubleArea(double value) => new VariantData(VariantDataType.DoubleArea, value);
-        public static VariantData FromDoubleVolume(double value) => new VariantData(VariantDataType.DoubleVolume, value);
-        public static VariantData FromDoubleAngle(double value) => new VariantData(VariantDataType.DoubleAngle, value);
-        public static VariantData FromDateTime(DateTime value) => new VariantData(VariantDataType.DateTime, value);
-        public static VariantData FromNamedConstant(NamedConstant value) => new VariantData(VariantDataType.NamedConstant, value);
-        public static VariantData FromPoint3D(Point3D value) => new VariantData(VariantDataType.Point3D, value);
 
         T As<T>(params VariantDataType[] types)
         {
