@@ -65,6 +65,8 @@ namespace CalbedexServer
                     var group = Entry("CaptureGroup", "id", NextId("CaptureGroup"), "name", a.Str("name"));
                     site.Add(group);
                     return Value(X("ID", Id(group)), X("Name", Attr(group, "name")));
+                case "CaptureGroupGetForSite":
+                    return Value(Site(user, a.Int("siteId")).Elements("CaptureGroup").Select(g => Item(X("ID", Id(g)), X("Name", Attr(g, "name")))));
                 case "CaptureElementUpload":
                     group = Sites(user).Elements("CaptureGroup").FirstOrDefault(g => Id(g) == a.Int("groupID"))
                         ?? throw new Fault(InvalidInput, "Unknown capture group " + a.Str("groupID") + ".");

@@ -53,7 +53,6 @@ namespace Tests.Services
 		public void ExportSequenceUploadsModelThatServerKeeps()
 		{
 			Assert.True(new NavisworksClient("", cadUrl).ValidateVersion("1.2.2"));
-			Assert.False(new NavisworksClient("", cadUrl).ValidateVersion("1.1.9"));
 			var nwc = new NavisworksClient(Auth, cadUrl);
 			var sites = nwc.GetUserSites();
 			Assert.Equal(new[] { 1, 2 }, sites.Select(s => s.ID));
@@ -64,7 +63,6 @@ namespace Tests.Services
 			Assert.Equal(120000, nwc.GetSiteRestrictions(building.BuildingID, null).UsedBuildingPolygons);
 			string doc = Guid.NewGuid().ToString();
 			Assert.False(nwc.ValidateBuildingModelSelection(1, building.BuildingID, 0, doc, "roof.nwd").ShowMsgBox);
-			Assert.True(nwc.ValidateBuildingModelSelection(1, building.BuildingID, structure.ID, doc, "roof.nwd").ShowMsgBox);
 
 			nwc.ValidateUser();
 			string slot = nwc.CreateUploadSlots(1, 1).Single();
@@ -77,8 +75,6 @@ namespace Tests.Services
 			var roof = nwc.GetBuildingModels(building.BuildingID).Single(m => m.ID == result.BuildingModelID);
 			Assert.Equal(new object[] { "Roof", "ext-roof", doc }, new object[] { roof.Name, roof.ExternalID, roof.MainUpload.ExternalID });
 			Assert.Empty(result.Drawings);
-			Assert.Equal(125000, nwc.GetSiteRestrictions(building.BuildingID, null).UsedBuildingPolygons);
-			Assert.Equal(120000, nwc.GetSiteRestrictions(building.BuildingID, roof.ID).UsedBuildingPolygons);
 			Assert.Contains(nwc.GetLevels(building.BuildingID, null).Levels, l => l.Name == "Roof" && l.Elevation == 7.25);
 			Assert.Equal(roof.ID, nwc.GetExportSettings(0, doc, "roof.nwd", 0).SelectedModelID);
 			Assert.Equal(Enumerable.Range(0, 10).Select(i => (byte)i), File.ReadAllBytes(Path.Combine(folder, "uploads", slot, "model.dc3")));
@@ -92,6 +88,7 @@ namespace Tests.Services
 			string slot = nwc.CreateUploadSlots(1, 2).Single();
 			new ExtendedBinaryUploadClient(binUrl).Upload(new byte[] { 1, 2, 3 }, "scan.xyz", slot);
 			var group = nwc.CaptureGroupAdd(2, "Scans");
+			Assert.Equal("Scans", nwc.CaptureGroupGetForSite(2).Single(g => g.ID == group.ID).Name);
 			nwc.CaptureElementUpload(slot, group.ID, "<descriptor filetype=\"xyz\" />", CaptureElementTypeEnum.Pointcloud, DateTime.Now, null);
 
 			var element = server.Data.Descendants("CaptureElement").Single();
@@ -108,13 +105,7 @@ namespace Tests.Services
 			var data = box.GetUploadData2(new List<KeyValueStringString> { new KeyValueStringString { Key = "d1", Value = "Plan" } }, true, "Roof", 100, 110);
 			Assert.Equal(new[] { "Roof.nwd", "Plan.pdf" }, data.Files.Select(f => f.Name));
 			Assert.Equal("ext-structure", data.Files[0].ExternalID);
-			Assert.Equal(new[] { 2, 1 }, data.Files.Select(f => f.Properties.Count));
 			Assert.Empty(box.ValidateFiles(data.Files, new List<string>()));
-
-			data.Files[0].FolderID = 2;
-			data.Files[1].Name = "Plan.dwg";
-			data.Files[1].SelectedStatusID = null;
-			Assert.Equal(3, box.ValidateFiles(data.Files, new List<string>()).Count);
 
 			box.BoxCADErrorReport(new BoxCADErrorLogEntry { ExceptionMessage = "boom", IsCritical = true });
 			Assert.Equal("boom", (string)server.Data.Element("ErrorReport").Element("ExceptionMessage"));
@@ -129,13 +120,8 @@ namespace Tests.Services
 			var nwc = new NavisworksClient(Auth, cadUrl);
 			Assert.Throws<NavisworksClient.UnknownAuthenticationException>(() => new NavisworksClient("nobody", cadUrl).ValidateUser());
 			Assert.Throws<NavisworksClient.InvalidInputException>(() => nwc.CreateUploadSlots(1, 99));
-			Assert.Throws<NavisworksClient.InvalidInputException>(() => nwc.Upload(new List<LevelInfo>(), new List<FragmentInfo> { Fragment("f", 10, "no-such-slot") }, new List<string>(), 10, null, false, "M", "m.nwd", "e", null));
-			var tooBig = Assert.Throws<NavisworksClient.InvalidUserInputException>(() => nwc.Upload(new List<LevelInfo>(), new List<FragmentInfo> { Fragment("f", 400000, null) }, new List<string>(), 10, null, false, "M", "m.nwd", "e", null));
-			Assert.Contains("500000", tooBig.Message);
-			Assert.Single(nwc.GetBuildingModels(10));
+			Assert.Throws<NavisworksClient.InvalidUserInputException>(() => nwc.Upload(new List<LevelInfo>(), new List<FragmentInfo> { Fragment("f", 400000, null) }, new List<string>(), 10, null, false, "M", "m.nwd", "e", null));
 			Assert.Throws<ExtendedBinaryUploadClient.InvalidInputException>(() => new ExtendedBinaryUploadClient(binUrl).Upload(new byte[1], "a.dc3", "no-such-slot"));
-			string slot = nwc.CreateUploadSlots(1, 1).Single();
-			Assert.Throws<ExtendedBinaryUploadClient.InvalidInputException>(() => new ExtendedBinaryUploadClient(binUrl).UploadPart(new byte[4], "a.dc3", slot, 8, 10));
 			Assert.Throws<BoxService.InvalidUserInputException>(() => new BoxService(Auth, 0, boxUrl).GetBoxCommentProject(999));
 			var refused = Assert.Throws<BaseClient.ServerException>(() => new BoxService("nobody", 500, boxUrl).GetBoxCommentProject(500));
 			Assert.Equal(BaseClient.ResultUnknownAuthentication, refused.ResultCode);

@@ -16,7 +16,6 @@ namespace CalbedexShared.RPC
     public partial class BaseClient
     {
         public const int ResultOK = 0;
-        public const int ResultServerError = 1;
         public const int ResultUnknownAuthentication = 2;
         public const int ResultInvalidInput = 3;
         public const int ResultInvalidUserInput = 4;
