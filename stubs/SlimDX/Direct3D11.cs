@@ -1,4 +1,4 @@
-// Stand-in for SlimDX (managed DirectX), which does not run on Linux: SlimDX.Direct3D11, a device that takes the calls, keeps what is set on it and draws nothing.
+// Stand-in for SlimDX (managed DirectX), which does not run on Linux: SlimDX.Direct3D11, a device that takes the calls and draws nothing; resources and states keep their descriptions.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
