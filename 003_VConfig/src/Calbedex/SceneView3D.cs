@@ -310,7 +310,6 @@ namespace Calbedex
 				element.CreateInstance(ci);
 				UndoRedo.AddAndExecuteCommand(new CreateClass(scene, this, ci, scene.item_class, point));
 			}
-			scene.MarkSceneStructureChanged();
 			scene.selection.LazyCallWaitingEvents();
 		}
 

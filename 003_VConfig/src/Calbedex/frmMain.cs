@@ -99,9 +99,11 @@ namespace Calbedex
 			return dialog.ShowDialog(this) == DialogResult.OK ? dialog.FileName : null;
 		}
 
+		/// <summary>
+		/// The commands mark the scene's structure changed themselves; what the selection waits to tell is told now.
+		/// </summary>
 		void SceneEdited()
 		{
-			DB.CurrentScene.MarkSceneStructureChanged();
 			DB.CurrentScene.selection.LazyCallWaitingEvents();
 		}
 
