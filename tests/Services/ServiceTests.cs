@@ -109,7 +109,8 @@ namespace Tests.Services
 
 			box.BoxCADErrorReport(new BoxCADErrorLogEntry { ExceptionMessage = "boom", IsCritical = true });
 			Assert.Equal("boom", (string)server.Data.Element("ErrorReport").Element("ExceptionMessage"));
-			var initial = new BoxService(Auth, 0, boxUrl).GetBoxCommentInitialProjects("6f1c2a58-0d7e-4b43-9a4e-5c8f1d2b7a10");
+			var user = new CalbedexID.ClientLib.UserService.BackendServiceClient(null).GetUserFromAuth(Auth).User;
+			var initial = new BoxService(Auth, 0, boxUrl).GetBoxCommentInitialProjects(user.Guid);
 			Assert.Equal(new int?[] { 500, 11, 1 }, new[] { initial.ProjectID, initial.SiteRightID, initial.SiteID });
 			Assert.Equal("Harbour Office", box.GetBoxCommentProject(500).ProjectName);
 		}
