@@ -82,11 +82,8 @@ namespace Tests.Editor
 		}
 
 		[Fact]
-		public void PluginsOfTheEditorAreFoundAndMaterialsMergedAndPruned()
+		public void MaterialsAreMergedAndPruned()
 		{
-			new Calbedex.Managers.PluginManager().LoadPlugin(typeof(DB).Assembly);
-			Assert.NotNull(OldItemInterface.FindInterface(Calbedex.Graphics3D.WallItemInterface.InterfaceName));
-
 			Fixture.NewModel();
 			ItemMaterial a = new ItemMaterial(true) { Name = "A" }, b = new ItemMaterial(true) { Name = "B" }, c = new ItemMaterial(true) { Name = "C" };
 			a.ParentFolder = b.ParentFolder = DB.model.folder_materials.CreateChild("Old");

@@ -36,6 +36,7 @@ namespace Calbedex
 		{
 			DBGUI.devicecontrol.CreateControl();
 			ViewerCommon.Instance.ForceInit();
+			DB.plugin_manager.LoadPlugin(typeof(Program).Assembly);
 			DB.plugin_manager.LoadPlugins(delegate(string status) { Console.WriteLine("Loading " + status); });
 
 			frm.Initialize();

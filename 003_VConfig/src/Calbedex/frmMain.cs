@@ -44,7 +44,7 @@ namespace Calbedex
 			CreateMenu();
 
 			DB.NewModel += delegate { DBGUI.New(); };
-			DB.ModelReady += delegate { FillTree(); UpdateHeaderText(); };
+			DB.ModelReady += delegate { FillTree(); UpdateHeaderText(); DBGUI.control3d.RenderScript = DB.model.GetDefaultRenderScript(); };
 			DB.ModelSaved += delegate { UpdateHeaderText(); };
 			DB.scenemanager.SceneChanged += SceneChanged;
 		}
@@ -73,6 +73,7 @@ namespace Calbedex
 			Item(file, "Save Scene As...", delegate { DB.scenemanager.SaveCurrentAs(); });
 			Item(file, "Save Scene Pack...", delegate { string f = ChooseFile(new SaveFileDialog { Filter = "CalbedexConfig packed scenefile (*.dcz)|*.dcz" }); if (f != null) DB.scenemanager.SaveCurrentPack(f); });
 			Item(file, "Add Scene...", delegate { DB.scenemanager.AddScene(view.hit_point, false); });
+			Item(file, "Import...", delegate { VConfigData.Gui.SceneImport.ImportFile(view.hit_point); SceneEdited(); });
 
 			MenuItem edit = Item(DB.main_menu, "&Edit", null);
 			Item(edit, "&Undo", delegate { if (UndoRedo.CanUndo()) UndoRedo.Undo(); SceneEdited(); });

@@ -625,7 +625,7 @@ namespace VConfig.Data
 
 				foreach (string s in files_used)
 				{
-					oz.PutFile(s, "scene\\"+Path.GetFileName(s));
+					oz.PutFile(s, "scene/"+Path.GetFileName(s));
 					ProgressManager.StepProgress();
 
 				}
