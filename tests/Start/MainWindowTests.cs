@@ -60,14 +60,10 @@ namespace Tests.Start
 		public void MenuCommandsOpenEditUndoAndSaveAModel()
 		{
 			ScriptedMain frm = Started();
-			string dir = Path.Combine(Path.GetTempPath(), "vcs_" + Path.GetRandomFileName());
-			Directory.CreateDirectory(dir);
-			string small = Path.Combine(dir, "small.dcm"), other = Path.Combine(dir, "other.dcm");
 			Assert.Equal(new[] { "Classes", "Elements", "Materials", "Data Views", "Scenes", "View Points" }, frm.tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
 
 			// a small model: class Table holding the element Box
-			frm.files.Enqueue(small);
-			Click(frm, "&File", "&New...");
+			string small = NewModel(frm);
 			ItemElement box = new ItemElement(DB.model, "Box");
 			box.ParentFolder = DB.model.folder_elements;
 			box.scene_root = new InstanceBase();
@@ -76,8 +72,7 @@ namespace Tests.Start
 			box.CreateInstance(table).Name = "Top";
 			Click(frm, "&File", "&Save");
 
-			frm.files.Enqueue(other);
-			Click(frm, "&File", "&New...");
+			NewModel(frm);
 			Assert.Null(Node(frm.tree.Nodes[0].Nodes, "Table"));
 			frm.files.Enqueue(small);
 			Click(frm, "&File", "&Open...");
@@ -105,13 +100,14 @@ namespace Tests.Start
 			Assert.True(LoadSave.Load(small));
 			Assert.Equal(version + 1, DB.model.version);
 		}
-	
+
 		[Fact]
 		public void ImportedImagesAndSceneGraphsArePlacedAndOpenAgain()
 		{
 			ScriptedMain frm = Started();
 			string file = NewModel(frm);
-			string png = Path.Combine(Path.GetDirectoryName(file), "plan.png"), dc3 = Path.Combine(Path.GetDirectoryName(file), "parts.dc3");
+			string dir = Path.GetDirectoryName(file);
+			string png = Path.Combine(dir, "plan.png"), dc3 = Path.Combine(dir, "parts.dc3");
 			using (var bmp = new System.Drawing.Bitmap(4, 2))
 				bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
 			DC3File.SaveInstanceBase(dc3, Tests.Render.DC3FileTests.Scene());
