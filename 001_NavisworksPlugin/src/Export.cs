@@ -386,6 +386,7 @@ namespace NavisworksPlugin
             List<string> deletedDrawingExternalIDs = new List<string>();
 
             ExportStatus anymodelfailed = ExportStatus.SUCCESS;
+            bool anymodelsucceeded = false;
 
             Autodesk.Navisworks.Api.Progress progressBar = Autodesk.Navisworks.Api.Application.BeginProgress("Exporting to Calbedex");
 
@@ -579,6 +580,7 @@ namespace NavisworksPlugin
                                     fi[0].PayloadGuid = bindingBaseGuid;
                                 }
                                 nwc.Upload(modelFiles.Levels, fi, deletedDrawingExternalIDs, options.BuildingID, modelFiles.BuildingModelID, options.SurroundingsOnly, modelFiles.ModelName, modelFiles.DisplayName, modelFiles.ExportID, options.proxyUrl);
+                                es = ExportStatus.SUCCESS;
                                 break;
                             }
                             catch (ExtendedBinaryUploadClient.InvalidInputException e)
@@ -640,7 +642,7 @@ namespace NavisworksPlugin
                         if (es != ExportStatus.SUCCESS)
                         {
                             if (anymodelfailed == ExportStatus.SUCCESS)
-                                anymodelfailed = ExportStatus.FAILED;
+                                anymodelfailed = anymodelsucceeded ? ExportStatus.SOMEFAILED : ExportStatus.FAILED;
 
                             TxtDump.WriteLine("Model upload failed");
                             resultWindow.SetStatusList("Upload Failed for " + modelFiles.DisplayName, true);
@@ -650,6 +652,7 @@ namespace NavisworksPlugin
                             if (anymodelfailed == ExportStatus.FAILED)
                                 anymodelfailed = ExportStatus.SOMEFAILED;
 
+                            anymodelsucceeded = true;
                             TxtDump.WriteLine("Model upload complete");
                             resultWindow.SetStatusList("Upload Successful for " + modelFiles.DisplayName, false);
                         }
@@ -712,6 +715,7 @@ namespace NavisworksPlugin
 
             Autodesk.Navisworks.Api.Progress progressBar = Autodesk.Navisworks.Api.Application.BeginProgress("Exporting to Calbedex");
             ExportStatus anymodelfailed = ExportStatus.SUCCESS;
+            bool anymodelsucceeded = false;
 
             try
             {
@@ -803,6 +807,7 @@ namespace NavisworksPlugin
                                     Options.ExportCaptureGroup = nwc.CaptureGroupAdd(options.SiteID, Options.newCaptureGroupName);
                                 }
                                 nwc.CaptureElementUpload(bindingBaseSlotGuid, Options.ExportCaptureGroup.ID, metaInfo.ToString(), CaptureElementTypeEnum.Pointcloud, DateTime.Now, null);
+                                es = ExportStatus.SUCCESS;
                                 break;
                             }
                             catch (NavisworksClient.UnknownAuthenticationException e)
@@ -870,7 +875,7 @@ namespace NavisworksPlugin
                     if (es != ExportStatus.SUCCESS)
                     {
                         if (anymodelfailed == ExportStatus.SUCCESS)
-                            anymodelfailed = ExportStatus.FAILED;
+                            anymodelfailed = anymodelsucceeded ? ExportStatus.SOMEFAILED : ExportStatus.FAILED;
 
                         TxtDump.WriteLine("Point cloud upload failed");
                         resultWindow.SetStatusList("Upload Failed for " + modelFiles.DisplayName, true);
@@ -880,6 +885,7 @@ namespace NavisworksPlugin
                         if (anymodelfailed == ExportStatus.FAILED)
                             anymodelfailed = ExportStatus.SOMEFAILED;
 
+                        anymodelsucceeded = true;
                         TxtDump.WriteLine("Point cloud upload complete");
                         resultWindow.SetStatusList("Upload Successful for " + modelFiles.DisplayName, false);
                     }
