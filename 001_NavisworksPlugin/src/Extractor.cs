@@ -428,9 +428,15 @@ namespace NavisworksPlugin
                                     //With very many point cloud points, move them to a separate instance and start a new collector.
                                     if (mesh.vertices.Count > 50000000)
                                     {
-                                        convMesh.MeshInstances.Add(mesh.vertices.Count, new MeshInstances(mesh));
+                                        int chunkKey = mesh.vertices.Count;
+                                        while (convMesh.MeshInstances.ContainsKey(chunkKey) || chunkKey == mi.InstanceHashCode) chunkKey++;
+                                        convMesh.MeshInstances.Add(chunkKey, new MeshInstances(mesh));
                                         mesh = new MeshCollector();
                                         mesh.format = exportFormat;
+                                        mesh.IsSolid = geometry.IsSolid;
+                                        mesh.step = vertexResolution / documentScale;
+                                        mesh.invStep = 1.0D / (vertexResolution / documentScale);
+                                        mesh.documentScale = documentScale;
                                     }
                                 }
                             }
@@ -974,11 +980,10 @@ namespace NavisworksPlugin
                 {
                     InwOaPath path = ComApiBridge.ToInwOaPath(room);
 
-                    XElement z1 = new XElement("Triangles");
-
                     // Get the primitives triangulated
                     foreach (InwOaFragment3 cachedItem in path.Fragments())
                     {
+                        XElement z1 = new XElement("Triangles");
                         MeshCollector mesh = new MeshCollector();
 
                         mesh.step = vertexResolution / scale;
