@@ -58,10 +58,16 @@ namespace Calbedex.Shared.Xml
                 return Convert.FromBase64String(element.Value);
             if (typeof(IList).IsAssignableFrom(type))
             {
-                var list = (IList)Activator.CreateInstance(type);
-                var itemType = type.GetGenericArguments()[0];
+                var itemType = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+                var list = (IList)Activator.CreateInstance(type.IsArray ? typeof(List<>).MakeGenericType(itemType) : type);
                 foreach (var item in element.Elements(ItemName))
                     list.Add(Deserialize(itemType, item));
+                if (type.IsArray)
+                {
+                    var array = Array.CreateInstance(itemType, list.Count);
+                    list.CopyTo(array, 0);
+                    return array;
+                }
                 return list;
             }
             var value = Activator.CreateInstance(type);
