@@ -237,6 +237,7 @@ namespace NavisworksPlugin.Wizard
                     return ColumnCreatorHelper.TextPropertyColumn(column, propIndex);
                 case PropertyTypeEnum.Enum:
                     return ColumnCreatorHelper.EnumPropertyColumn(column, propIndex);
+                case PropertyTypeEnum.DateTime:
                 case PropertyTypeEnum.Date:
                     return ColumnCreatorHelper.DateDataGridColumnPropertyColumn(column, propIndex);
 
