@@ -759,7 +759,13 @@ namespace NavisworksPlugin.Wizard
                     models = null;
                 }
 
-                Options.LevelsAllowed = service.GetSiteRestrictions(building.BuildingID, null).LevelsAllowed;
+                try
+                {
+                    Options.LevelsAllowed = service.GetSiteRestrictions(building.BuildingID, null).LevelsAllowed;
+                }
+                catch (Exception e)
+                {
+                }
 
                 foreach (ModelMatch mm in ModelMatches)
                 {
@@ -813,7 +819,8 @@ namespace NavisworksPlugin.Wizard
                         else
                         {
                             fmodel.Enabled = true;
-                            mm.SelectedFile = filemodel;
+                            if (siteFileID != null || fmodel.Model == null)
+                                mm.SelectedFile = filemodel;
                         }
                     }
 
