@@ -81,8 +81,10 @@ namespace NavisworksPlugin.Wizard
                         foreach (ModelItem ancestor in modelItem.Ancestors)
                         {
                             selectedModel = Options.ExportModels.FirstOrDefault(models => models.FileName == ancestor.DisplayName);
+                            if (selectedModel != null) break;
                         }
                     }
+                    if (selectedModel == null) continue;
                     foreach (GridLevel gl in gs.Levels)
                     {
                         ViewModel.DialogLvData emp = new ViewModel.DialogLvData();
@@ -294,7 +296,16 @@ namespace NavisworksPlugin.Wizard
                 NextEnabled = false;
                 ViewLevel[] existingLevels = new ViewLevel[0];
 
-                LevelMapping mapping = Options.GetService().GetLevels(Options.BuildingID, null);
+                LevelMapping mapping;
+                try
+                {
+                    mapping = Options.GetService().GetLevels(Options.BuildingID, null);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                    return;
+                }
 
                 if (mapping.Levels != null && mapping.Levels.Count > 0)
                 {
@@ -428,7 +439,7 @@ namespace NavisworksPlugin.Wizard
 
         private void OnChecked(object sender, RoutedEventArgs e)
         {
-            ThreadPool.QueueUserWorkItem(Context.UpdateEditableLevels, ((System.Windows.Controls.CheckBox)sender).DataContext);
+            Dispatcher.BeginInvoke(new Action(() => Context.UpdateEditableLevels(((System.Windows.Controls.CheckBox)sender).DataContext)));
         }
 
         private ModelItemCollection GetModels()
