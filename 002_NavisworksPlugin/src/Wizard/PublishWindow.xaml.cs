@@ -191,9 +191,10 @@ namespace NavisworksPlugin.Wizard
 
         void OnCommitComplete() {
             int sel = SelectedIndex + 1;
-            while (Pages[sel].SkipPage)
+            while (sel < Pages.Length && Pages[sel].SkipPage)
                 sel++;
-            SelectedIndex = sel;
+            if (sel < Pages.Length)
+                SelectedIndex = sel;
             
             if (CommitComplete != null)
                 CommitComplete(null, null);
