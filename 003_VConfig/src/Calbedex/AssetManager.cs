@@ -466,7 +466,9 @@ namespace Calbedex
 				UpdateInternalAssetList(VConfig.Data.FileHandle.GetAssetDir());
 
 			InstanceBase root = GetAsset(name, true);
-			return sub_assets[GetAssetFileName(name) + "\\" + sub_name];
+			InstanceBase sub_root;
+			sub_assets.TryGetValue(GetAssetFileName(name) + "\\" + sub_name, out sub_root);
+			return sub_root;
 		}
 
 		public static List<string> GetAssetDependencies(string in_filename)
