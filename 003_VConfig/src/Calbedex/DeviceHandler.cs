@@ -90,13 +90,7 @@ namespace Calbedex
 			mouse_device = null;
 				
 			if (kbFound)
-			{
-				mouse_device = new Mouse(directinput);
-				Control c = DB.Current3dListener as Control;
-				if (c != null)
-					mouse_device.SetCooperativeLevel(c,  CooperativeLevel.Nonexclusive | CooperativeLevel.Background);
-				mouse_device.Acquire();
-			}
+				InitMouseDevice();
 		}
 
 		public static KeyboardState GetKeyboardState()
@@ -121,7 +115,7 @@ namespace Calbedex
 		{
 			if (mouse_device == null)
 			{
-				InitDevices();
+				InitMouseDevice();
 				if (mouse_device == null)
 					return new MouseState();
 			}
@@ -129,6 +123,23 @@ namespace Calbedex
 
 			MouseState state = mouse_device.GetCurrentState();
 			return state;
+		}
+
+		// Create only the mouse device, leaving the keyboard device untouched
+		private static void InitMouseDevice()
+		{
+			foreach (DeviceInstance device in directinput.GetDevices())
+			{
+				if (device.Type == SlimDX.DirectInput.DeviceType.Mouse)
+				{
+					mouse_device = new Mouse(directinput);
+					Control c = DB.Current3dListener as Control;
+					if (c != null)
+						mouse_device.SetCooperativeLevel(c,  CooperativeLevel.Nonexclusive | CooperativeLevel.Background);
+					mouse_device.Acquire();
+					return;
+				}
+			}
 		}
 
 		protected static double last_key_down_time = 0.0;
