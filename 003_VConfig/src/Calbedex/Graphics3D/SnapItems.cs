@@ -437,7 +437,7 @@ namespace Calbedex.Graphics3D
         {
             writer.WriteStartElement("CircleSnapItem");
             ToolsIO.WriteVector3(writer, "center_point", center_point);
-            writer.WriteAttributeString("radius", radius.ToString());
+            writer.WriteAttributeString("radius", radius.ToString(DB.nfi));
             ToolsIO.WriteVector3(writer, "normal", normal);
             writer.WriteEndElement();
         }
@@ -658,7 +658,7 @@ namespace Calbedex.Graphics3D
             ToolsIO.WriteVector3(writer, "center_point", center_point);
             ToolsIO.WriteVector3(writer, "start_point", start_point);
             ToolsIO.WriteVector3(writer, "normal", normal);
-            writer.WriteAttributeString("angle", angle.ToString());
+            writer.WriteAttributeString("angle", angle.ToString(DB.nfi));
             writer.WriteEndElement();
         }
 
