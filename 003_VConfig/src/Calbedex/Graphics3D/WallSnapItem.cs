@@ -62,7 +62,7 @@ namespace Calbedex.Graphics3D
             ToolsIO.WriteVector3(writer, "start_point", start_point);
             ToolsIO.WriteVector3(writer, "end_point", end_point);
 
-            writer.WriteString(((int)kind).ToString());
+            writer.WriteAttributeString("kind", ((int)kind).ToString());
             writer.WriteEndElement(); // LineSnapItem
         }
 
