@@ -51,6 +51,8 @@ namespace Calbedex
 			{
 				if (model_file == null)
 					model_file = Path.Combine(Path.Combine(Path.GetTempPath(), "CalbedexConfig_NewModel_" + DateTime.Now.Ticks), "NewModel.dcm");
+				else
+					model_file = Path.GetFullPath(model_file);
 				Directory.CreateDirectory(Path.GetDirectoryName(model_file));
 				LoadSave.NewModel(model_file);
 			}
