@@ -35,8 +35,6 @@ namespace Calbedex
         string _Text = "";
         public RootNode(string Text, int image_index, VConfig.Data.BaseSceneViewControl DefaultControl, ContextMenu Right_Click_Menu)
 		{
-			ClearSelection += RootNode_ClearSelection;
-
 			this.DefaultControl = DefaultControl;
 			this.Text = Text;            
 
@@ -137,6 +135,10 @@ namespace Calbedex
 				if (_Selected != value)
 				{
 					this._Selected = value;
+					if (value)
+						ClearSelection += RootNode_ClearSelection;
+					else
+						ClearSelection -= RootNode_ClearSelection;
 					OnSelectedChanged();
 				}
             }
@@ -162,6 +164,7 @@ namespace Calbedex
 				if (!node._Selected)
 				{
 					node._Selected = true;
+					ClearSelection += node.RootNode_ClearSelection;
 					node.OnSelectedChanged();
 				}
             }
@@ -172,6 +175,7 @@ namespace Calbedex
 			if (_Selected)
 			{
 				this._Selected = false;
+				ClearSelection -= RootNode_ClearSelection;
 				OnSelectedChanged();
 			}
 		}
