@@ -486,7 +486,7 @@ namespace Calbedex
             else
                 size_x = size_z * aspectratio;
 
-            projectionmatrix = Matrix.OrthoRH(size_z * 1.2f, size_x * 1.2f, 0f, 30f);
+            projectionmatrix = Matrix.OrthoRH(size_x * 1.2f, size_z * 1.2f, 0f, 30f);
         }
     }
 }
