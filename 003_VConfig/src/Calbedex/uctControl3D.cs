@@ -67,12 +67,14 @@ namespace Calbedex
 		public override void BeginRender()
 		{
 			base.BeginRender();
-			(listener3d as VConfig.Data.IRenderer).PreRender();
+			var device_impl = listener3d as VConfig.Data.IRenderer;
+			if (device_impl != null) device_impl.PreRender();
 		}
 		
 		public override void EndRender()
 		{
-			(listener3d as VConfig.Data.IRenderer).PostRender();
+			var device_impl = listener3d as VConfig.Data.IRenderer;
+			if (device_impl != null) device_impl.PostRender();
 			base.EndRender();
 		}
 	
