@@ -32,7 +32,7 @@ namespace VConfig.Data
 					base_time = last_elapsed = now;
 					return 0;
 				case DirectXTimer.Start:
-					if (stopped_at >= 0) base_time += now - stopped_at - advance;
+					if (stopped_at >= 0) { base_time += now - stopped_at - advance; last_elapsed = now; }
 					stopped_at = -1; advance = 0;
 					return 0;
 				case DirectXTimer.Stop:
