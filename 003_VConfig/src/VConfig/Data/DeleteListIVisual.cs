@@ -8,6 +8,7 @@ namespace VConfig.Data
         List<IVisual> visuals;
         List<ItemGroup> groups;
         Hashtable vars_to_remove;
+        bool deleted;
 
         public DeleteListIVisual(Scene scene, List<IVisual> visuals)
             : base(scene)
@@ -44,6 +45,9 @@ namespace VConfig.Data
 
         ~DeleteListIVisual()
         {
+            if (!deleted)
+                return;
+
             foreach (IVisual v in visuals)
             {
                 if (v is ClassInstance)
@@ -55,6 +59,8 @@ namespace VConfig.Data
 
         public override void Do()
         {
+            deleted = true;
+
             foreach (VarInstance vi in vars_to_remove.Keys)
             {
                 scene.item_class.RemoveVariable(vi);
@@ -75,6 +81,8 @@ namespace VConfig.Data
 
         public override void Undo()
         {
+            deleted = false;
+
             foreach (VarInstance vi in vars_to_remove.Keys)
             {
                 vi.ParentContainer = scene.item_class;
