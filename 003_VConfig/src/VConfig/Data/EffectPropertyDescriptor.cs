@@ -23,7 +23,7 @@ namespace VConfig.Data
 
             EffectVariable sv = p.GetAnnotationByName("UIName");
 
-            if (sv != null && sv.AsString() != null)
+            if (sv != null && sv.IsValid && sv.AsString() != null)
             {
                 description = sv.AsString().GetString();
             }
