@@ -717,6 +717,7 @@ namespace VConfig.Data
                                     error_details += stack.Pop() + "\n\n";
 
                                 Tools.CallError("Error executing function: \"" + p.Name + "\" on object: \"" + CI.Name + "\". Error details: " + error_details, 100, ErrorLevel.Exception, ex);
+                                break;
                             }
                         }
                         Calbedex.AssetManager.SetNameSpace("");
@@ -736,7 +737,7 @@ namespace VConfig.Data
             cp.Name = "Copy of " + Name;
 			cp.Description = Description;
 			cp.InheritGUI = InheritGUI;
-			cp.InheritParentRules = InheritParentRules;
+			cp._InheritParentRules = InheritParentRules;
 			cp.IsSystemClass = IsSystemClass;
 			cp.Parent = Parent;
             cp.Tag = Tag;
@@ -1018,8 +1019,13 @@ namespace VConfig.Data
 					else if(vr.Attributes["ItemClass"] != null || vr.Attributes["ItemClass_class_id"] != null)
 					{
                         ItemClass remote_item_class;
-                        Guid class_id = new Guid(vr.Attributes["ItemClass_class_id"].Value);
-                        remote_item_class = DB.model.GetClass(class_id);
+                        if (vr.Attributes["ItemClass_class_id"] != null)
+                        {
+                            Guid class_id = new Guid(vr.Attributes["ItemClass_class_id"].Value);
+                            remote_item_class = DB.model.GetClass(class_id);
+                        }
+                        else
+                            remote_item_class = DB.model.GetClass(vr.Attributes["ItemClass"].Value);
                         
 						if(remote_item_class != null)
 						{
