@@ -40,7 +40,7 @@ namespace VConfig.Data
 				}
 				else
 				{
-					string varname = name_value_pair.Substring(0,eq_idx);
+					string varname = name_value_pair.Substring(0,eq_idx).Trim();
 					string value   = name_value_pair.Substring(eq_idx+1);
 
 					// find the value in the class
