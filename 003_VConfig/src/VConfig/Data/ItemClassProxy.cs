@@ -286,7 +286,7 @@ namespace VConfig.Data
 				{
 					DB.main_control.Invoke(new CreateClassDelegate(this.CreateClass));
 					object retval = DB.main_control.Invoke( new LoadClassDelegate(ContainedClass.LoadFromFile), new object[] {DB.model.GetClassFullPath(Name)} );
-					m_classvalid= true;
+					m_classvalid= (retval is bool) && (bool)retval;
 				}
 				else
 				{
@@ -391,6 +391,7 @@ namespace VConfig.Data
 
 			// else we have to write it ourselves
 			ItemClass thisclass = GetClass();
+			if (thisclass == null) return;
 
 			writer.WriteStartElement("ProxyClass");
 
