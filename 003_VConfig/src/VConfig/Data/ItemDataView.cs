@@ -79,7 +79,7 @@ namespace VConfig.Data
 			}
 		}
 
-		private static ArrayList files = new ArrayList();
+		private ArrayList files = new ArrayList();
 		
 		public void InsertFile(string filename)
 		{
@@ -111,8 +111,6 @@ namespace VConfig.Data
 
 		public string[] GetFiles()
 		{
-			files.Clear();
-		
 			string[] sa = (string[])files.ToArray(typeof(string));
 
 			return sa;
