@@ -396,7 +396,8 @@ namespace VConfig.Data
 			}
 			LoadFile(node.Attributes["Filename"].Value, false, false);
 			Description=ToolsIO.GetValue(node,"Description");
-			ParentFolder = Tools.FindFolder(DB.model.folder_elements,new Guid(node.Attributes["ParentFolder"].Value));
+			if (node.Attributes["ParentFolder"].Value != "")
+				ParentFolder = Tools.FindFolder(DB.model.folder_elements,new Guid(node.Attributes["ParentFolder"].Value));
 
 			XmlNode scene_root_xml = node.SelectSingleNode("SceneGraph");
 			if (scene_root != null && scene_root_xml != null)
