@@ -547,7 +547,10 @@ namespace VConfig.Data
 
             Vector3 boxcenter = bbox.GetCenter();
             Vector3 viewdir = LookDir;
-            InterestPoint = boxcenter + viewdir * ((InterestPoint.Y - boxcenter.Y) / viewdir.Y); // LookAt pos on viewplane that goes through the BBOX
+            if (viewdir.Y != 0.0f)
+                InterestPoint = boxcenter + viewdir * ((InterestPoint.Y - boxcenter.Y) / viewdir.Y); // LookAt pos on viewplane that goes through the BBOX
+            else
+                InterestPoint = boxcenter; // horizontal view: look at the BBOX center
             CalcProjMatAndFrustum(view_aspectratio);
             Distance = bbox.GetRadius();
             float bb = Distance * 0.5f;
