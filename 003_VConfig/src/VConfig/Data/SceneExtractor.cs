@@ -28,6 +28,7 @@ namespace VConfig.Data
 				Directory.CreateDirectory( FileHandle.GetOutputDir() );
 
 			string data_xsl_path = FileHandle.GetOutputDir() + "data.xsl";
+			string scene_xml = GetSceneAsXML();
 
 			StreamWriter writer = new StreamWriter( path, false, Encoding.Unicode );
 
@@ -39,7 +40,7 @@ namespace VConfig.Data
 					StreamWriter data_writer = new StreamWriter( data_xsl_path );
 					data_writer.Write( xsl_code );
 					data_writer.Close();
-					writer.WriteLine( "<?xml-stylesheet type=\"text/xsl\" href=\"{0}\"?>", data_xsl_path );
+					scene_xml = scene_xml.Insert( scene_xml.IndexOf( "?>" ) + 2, Environment.NewLine + string.Format( "<?xml-stylesheet type=\"text/xsl\" href=\"{0}\"?>", data_xsl_path ) );
 				}
 				catch ( Exception e )
 				{
@@ -47,7 +48,7 @@ namespace VConfig.Data
 				}
 			}
 
-			writer.Write( GetSceneAsXML() );
+			writer.Write( scene_xml );
 			writer.Close();
 			return true;
 		}
