@@ -148,7 +148,7 @@ namespace VConfig.Data
 
             foreach (String file in Directory.GetFiles(old_path))
             {
-                File.Copy(file, Path.Combine(path, Path.GetFileName(file)));
+                File.Copy(file, Path.Combine(path, Path.GetFileName(file)), true);
             }
             if (old_is_temp_path)
             {
