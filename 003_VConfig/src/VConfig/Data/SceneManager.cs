@@ -508,11 +508,22 @@ namespace VConfig.Data
 		{
 			if (CurrentSceneFileName.EndsWith(".dcz"))
 			{
-				SaveCurrentPack(CurrentSceneFileName);
+				if (!SaveCurrentPack(CurrentSceneFileName))
+				{
+					return;
+				}
+			}
+			else if (CurrentSceneFileName.EndsWith(".dcs"))
+			{
+				BackupOldScene(CurrentSceneFileName);
+				DB.model.SaveCurrentSceneToFile(CurrentSceneFileName);
 			}
 			else
 			{
-				SaveCurrentAs();
+				if (!SaveCurrentAs())
+				{
+					return;
+				}
 			}
             SceneLastSavedXml[CurrentClassScene] = CurrentClassScene.GetXmlHash();
 		}
