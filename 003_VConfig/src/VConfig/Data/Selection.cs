@@ -101,7 +101,7 @@ namespace VConfig.Data
 		}
 		public void SelectList( List<IVisual> visuals )
 		{
-			selected.Clear();
+			Clear();
 			SelectListAdd( visuals );
 		}
 
