@@ -78,6 +78,9 @@ namespace VConfig.Data
             {
                 ItemClass sub_class = proxy.GetClass();
 
+                if (sub_class == null)
+                    continue;
+
                 List<ItemClass> sub_sub_parts = GetSubParts(sub_class);
 
                 foreach (ItemClass icl in sub_sub_parts)
