@@ -264,8 +264,7 @@ namespace VConfig.Data
         {
             try
             {
-                doc.SelectSingleNode(xpath);
-                return true;
+                return doc.SelectSingleNode(xpath) != null;
             }
             catch (System.Xml.XPath.XPathException e)
             {
