@@ -121,7 +121,8 @@ namespace VConfig.Data
 				PushCommand(command);
 				return;
 			} else {
-				macro.AddCommand(command);
+				if (DoCommand) macro.AddCommand(command);
+				else macro.AddCommand(command, false);
 			}
 		}
 		public static void Undo() {
