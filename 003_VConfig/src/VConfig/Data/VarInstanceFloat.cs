@@ -115,7 +115,7 @@ namespace VConfig.Data {
 
 		override public void Load(XmlNode node) {
 			if (node.Attributes["Value"] == null)
-				Value = float.Parse(node.InnerText);
+				Value = float.Parse(node.InnerText, DB.nfi);
 			else
 				Value = ToolsIO.GetDoubleValue(node, "Value");
             if (node.Attributes["PropertyGridDecimals"] != null) _PropertyGridDecimals = ToolsIO.GetIntValue(node, "PropertyGridDecimals");

@@ -160,8 +160,8 @@ namespace VConfig.Data
             }
             else
             {
-                X = float.Parse(node.SelectSingleNode("X").Attributes["Value"].Value);
-                Y = float.Parse(node.SelectSingleNode("Y").Attributes["Value"].Value);
+                X = float.Parse(node.SelectSingleNode("X").Attributes["Value"].Value, DB.nfi);
+                Y = float.Parse(node.SelectSingleNode("Y").Attributes["Value"].Value, DB.nfi);
             }
         }
     }
