@@ -141,7 +141,7 @@ namespace VConfig.Graphics3D.GeoTools
             Vector3 newx, newy;
             Vector3 newz = dir1;
 
-            if (dir1 == dir2)
+            if (dir1 == dir2 || Vector3.Cross(dir1, dir2) == Vector3.Zero)
             {
                 newy = new Vector3(0, 1, 0);
                 if (Math.Abs(Vector3.Dot(newy, newz)) > 0.8f) newy = new Vector3(1, 0, 0);
@@ -294,7 +294,7 @@ namespace VConfig.Graphics3D.GeoTools
             Vector3 dir2 = vn - v;
             dir1.Normalize();
             dir2.Normalize();
-            float angle = (float)Math.Acos(Vector3.Dot(dir1, dir2));
+            float angle = (float)Math.Acos(Math.Max(-1f, Math.Min(1f, Vector3.Dot(dir1, dir2))));
             int num = (int)Math.Floor(angle / (maxAngle*Math.PI / 180));
 
             //lets build a circular arc in the border!
