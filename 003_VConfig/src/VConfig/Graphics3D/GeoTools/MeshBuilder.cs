@@ -437,6 +437,7 @@ namespace VConfig.Graphics3D.GeoTools
                 vert.Z = vert.Z + (vert.Z > center.Z ? offset.Z : -offset.Z);
                 Vertices[i] = vert;
             }
+            SetDirty();
         }
 
 
