@@ -120,11 +120,12 @@ namespace VConfig.Graphics3D
                 if (material == null)
                     material = ItemMaterial.default_unselected;
 
-                if (is_transparent && (trans == TransparencySelect.OpaqueOnly) ||
-                    (!is_transparent) && (trans == TransparencySelect.TransparentOnly)) return;
-
-                DB.SceneRenderer.World = mat;
-                material.Draw(geometry.GetOrCreateGPUMesh(), DB.device.ImmediateContext, null);
+                if (!(is_transparent && (trans == TransparencySelect.OpaqueOnly) ||
+                    (!is_transparent) && (trans == TransparencySelect.TransparentOnly)))
+                {
+                    DB.SceneRenderer.World = mat;
+                    material.Draw(geometry.GetOrCreateGPUMesh(), DB.device.ImmediateContext, null);
+                }
             }
 
             foreach (InstanceBase vc in this.Children)
