@@ -409,13 +409,11 @@ namespace VConfig.Graphics3D
 
                 if (tex_vertices != null)
                 {
-                    if (tex_coord_index != null || tex_vertices.Length != vertices.Length)
-                        cpu.TCoords1 = new SlimDX.Vector2[count];
+                    cpu.TCoords1 = new SlimDX.Vector2[count];
                 }
                 if (tex_vertices2 != null)
                 {
-                    if (tex_coord_index != null || tex_vertices2.Length != vertices.Length)
-                        cpu.TCoords2 = new SlimDX.Vector2[count];
+                    cpu.TCoords2 = new SlimDX.Vector2[count];
                 }
 
                 if (cpu.TCoords1 != null)
