@@ -314,7 +314,7 @@ namespace VConfigData.DXUtils
                 ShaderSignature signature = sig_default;
                 if (Material != null)
                 {                    
-                    var_worldview.SetMatrix(wvp);
+                    var_worldview.SetMatrix(VConfig.Data.DB.SceneRenderer.World * VConfig.Data.DB.SceneRenderer.View);
                     var a = Material.Ambient.ToVector4();
                     var emissive = Material.Emissive.ToVector4();
                     a.X += emissive.X;
