@@ -203,7 +203,7 @@ namespace VConfigData.DXUtils
 
         public void AddVertexBuffer(Vector4[] data, string semantic)
         {
-            Elements.Add(new SlimDX.Direct3D11.InputElement(semantic, 0, Format.R32G32_Float, Streams.Count));
+            Elements.Add(new SlimDX.Direct3D11.InputElement(semantic, 0, Format.R32G32B32A32_Float, Streams.Count));
             this.AddVertexBuffer<Vector4>(data, 16);
         }
 
@@ -217,7 +217,7 @@ namespace VConfigData.DXUtils
                 IndexBuffer = new Buffer(VConfig.Data.DB.device, ds, data.Length * srcstride, ResourceUsage.Default, BindFlags.IndexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, stride);
                 GC.AddMemoryPressure(IndexBuffer.Description.SizeInBytes);
             }
-            facecount = data.Length / 3;
+            facecount = data.Length * srcstride / stride / 3;
             IndexFormat = (stride == 2) ? Format.R16_UInt : Format.R32_UInt;
             DisposeLayouts();
         }
