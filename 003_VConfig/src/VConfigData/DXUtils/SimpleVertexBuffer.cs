@@ -179,7 +179,7 @@ namespace VConfigData.DXUtils
                     CBuffer = GetVertexBuffer(Colors.ToArray(), 4);
                 }
                 LastColorCount = Colors.Count;
-                lilelements.Add(new InputElement("COLOR", 0, Format.R8G8B8A8_UNorm, vbs.Count));
+                lilelements.Add(new InputElement("COLOR", 0, Format.B8G8R8A8_UNorm, vbs.Count));
                 vbs.Add(new VertexBufferBinding(CBuffer, 1 * 4, 0));
             }
             var lillayout = new InputLayout(VConfig.Data.DB.device, lilelements.ToArray(), signature);
