@@ -58,6 +58,7 @@ namespace VConfigData.DXUtils
                 // get info about base element:
                 var baseimginfo=ImageInformation.FromMemory(pnggrps[0]);
                 int fulltexwidth = baseimginfo.Value.Width, fulltexheight = baseimginfo.Value.Height;
+                ret._width = fulltexwidth; ret._height = fulltexheight;
 
                 // create a 2d-texture:
                 ret.texture = new SlimDX.Direct3D11.Texture2D(VConfig.Data.DB.device,
