@@ -131,7 +131,7 @@ namespace VConfigData.FileFormats
 				foreach (string file in Directory.GetFiles(basepath, "*", SearchOption.AllDirectories))
 				{
 					string filename = Path.GetFullPath(file);
-					string entry_name = filename.Replace(basepath + "\\", "");
+					string entry_name = filename.Replace(basepath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, "");
 					zip.PutFile(filename, entry_name);
 				}
 			}
@@ -194,7 +194,7 @@ namespace VConfigData.FileFormats
 				{
 					using (GZipStream gs = new GZipStream(memoryStream, CompressionMode.Decompress, true))
 					{
-						using (StreamReader reader = new StreamReader(gs, true))
+						using (StreamReader reader = new StreamReader(gs, Encoding.Default, true))
 						{
 							return reader.ReadToEnd();
 						}
