@@ -158,7 +158,7 @@ namespace VConfigData.FileFormats
 
 					foreach (var submesh in submeshes)
 					{
-						submesh.Value.BoundingSphere = boundingSphere.Value;
+						if (boundingSphere.HasValue) submesh.Value.BoundingSphere = boundingSphere.Value;
 						var vimaterial = new VarInstanceMaterial();
 						var renderNodelet = new RenderNode()
 						{
@@ -248,7 +248,7 @@ namespace VConfigData.FileFormats
 				{
 					var data = normcoordSet.ReadShortIndices(binaries);
 					renderNode.Mesh.AddVertexBuffer(data, "PACKEDPOSITIONNORMAL", SlimDX.DXGI.Format.R16G16B16A16_SInt);
-					renderNode.Mesh.BoundingSphere = boundingSphere.Value;
+					if (boundingSphere.HasValue) renderNode.Mesh.BoundingSphere = boundingSphere.Value;
 					renderNode.MeshLocalBoundingBox = meshLocalBoundingBox;
 					renderNode.Normalization = RenderNode.CoordinateNormalization.BOUNDINGSPHERERADIUS;
 				}
