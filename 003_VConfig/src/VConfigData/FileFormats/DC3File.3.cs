@@ -146,8 +146,7 @@ namespace VConfigData.FileFormats
                     }
                     if ((flags & LoadFlags.LOADIDSASNORMALS) > 0 || (flags & LoadFlags.LOADIDSASTEXCOORDS) > 0)
                     {
-                        var polyids2 = DataSet.Get(geo_node, "PolygonIds").ReadIndices(binaries);
-                        for (int i = 0; i < polyids2.Length; ++i) { polyids2[i] += id_offset; }
+                        var polyids2 = node.geometry.faceids;
                         ExplodeGeometry(node.geometry);
                         if ((flags & LoadFlags.LOADIDSASNORMALS) > 0)
                         {
