@@ -84,6 +84,7 @@ namespace VConfigData.FileFormats
 
 				var oidvert = vertexIndicesGroup.Select((value, index) => new { value, index }).ToDictionary(pair => pair.value, pair => pair.index);
 				var ourPolys = pp_p_grouping.Where(group => group.Key == vertexIndicesGroup.Key).FirstOrDefault();
+				if (ourPolys == null) continue; //vertices of this material carry no triangle
 
 				ushort[] t_indexBuffer = new ushort[3 * ourPolys.Count()];
 				int t_indexPos = 0;

@@ -53,6 +53,7 @@ namespace VConfigData.FileFormats
                 //Create lookups to grab primitives and vertex data			                
                 var oidvert = vertexIndicesGroup.ToArray().Select((value, index) => new { value, index }).ToDictionary(pair => pair.value, pair => pair.index);
                 var ourPolys = pp_p_grouping.Where(group => group.Key == vertexIndicesGroup.Key).FirstOrDefault();
+                if (ourPolys == null) continue; //vertices of this material carry no triangle
 
                 var triangleIndices = new List<int>(); //flat tri indices
                 foreach (int i in ourPolys) { for (int j = 0; j < 3; j++) { triangleIndices.Add(oidvert[attributedPrimitives[3 * i + j]]); } }
