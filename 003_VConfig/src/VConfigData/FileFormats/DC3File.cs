@@ -292,6 +292,10 @@ namespace VConfigData.FileFormats
 			if (!geoIsShort) GC.Collect();    //Dirty hack to get rid of old memorystreams
 
 			xw.WriteStartElement("Geometry");
+			if (geo.creaseAngle != ItemGeometry.DefaultCreaseAngle)
+			{
+				xw.WriteAttributeString("creaseangle", geo.creaseAngle.ToString());
+			}
             //Write the texture coordinate indices
 			if (!geo.DXReadyMesh)
 			{
@@ -303,11 +307,6 @@ namespace VConfigData.FileFormats
 				}
 			}
 			else xw.WriteAttributeString("dxready", geo.DXReadyMesh.ToString());
-
-			if (geo.creaseAngle != ItemGeometry.DefaultCreaseAngle)
-			{
-				xw.WriteAttributeString("creaseangle", geo.creaseAngle.ToString());
-			}
 
 			//Write the triangle indices
 			xw.WriteStartElement("TriangleIndices");
@@ -1196,7 +1195,7 @@ namespace VConfigData.FileFormats
 						br.ReadInt32(); br.ReadInt16(); //Skip the position
 						int packedNormal = br.ReadInt16();
                         Vector3 resultI = new Vector3((packedNormal&0x7F) / 64.0f - 1, ((packedNormal >> 7) & 0x7F) / 64.0f - 1, 0);
-                        resultI.Z = 1.0f - (float)Math.Sqrt(resultI.X * resultI.X + resultI.Y * resultI.Y);
+                        resultI.Z = (float)Math.Sqrt(Math.Max(0.0f, 1.0f - (resultI.X * resultI.X + resultI.Y * resultI.Y)));
                         if ((packedNormal & 0x4000) > 0) resultI.Z = -resultI.Z;
                         result[i] = resultI;
 					}
@@ -1301,6 +1300,13 @@ namespace VConfigData.FileFormats
                             var boundingSphere = new BoundingSphere(
                                 ToolsIO.GetVector3(geo_node, "boundingcenter"),
                                 ToolsIO.GetFloatValue(geo_node, "boundingradius"));
+                            if (ToolsIO.GetIntValue(shapeelement.OwnerDocument.SelectSingleNode("Scene"), "version") == 2)
+                            {
+                                Vector3 bbmin = ToolsIO.GetVector3(geo_node, "bbmin");
+                                Vector3 bbmax = ToolsIO.GetVector3(geo_node, "bbmax");
+                                Vector3 extent = bbmax - bbmin;
+                                boundingSphere = new BoundingSphere((bbmax + bbmin) * 0.5f, Math.Max(extent.X, Math.Max(extent.Y, extent.Z)) * 0.5f);
+                            }
                             for (int i = 0; i < coorddata.Length; ++i)
                             {
                                 coorddata[i] = Vector3.TransformCoordinate(coorddata[i] * boundingSphere.Radius + boundingSphere.Center, parent);
