@@ -144,6 +144,11 @@ namespace VConfigData.FileFormats
                 this.point0 = ToolsIO.GetVector3(node, "Point0");
                 this.point1 = ToolsIO.GetVector3(node, "Point1");
             }
+            public override void Transform(Matrix transformation)
+            {
+                point0 = Vector3.TransformCoordinate(point0, transformation);
+                point1 = Vector3.TransformCoordinate(point1, transformation);
+            }
         }
         public class Arc : RFANode
         {
@@ -181,6 +186,12 @@ namespace VConfigData.FileFormats
                     point1 = center + (float)radius * new Vector3((float)Math.Cos(param1), (float)Math.Sin(param1), 0);
                     arcpoint = center + (float)radius * new Vector3((float)Math.Cos((param0 + param1) / 2), (float)Math.Sin((param0 + param1) / 2), 0);
                 }
+            }
+            public override void Transform(Matrix transformation)
+            {
+                point0 = Vector3.TransformCoordinate(point0, transformation);
+                point1 = Vector3.TransformCoordinate(point1, transformation);
+                arcpoint = Vector3.TransformCoordinate(arcpoint, transformation);
             }
         }
 
