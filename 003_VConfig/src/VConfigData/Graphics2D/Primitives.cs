@@ -134,6 +134,8 @@ namespace VConfigData.Graphics2D
 			double sin_a = Math.Sin(majorangle);
 			double st = startangle;
 			double en = endangle;
+			if (st >= en)
+				en += Math.PI*2;
 			int sweep = (st>=en) ? 0 : 1;
 			int large = (Math.Abs(en-st)>Math.PI) ? 1 : 0;
 
@@ -218,7 +220,7 @@ namespace VConfigData.Graphics2D
 			writer.WriteAttributeString("font-size", (scale*1000.0).ToString("0.##", DB.nfi));
 			writer.WriteAttributeString("fill", "#"+rgb.ToString("x"));
 			if (rot != 0)
-				writer.WriteAttributeString("rotate", ((rot*180f)/Math.PI).ToString(DB.nfi));
+				writer.WriteAttributeString("transform", "rotate(" + ((rot*180f)/Math.PI).ToString(DB.nfi) + " " + SvgString(pos.X) + " " + SvgString(pos.Y) + ")");
 			writer.WriteString(text);
 			writer.WriteEndElement();
 		}
