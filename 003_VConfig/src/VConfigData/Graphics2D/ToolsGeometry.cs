@@ -30,7 +30,7 @@ namespace VConfigData.Graphics2D
             Point2D line_normal = new Point2D(v.Y, -v.X);
             line_normal.Normalize();
 
-            return Point2D.Dot(w, line_normal);
+            return Math.Abs(Point2D.Dot(w, line_normal));
         }
         public static Point2D Point2Line(Point2D l0, Point2D l1, Point2D p)
         {
