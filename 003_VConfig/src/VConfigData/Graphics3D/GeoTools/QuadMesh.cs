@@ -201,6 +201,7 @@ namespace VConfigData.Graphics3D.GeoTools
         public void MoveVertexTo(int index, Double3 pos)
         {
             _vertices[index] = pos;
+            _aabb = null;
         }
 
         public void Translate(Double3 translation)
