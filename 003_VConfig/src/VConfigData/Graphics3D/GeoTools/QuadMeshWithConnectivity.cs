@@ -67,6 +67,7 @@ namespace VConfigData.Graphics3D.GeoTools
 
         public QuadMeshWithConnectivity(Connectivity connectivity, FaceAdjacencyDefinition faceAdjacencyDefinition, bool allowDuplicatedVertices, bool allowDegenerateFaces)
         {
+            Scale = 1d;
             ComputedAdjacencyInformation = connectivity;
             ComputedFaceAdjacency = faceAdjacencyDefinition;
             AllowDuplicatedVertices = allowDuplicatedVertices;
@@ -508,7 +509,11 @@ namespace VConfigData.Graphics3D.GeoTools
                 HashSet<int> adjacentStrips = new HashSet<int>();
                 foreach (var faceId in adjacentFaces)
                 {
-                    adjacentStrips.Add(faceIdToStripId[faceId]);
+                    int adjacentStripId;
+                    if (faceIdToStripId.TryGetValue(faceId, out adjacentStripId))
+                    {
+                        adjacentStrips.Add(adjacentStripId);
+                    }
                 }
                 stripToConnectedStripIds.Add(i, adjacentStrips);
             }
