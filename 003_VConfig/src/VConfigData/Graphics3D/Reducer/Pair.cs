@@ -131,7 +131,7 @@ namespace VConfigData.Graphics3D.Reducer {
                                     }
                                 }
                             }
-                            if (((Edge)base_pair).Triangles.Count == 0)
+                            if (base_pair is Edge && ((Edge)base_pair).Triangles.Count == 0)
                             {
                                 base_pair.dead = true;
                             }
