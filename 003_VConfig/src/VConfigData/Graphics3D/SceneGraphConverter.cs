@@ -507,7 +507,7 @@ namespace VConfigData.Graphics3D
 
             if (works.Count > 0)
             {
-                output = conv.Convert(InstanceBase.TransparencySelect.All, works, true);                
+                output = conv.Convert(InstanceBase.TransparencySelect.All, works, false);                
             }
             else output = null;
 
