@@ -109,7 +109,7 @@ namespace VConfigData.Graphics2D
 			if (!System.IO.File.Exists(filename))
 				throw new Exception("File does not exist: " + filename);
 			
-			string extension = System.IO.Path.GetExtension(filename).ToLower().Substring(1);
+			string extension = System.IO.Path.GetExtension(filename).ToLower().TrimStart('.');
 
 			foreach(PluginGeometry2DLoader loader in DB.plugin_manager.plugin_loaders2d)
 			{

@@ -75,7 +75,7 @@ namespace VConfigData.Gui
 
         public static bool ImportFile(string filename, Vector3 position, ref string instancename)         //use sceneimporters here
         {
-            string extension = System.IO.Path.GetExtension(filename).Substring(1).ToLower();
+            string extension = System.IO.Path.GetExtension(filename).TrimStart('.').ToLower();
             int idx = extension.IndexOf('?');
             if (idx > 0)
                 extension = extension.Substring(0, idx);
