@@ -194,6 +194,7 @@ namespace VConfigData.Importers
             if (Lit.Value)
             {
                 material.Diffuse = material.Ambient = (is_selected ? new Color4(0.8f, 0f, 0f) : new Color4(0x888888)).ToColor();
+                material.Emission = Color.Black;
             }
             else
             {
