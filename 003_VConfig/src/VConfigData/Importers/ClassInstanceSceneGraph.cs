@@ -25,7 +25,7 @@ namespace VConfigData.Importers
             PolyCount = (VarInstanceInt)Tools.FindVarInstance(Variables, "PolyCount");
             UseSnapFile.ValueChanged += new EventHandler(UseSnapFile_ValueChanged);
             Material.ValueChanged += new EventHandler(Material_ValueChanged);
-            MaterialTransparent.ValueChanged += new EventHandler(Material_ValueChanged);
+            if (MaterialTransparent != null) MaterialTransparent.ValueChanged += new EventHandler(Material_ValueChanged);
 
             string materials = "";
             foreach (string name in DB.model.GetMaterialNames())
@@ -205,6 +205,7 @@ namespace VConfigData.Importers
 
         private int CollectPolyCount(InstanceBase node)
         {
+            if (node == null) return 0;
             int cnt = 0;
             if (node is InstanceNode)
             {
@@ -340,7 +341,7 @@ namespace VConfigData.Importers
 
         public void Draw(bool is_selected, Calbedex.ViewFrustum vf)
         {
-            if ((!(instance_base is InstanceNode)) && (instance_base.Children.Count == 0))
+            if (instance_base == null || ((!(instance_base is InstanceNode)) && (instance_base.Children.Count == 0)))
             {
                 return;         // no mesh loaded yet (or failed?)
             }
