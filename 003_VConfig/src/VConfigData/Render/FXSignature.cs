@@ -83,7 +83,7 @@ namespace VConfigData.Render
 				    stb.Append(usedsemantics[i]);
 				    stb.Append(",");
 				}
-				stb.Append(usedsemantics[usedsemantics.Count - 1]);
+				if (usedsemantics.Count > 0) stb.Append(usedsemantics[usedsemantics.Count - 1]);
 
 				this.Semantics = stb.ToString();
 			}
