@@ -115,6 +115,7 @@ namespace VConfigData.Render
 
         public void PushWorld(Matrix mat)
         {
+            worlddirty = true;
             worldstack.Add(mat);
         }
         public void PushWorld()
@@ -123,6 +124,7 @@ namespace VConfigData.Render
         }
         public void PopWorld()
         {
+            worlddirty = true;
             if (worldstack.Count > 0)
                 worldstack.RemoveAt(worldstack.Count - 1);
         }
