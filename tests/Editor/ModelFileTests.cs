@@ -83,5 +83,15 @@ namespace Tests.Editor
 			Assert.Equal("ArmChair", ici.ICP.Name);
 			Assert.NotNull(DB.CurrentScene);
 		}
+
+		[Fact]
+		public void AnElementOutsideAnyFolderOpensAgain()
+		{
+			string file = Fixture.NewModel();
+			new ItemElement(DB.model, "Loose");
+			LoadSave.Save();
+			Assert.True(LoadSave.Load(file));
+			Assert.NotNull(DB.model.GetElement("Loose"));
+		}
 	}
 }

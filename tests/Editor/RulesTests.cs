@@ -24,8 +24,41 @@ namespace Tests.Editor
 		public override void Save(XmlWriter w, ItemClass c, System.Guid f) { }
 	}
 
+	/// <summary>A class plug-in whose rule fails each time it runs.</summary>
+	public class FailingPlugin : CountingPlugin
+	{
+		public int Runs;
+		public override bool VariablesUpdated(ClassInstance o, ItemClass c, System.Guid f, Scene s) { Runs++; throw new System.InvalidOperationException("rule failed"); }
+		public override string GetName() { return "Failing"; }
+	}
+
 	public class RulesTests
 	{
+		[Fact]
+		public void AFailingRuleRunsOnceAndACopiedClassInheritsItsParentRulesOnce()
+		{
+			FailingPlugin plugin = new FailingPlugin();
+			DB.plugin_manager.class_plugins.Add(plugin);
+			try
+			{
+				SceneEditingTests.TableModel();
+				ItemClass table = DB.model.GetClass("Table");
+				table.Functions.Add(new FuncSpec("Failing", table));
+				ClassInstance ci = table.CreateInstance();
+				ci.ParentContainer = DB.CurrentScene.item_class;
+				plugin.Runs = 0;
+				table.ExecuteFunctions(ci, DB.CurrentScene);
+				Assert.Equal(1, plugin.Runs);
+
+				table.InheritParentRules = true;
+				Assert.Single(table.Copy().Functions, f => f.IsParentPlaceHolder);
+			}
+			finally
+			{
+				DB.plugin_manager.class_plugins.Remove(plugin);
+			}
+		}
+
 		[Fact]
 		public void ClassPluginsAreClearedAndPrepared()
 		{

@@ -105,6 +105,22 @@ namespace Tests.Editor
 		}
 
 		[Fact]
+		public void UndoingAPlacementTellsTheViewsThatNothingIsSelected()
+		{
+			ItemClassInitializer table = TableModel();
+			Scene scene = DB.CurrentScene;
+			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, new Calbedex.SceneView3D(null), table, scene.item_class, new Vector3(0, 0, 0)));
+			scene.selection.LazyCallWaitingEvents();
+			Assert.Equal(1, scene.selection.Count);
+			int changes = 0;
+			scene.selection.SelectionChanged += delegate { changes++; };
+			UndoRedo.Undo();
+			scene.selection.LazyCallWaitingEvents();
+			Assert.Equal(0, scene.selection.Count);
+			Assert.Equal(1, changes);
+		}
+
+		[Fact]
 		public void TransactionRollsBackAndCommits()
 		{
 			ItemClassInitializer table = TableModel();

@@ -1,6 +1,10 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Xml;
+using Calbedex.Graphics3D;
 using SlimDX;
 using VConfig.Data;
 using VConfig.Graphics3D;
@@ -98,6 +102,54 @@ namespace Tests.Editor
 			Assert.True(DB.scenemanager.PlaceScene(dcs, new Vector3(10, 0, 0), false), "place");
 			Assert.Equal(4, DB.CurrentScene.GetVarInstances().Count);	// the scene's visual instance is placed
 			Assert.Equal(10f, DB.CurrentScene.selection.GetCurrent().GetPosition().X);
+		}
+
+		[Fact]
+		public void ASceneIsSavedOverTheFilesOfAnEarlierSceneOfItsName()
+		{
+			SceneEditingTests.TableModel();
+			ItemClassInitializer marker = new ItemClassInitializer(MarkerClass.Create().HolderProxy, "", "");
+			Scene scene = DB.CurrentScene;
+			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, new Calbedex.SceneView3D(null), marker, scene.item_class, new Vector3(1, 0, 0)));
+			ClassInstance ci = (ClassInstance)scene.GetVarInstances()[0];
+			string src = Path.GetTempFileName();
+			File.WriteAllText(src, "new");
+			string handle = SceneFileManager.AddFile(ci, src);
+			// an earlier scene of that name left a file of the same name in the scene's folder
+			string folder = Path.Combine(FileHandle.GetSceneDir(), "over");
+			Directory.CreateDirectory(folder);
+			string saved = Path.Combine(folder, Path.GetFileName(SceneFileManager.GetFilename(ci, handle)));
+			File.WriteAllText(saved, "old");
+			DB.model.SaveCurrentSceneToFile(folder + ".dcs");
+			Assert.Equal("new", File.ReadAllText(saved));
+		}
+
+		static XmlNode Saved(ISnapItem item)
+		{
+			XmlDocument doc = new XmlDocument();
+			using (XmlWriter writer = doc.CreateNavigator().AppendChild())
+				item.Save(writer);
+			return doc.DocumentElement;
+		}
+
+		[Fact]
+		public void SnapItemsKeepTheirKindAndAngleWhereCommasMarkDecimals()
+		{
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				WallSnapItem wall = new WallSnapItem(null, 0);
+				wall.Load(Saved(new WallSnapItem(null, 0) { kind = WallSnapItem.Kind.Outside }));
+				Assert.Equal(WallSnapItem.Kind.Outside, wall.kind);
+				ArcSnapItem arc = new ArcSnapItem(null, 0);
+				arc.Load(Saved(new ArcSnapItem(null, 0) { angle = 1.5f }));
+				Assert.Equal(1.5f, arc.angle);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]

@@ -157,10 +157,78 @@ namespace Tests.Render
 				Assert.Equal(new[] { "red", "blue" }, parts.Select(p => p.Material.Name));
 				Assert.All(parts, p => Assert.Equal(1, p.Mesh.NumFaces));
 				Assert.All(parts, p => Assert.Equal(RenderNode.CoordinateNormalization.BOUNDINGBOXMAXDIM, p.Normalization));
+				var idVertices = DC3File.LoadIDVertexSets(file, Matrix.Identity).SelectMany(set => set.Vertices).ToList();
+				foreach (var p in mesh.Positions)
+					Assert.Contains(idVertices, v => (v - p).Length() < 0.01f);
 			}
 			else
 				Assert.Equal("red", geos[0].Key.Material.item_material.Name);
 			File.Delete(file);
+		}
+
+		static RenderNode Root(CPUMesh mesh, params ItemMaterial[] materials)
+		{
+			var root = new RenderNode();
+			root.Children.Add(new RenderNode() { Material = materials[0], GroupOfMaterials = materials.ToList(), CPUMesh = mesh });
+			return root;
+		}
+
+		[Fact]
+		public void PackedNormalsReadBackAsWritten()
+		{
+			var mesh = new CPUMesh()
+			{
+				Positions = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
+				Normals = Enumerable.Repeat(new Vector3(0.6f, 0, 0.8f), 3).ToArray(),
+				Indices = new[] { 0, 1, 2 },
+				FaceIDs = new[] { 5 }
+			};
+			string file = TempFile();
+			DC3File.SaveRenderNode(file, DC3File.RenderNodeFormat.SEPARATEMATERIALS, Root(mesh, new ItemMaterial(false, "m")));
+			InstanceBase loaded;
+			Assert.True(DC3File.Load(file, out loaded, false));
+			var geos = new List<KeyValuePair<InstanceNode, Vector3[]>>();
+			Collect(loaded, Matrix.Identity, geos);
+			Assert.All(geos[0].Key.geometry.normals, n => Assert.Equal(0.8f, n.Z, 2));
+			File.Delete(file);
+		}
+
+		[Fact]
+		public void AMaterialWhoseVerticesCarryNoTriangleLoads()
+		{
+			// the fourth vertex is in no triangle: it carries the blue material's id, while the triangle's first vertex is red
+			var mesh = new CPUMesh()
+			{
+				Positions = new[] { new Vector3(0, 0, 0), new Vector3(4, 0, 0), new Vector3(4, 2, 0), new Vector3(9, 9, 9) },
+				Normals = Enumerable.Repeat(new Vector3(0, 0, 1), 4).ToArray(),
+				Indices = new[] { 0, 1, 2 },
+				FaceIDs = new[] { 3 | 1 << SceneGraphConverter.PlaceToStoreMaterialsInFaceID }
+			};
+			string file = TempFile();
+			DC3File.SaveRenderNode(file, DC3File.RenderNodeFormat.VERSION2, Root(mesh, new ItemMaterial(false, "red"), new ItemMaterial(false, "blue")));
+			InstanceBase loaded;
+			Assert.True(DC3File.Load(file, out loaded, false));
+			RenderTests.EnsureDevice();
+			Assert.True(DC3File.Load(file, out loaded, false, DC3File.LoadFlags.LOADCOMPACTGPU));
+			File.Delete(file);
+		}
+
+		[Fact]
+		public void GeometryWithTextureIndicesKeepsItsCreaseAngle()
+		{
+			var geo = new ItemGeometry()
+			{
+				vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
+				faces = new[] { 0, 1, 2 },
+				tex_vertices = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) },
+				tex_coord_index = new[] { 0, 1, 2 },
+				creaseAngle = 20
+			};
+			var sw = new StringWriter();
+			using (var bw = new DC3File.BinWriters(false))
+			using (var xw = XmlWriter.Create(sw))
+				DC3File.WriteGeometry(xw, bw, geo);
+			Assert.Contains("creaseangle=\"20\"", sw.ToString());
 		}
 
 		static void Collect(InstanceBase ib, Matrix parent, List<KeyValuePair<InstanceNode, Vector3[]>> dest)

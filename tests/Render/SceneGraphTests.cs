@@ -50,6 +50,22 @@ namespace Tests.Render
 		}
 
 		[Fact]
+		public void TheOpaqueChildOfAGlassNodeIsDrawnInTheOpaquePass()
+		{
+			RenderTests.EnsureDevice();
+			var root = DC3FileTests.Scene();
+			InstanceBase red = root.Children[0], glass = root.Children[1];
+			root.Children.Remove(red);
+			glass.Children.Add(red);
+			glass.transform = Matrix.Identity;
+			red.transform = Matrix.Translation(0, 0, 7);
+			DB.SceneRenderer.World = Matrix.Identity;
+			glass.Draw(Matrix.Identity, false, InstanceBase.TransparencySelect.OpaqueOnly, null);
+			Assert.Equal(red.transform, DB.SceneRenderer.World);
+			DB.SceneRenderer.World = Matrix.Identity;
+		}
+
+		[Fact]
 		public void MaterialsOfTheModelGetUniqueNamesFoldersAndRoundTrip()
 		{
 			Tests.Editor.Fixture.NewModel();

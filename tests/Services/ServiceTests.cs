@@ -50,6 +50,13 @@ namespace Tests.Services
 		};
 
 		[Fact]
+		public void ArraysOfValuesAreReadBackAsArrays()
+		{
+			var serializer = new Calbedex.Shared.Xml.Serializer();
+			Assert.Equal(new[] { 1, 2, 3 }, (int[])serializer.Deserialize(typeof(int[]), serializer.Serialize(new[] { 1, 2, 3 }, "Value")));
+		}
+
+		[Fact]
 		public void ExportSequenceUploadsModelThatServerKeeps()
 		{
 			Assert.True(new NavisworksClient("", cadUrl).ValidateVersion("1.2.2"));
