@@ -1,3 +1,0 @@
-namespace Polygons
-{
-} // namespace Polygons
