@@ -340,9 +340,9 @@ namespace NavisworksPlugin
 
                     Double3 targetDiffuse = new Double3(geometry.ActiveColor.R, geometry.ActiveColor.G, geometry.ActiveColor.B);
                     Double3 targetAmbient = targetDiffuse * 0.2;
-                    double targetTramsparency = geometry.ActiveTransparency;
+                    double targetTransparency = geometry.ActiveTransparency;
 
-                    string key = ((int)(targetDiffuse.X * 255)).ToString("x2") + ((int)(targetDiffuse.Y * 255)).ToString("x2") + ((int)(targetDiffuse.Z * 255)).ToString("x2") + ((int)(255 - targetTramsparency * 255)).ToString("x2");
+                    string key = ((int)(targetDiffuse.X * 255)).ToString("x2") + ((int)(targetDiffuse.Y * 255)).ToString("x2") + ((int)(targetDiffuse.Z * 255)).ToString("x2") + ((int)(255 - targetTransparency * 255)).ToString("x2");
 
                     if (CollectedMeshes.ContainsKey(key))
                     {
@@ -353,7 +353,7 @@ namespace NavisworksPlugin
                         convMesh = new Converter.MaterialMeshes();
                         convMesh.Name = key;
                         convMesh.UserName = key;
-                        convMesh.Transparency = targetTramsparency;
+                        convMesh.Transparency = targetTransparency;
                         convMesh.Diffuse = targetDiffuse;
                         convMesh.Ambient = targetAmbient;
                         CollectedMeshes.Add(key, convMesh);

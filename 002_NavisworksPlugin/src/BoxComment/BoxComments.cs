@@ -397,7 +397,7 @@ namespace NavisworksPlugin.BoxComment
             Error
         }
         private bool _InitCompleted = false;
-        private bool _NavigationetupCompleted = false;
+        private bool _NavigationSetupCompleted = false;
 
         private WebView _WebView;
         internal WebView View => _WebView;
@@ -431,7 +431,7 @@ namespace NavisworksPlugin.BoxComment
         private void InitializeComponent()
         {
             _InitCompleted = false;
-            _NavigationetupCompleted = false;
+            _NavigationSetupCompleted = false;
             State = WebViewState.Initializing;
             StateChangeEvent?.Invoke(this, State);
         }
@@ -517,7 +517,7 @@ namespace NavisworksPlugin.BoxComment
 
         private void SendReadyIfNeeded()
         {
-            if (_InitCompleted && _NavigationetupCompleted)
+            if (_InitCompleted && _NavigationSetupCompleted)
             {
                 State = WebViewState.Ready;
                 Mre.Set();
@@ -637,7 +637,7 @@ namespace NavisworksPlugin.BoxComment
 
         private void Handle_NavigationInit()
         {
-            _NavigationetupCompleted = true;
+            _NavigationSetupCompleted = true;
             SendReadyIfNeeded();
         }
         private void Handle_InitFailed()

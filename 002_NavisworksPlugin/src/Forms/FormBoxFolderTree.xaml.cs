@@ -17,7 +17,7 @@ namespace NavisworksPlugin.Forms
 	{
 		public IEnumerable<TreeViewItem> Collection { get; set; }
 
-		public BoxCADFolder SelecteFolderItem { get; set; }
+		public BoxCADFolder SelectedFolderItem { get; set; }
 
 		private IEnumerable<BoxCADFolder> Folders { get; set; }
 
@@ -172,22 +172,22 @@ namespace NavisworksPlugin.Forms
 			var folder = (e.NewValue as ViewModel.ListElement)?.Folder;
 			if (folder != null && folder.HasWritePermission)
 			{
-				SelecteFolderItem = folder;
+				SelectedFolderItem = folder;
 			}
 			else
 			{
-				SelecteFolderItem = null;
+				SelectedFolderItem = null;
 			}
 		}
 
 		public string GetSelectedFolderPath()
 		{
-			if (SelecteFolderItem == null)
+			if (SelectedFolderItem == null)
 			{
 				return null;
 			}
 
-			return FolderPathHelper.GetFolderPath(SelecteFolderItem, Folders);
+			return FolderPathHelper.GetFolderPath(SelectedFolderItem, Folders);
 		}
 
 		private void OnItemMouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -195,7 +195,7 @@ namespace NavisworksPlugin.Forms
 			if (e.Source is TreeViewItem item && item.IsSelected)
 			{
 				var folder = (item.DataContext as ViewModel.ListElement)?.Folder;
-				if (folder == SelecteFolderItem)
+				if (folder == SelectedFolderItem)
 				{
 					// the user clicked on an already selected item.
 					// count this as an 'ok'

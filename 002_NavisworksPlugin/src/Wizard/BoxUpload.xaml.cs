@@ -158,7 +158,7 @@ namespace NavisworksPlugin.Wizard
             form.ShowDialog();
 
             var folderPath = form.GetSelectedFolderPath();
-            int? folderId = form.SelecteFolderItem?.ID;
+            int? folderId = form.SelectedFolderItem?.ID;
 
             foreach (var l in SelectedElements.Where(se => se.NewToBox))
             {

@@ -496,18 +496,18 @@ namespace NavisworksPlugin.Wizard
 
                     if (sites.Count > 1)
                     {
-                        targets.Add(new g<string>("<select site>"));
+                        targets.Add(new ListPlaceholder<string>("<select site>"));
                     }
                     else if (sites.Count == 0)
                     {
-                        targets.Add(new g<string>("<use web interface to add site>"));
+                        targets.Add(new ListPlaceholder<string>("<use web interface to add site>"));
                     }
 
                     targets.AddRange(sites);
                 }
                 catch (Exception e)
                 {
-                    targets.Add(new g<string>("<server not responding>"));
+                    targets.Add(new ListPlaceholder<string>("<server not responding>"));
                 }
 
                 // Add name of application to the display name of the site
@@ -612,18 +612,18 @@ namespace NavisworksPlugin.Wizard
 
                 if (buildings == null)
                 {
-                    targets.Add(new g<string>("<server not responding>"));
+                    targets.Add(new ListPlaceholder<string>("<server not responding>"));
                 }
                 else
                 {
 
                     if (buildings.Length > 1)
                     {
-                        targets.Add(new g<string>("<select building>"));
+                        targets.Add(new ListPlaceholder<string>("<select building>"));
                     }
                     else if (buildings.Length == 0)
                     {
-                        targets.Add(new g<string>("<use web interface to add building>"));
+                        targets.Add(new ListPlaceholder<string>("<use web interface to add building>"));
                     }
 
 
@@ -772,7 +772,7 @@ namespace NavisworksPlugin.Wizard
                     List<object> results = new List<object>();
                     if (models == null)
                     {
-                        results.Add(new h<string>("<server not responding>"));
+                        results.Add(new DisabledFilePlaceholder<string>("<server not responding>"));
                     }
                     else
                     {

@@ -41,9 +41,9 @@ namespace NavisworksPlugin.Wizard
                 ModelItemCollection AllModelsInModel = GetModels();
                 if(Context.Options.LevelsAllowed)
                 {
-                    GridSystemCollection GridSystemColletion = Application.ActiveDocument.Grids.Systems;
+                    GridSystemCollection gridSystems = Application.ActiveDocument.Grids.Systems;
 
-                    foreach(GridSystem gs in GridSystemColletion)
+                    foreach(GridSystem gs in gridSystems)
                     {
                         string systemName = System.IO.Path.GetFileNameWithoutExtension(gs.DisplayName);
                         if (Options.ExportModels.Any(models => System.IO.Path.GetFileNameWithoutExtension(models.FileName) == systemName) 
@@ -66,9 +66,9 @@ namespace NavisworksPlugin.Wizard
         {
             Context.LevelsList = new ObservableCollection<ViewModel.DialogLvData>();
 
-            GridSystemCollection GridSystemColletion = Application.ActiveDocument.Grids.Systems;
+            GridSystemCollection gridSystems = Application.ActiveDocument.Grids.Systems;
             ModelItemCollection AllModelsInModel = GetModels();
-            foreach (GridSystem gs in GridSystemColletion)
+            foreach (GridSystem gs in gridSystems)
             {
                 string systemName = System.IO.Path.GetFileNameWithoutExtension(gs.DisplayName);
                 if (Options.ExportModels.Any(models => System.IO.Path.GetFileNameWithoutExtension(models.FileName) == systemName) 

@@ -1,9 +1,9 @@
 namespace NavisworksPlugin.Wizard
 {
     /// <summary>A text entry of a site or building list that stands for no choice ("&lt;select site&gt;").</summary>
-    public class g<T>
+    public class ListPlaceholder<T>
     {
-        public g(T value)
+        public ListPlaceholder(T value)
         {
             Value = value;
         }
@@ -17,9 +17,9 @@ namespace NavisworksPlugin.Wizard
     }
 
     /// <summary>A text entry of a model's file list that cannot be chosen; it has the members the list binds to.</summary>
-    public class h<T> : g<T>
+    public class DisabledFilePlaceholder<T> : ListPlaceholder<T>
     {
-        public h(T value) : base(value)
+        public DisabledFilePlaceholder(T value) : base(value)
         {
         }
 

@@ -14,10 +14,10 @@ namespace VConfig.Graphics3D
             var objects = new List<IVisual>();
             foreach (VarInstance obj in all)
             {
-                IVisual car = obj as IVisual;
-                if (car != null && car.Visible.Value && !selection.IsSelected(car))
+                IVisual visual = obj as IVisual;
+                if (visual != null && visual.Visible.Value && !selection.IsSelected(visual))
                 {
-                    objects.Add(car);
+                    objects.Add(visual);
                 }
             }
 

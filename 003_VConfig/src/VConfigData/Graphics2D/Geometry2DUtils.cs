@@ -121,16 +121,16 @@ namespace VConfigData.Graphics2D
 					Double2 secdir = p - pprev;
 					Double2 extendvec = Double2.Normalize(secdir) * epsilon;
 					origp += extendvec;
-					Double2 hiaa = prevpp;
-					Double2 loia = prevpp;
-					if (origp.X < hiaa.X)
-						loia.X = origp.X;
+					Double2 seg_hi = prevpp;
+					Double2 seg_lo = prevpp;
+					if (origp.X < seg_hi.X)
+						seg_lo.X = origp.X;
 					else
-						hiaa.X = origp.X;
-					if (origp.Y < hiaa.Y)
-						loia.Y = origp.Y;
+						seg_hi.X = origp.X;
+					if (origp.Y < seg_hi.Y)
+						seg_lo.Y = origp.Y;
 					else
-						hiaa.Y = origp.Y;
+						seg_hi.Y = origp.Y;
 						// END-NOTE:
 				
 					double best = double.MaxValue;
@@ -164,7 +164,7 @@ namespace VConfigData.Graphics2D
 								hi.Y = l2.Y;
 
 							// NOTE: quick check for if the lines has any overlap region on bounding boxes.
-							if (hi.Y < loia.Y || hi.X < loia.X || lo.Y > hiaa.Y || lo.X > hiaa.X)
+							if (hi.Y < seg_lo.Y || hi.X < seg_lo.X || lo.Y > seg_hi.Y || lo.X > seg_hi.X)
 								continue;
 
 							lnsec = Tools2D.LineLineIntersect(prevpp, p, lines[i], lines[i+1]);

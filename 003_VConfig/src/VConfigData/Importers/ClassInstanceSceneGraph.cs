@@ -391,10 +391,10 @@ namespace VConfigData.Importers
                 return false; //Not been rendered yet, no picking
             }
 
-            Vector3 interscetionNormal = new Vector3(0, 0, 0);
+            Vector3 world_hit = new Vector3(0, 0, 0);
             bool TestHit = false;
 
-            instance_base.Intersect(GetTransformScaled(), RayDir, RayOrig, IgnoreTransparents, ref dist, ref interscetionNormal, ref TestHit);
+            instance_base.Intersect(GetTransformScaled(), RayDir, RayOrig, IgnoreTransparents, ref dist, ref world_hit, ref TestHit);
 
             return TestHit;
         }
