@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Xml.Serialization;
 
-using CollectionsUtil = System.Collections;
 
 using VConfig.ModelUtil;
 
@@ -324,7 +323,7 @@ namespace Calbedex
 		{
 		}
 
-		public void InitializeElementInstance(CollectionsUtil.Generic.List<VConfig.Data.ElementInstance> element_instances)
+		public void InitializeElementInstance(System.Collections.Generic.List<VConfig.Data.ElementInstance> element_instances)
 		{
 			foreach (ElementInstance ei in element_instances)
 			{

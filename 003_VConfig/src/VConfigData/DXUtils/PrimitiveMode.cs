@@ -8,7 +8,6 @@ using SlimDX.Windows;
 using System.Windows.Forms;
 using Calbedex;
 using D3D11 = SlimDX.Direct3D11;
-using RectangleF = VConfig.Data.RectangleF;
 
 
 namespace VConfigData.DXUtils

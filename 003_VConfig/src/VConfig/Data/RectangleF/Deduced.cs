@@ -1,3 +1,0 @@
-namespace VConfig.Data.RectangleF
-{
-} // namespace VConfig.Data.RectangleF
