@@ -541,7 +541,7 @@ namespace VConfigData.FileFormats
 					}
 				}
 
-				if (node.CPUMesh.Positions.Length > 65535) { throw new Exception("Too many vertices (" + node.CPUMesh.Positions.Length + ") in mesh for short"); }
+				if (node.CPUMesh.Positions.Length > ushort.MaxValue) { throw new Exception("Too many vertices (" + node.CPUMesh.Positions.Length + ") in mesh for short"); }
 				xw.WriteStartElement("Geometry");
 				xw.WriteAttributeString("dxready", "True");
 				BoundingBox bb = BoundingBox.FromPoints(node.CPUMesh.Positions);
@@ -602,7 +602,7 @@ namespace VConfigData.FileFormats
 					xw.WriteStartElement("ContainedIds");
 					bool shortindices = false;
 					foreach (int element in node.ContainedIDs) {
-						if (element > 65535) { shortindices = true; break; }
+						if (element > ushort.MaxValue) { shortindices = true; break; }
 					}
 					WriteIntArray(xw, bws, !shortindices, node.ContainedIDs, false, true);
 					xw.WriteEndElement();
@@ -618,20 +618,20 @@ namespace VConfigData.FileFormats
 				Vector3 dx = bbmax2 - bbmin2;
 				float normal_radius = renderNodeFormat == RenderNodeFormat.SEPARATEMATERIALS ? bs.Radius : Math.Max(dx.X, Math.Max(dx.Y, dx.Z))*0.5f;
 				Vector3 normal_center = renderNodeFormat == RenderNodeFormat.SEPARATEMATERIALS ? bs.Center : (bbmax2 + bbmin2) * 0.5f;
-				for (int i = 0; i < 15 && (((((long)normalization) * normal_radius) / 32767.0f) * 2.0f) < accuracy_goal; normalization = (short)((normalization << 1) + 1), ++i) { }
+				for (int i = 0; i < 15 && (((((long)normalization) * normal_radius) / short.MaxValue) * 2.0f) < accuracy_goal; normalization = (short)((normalization << 1) + 1), ++i) { }
 				normalization = (short)~(normalization >> 1);
 				for (int i = 0; i < node.CPUMesh.Positions.Length; i++)
 				{
-					Vector3 value = (node.CPUMesh.Positions[i] - normal_center) * 32767.0f / normal_radius;
+					Vector3 value = (node.CPUMesh.Positions[i] - normal_center) * short.MaxValue / normal_radius;
 					short x = (short)value.X;
 					short y = (short)value.Y;
 					short z = (short)value.Z;
 					x &= normalization;
 					y &= normalization;
 					z &= normalization;
-					bws[geocoord].BW.Write(Math.Min((short)32767, Math.Max((short)-32768,x)));
-					bws[geocoord].BW.Write(Math.Min((short)32767, Math.Max((short)-32768, y)));
-					bws[geocoord].BW.Write(Math.Min((short)32767, Math.Max((short)-32768, z)));
+					bws[geocoord].BW.Write(Math.Min(short.MaxValue, Math.Max(short.MinValue,x)));
+					bws[geocoord].BW.Write(Math.Min(short.MaxValue, Math.Max(short.MinValue, y)));
+					bws[geocoord].BW.Write(Math.Min(short.MaxValue, Math.Max(short.MinValue, z)));
 					if (includenormals)
 					{
 						Vector3 n = Vector3.Normalize(node.CPUMesh.Normals[i]) * 64.0f + new Vector3(64, 64, 64);
