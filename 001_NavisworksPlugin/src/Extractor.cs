@@ -1006,9 +1006,9 @@ namespace NavisworksPlugin
 
                         foreach (var t in mesh.quadMesh.Faces)
                         {
-                            int x = (int)t.A;
-                            int y = (int)t.B;
-                            int z = (int)t.C;
+                            int x = t.A;
+                            int y = t.B;
+                            int z = t.C;
 
                             if (x == y || y == z || x == z)
                                 continue;
@@ -1411,7 +1411,7 @@ namespace NavisworksPlugin
                 {
                     do { }
                     while (!i.ProcessMRE.WaitOne(1000));
-                    trianglecount += (int)(i.ItemGeo.faces.Length / 4);
+                    trianglecount += i.ItemGeo.faces.Length / 4;
                     pointcount += i.ItemGeo.vertices.Length;
                     triangles += i.Triangles;
                     var cMat = new VConfig.Data.ItemMaterial(false, i.UserName);

@@ -9,7 +9,7 @@ namespace NavisworksPlugin.Components {
         }
 
         public object Data {
-            get { return (object)GetValue(DataProperty); }
+            get { return GetValue(DataProperty); }
             set { SetValue(DataProperty, value); }
         }
         public static readonly DependencyProperty DataProperty = DependencyProperty.Register(

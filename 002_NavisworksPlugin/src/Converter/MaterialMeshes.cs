@@ -25,8 +25,7 @@ namespace Converter
         public void ProcessMeshes(object oscale)
         {
             WriteMeshObject writemeshobj = oscale as WriteMeshObject;
-            var scale = writemeshobj.scale;            
-            float ascale = (float)(double)writemeshobj.scale;
+            float ascale = (float)writemeshobj.scale;
 
             for (int i = MeshInstances.Count - 1; i >= 0; i--)
             {

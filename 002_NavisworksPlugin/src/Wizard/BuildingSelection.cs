@@ -239,8 +239,7 @@ namespace NavisworksPlugin.Wizard
 
         private void modelMatchGrid_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            var newValue = Visibility;
-            if (newValue == Visibility.Visible)
+            if (Visibility == Visibility.Visible)
             {
                 Context.AccountRestrictions = "Loading document files...";
                 ThreadPool.QueueUserWorkItem(Context.UpdateFiles, Dispatcher);

@@ -18,14 +18,14 @@ namespace VConfig.Data
             this.parent_container = parent_container;
             this.point = point;
 
-            created_instance = (ClassInstance)item_class_initializer.ICP.GetClass().CreateInstance();
+            created_instance = item_class_initializer.ICP.GetClass().CreateInstance();
             item_class_initializer.InitializeClass(created_instance);
             created_instance.Name = item_class_initializer.GUIName;
 
 
             System.Collections.Generic.List<IVisual> vchanged = new System.Collections.Generic.List<IVisual>();
 
-            Tools.FindIVisuals((VarInstance)created_instance, ref vchanged);
+            Tools.FindIVisuals(created_instance, ref vchanged);
             foreach (IVisual v in vchanged)
             {
                 v.Level.Value += point.Y;
@@ -44,7 +44,7 @@ namespace VConfig.Data
 
             System.Collections.Generic.List<IVisual> vchanged = new System.Collections.Generic.List<IVisual>();
 
-            Tools.FindIVisuals((VarInstance)created_instance, ref vchanged);
+            Tools.FindIVisuals(created_instance, ref vchanged);
             foreach (IVisual v in vchanged)
             {
                 v.Level.Value += point.Y;
@@ -56,7 +56,7 @@ namespace VConfig.Data
             prev_selection = scene_render.selection.GetSelection();
 
 
-            System.Collections.Generic.List<IVisual> ivs = scene_render.PlaceVisuals((VarInstance)created_instance, point);
+            System.Collections.Generic.List<IVisual> ivs = scene_render.PlaceVisuals(created_instance, point);
 
             created_instance.ParentContainer = parent_container;
 

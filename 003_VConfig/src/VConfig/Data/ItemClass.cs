@@ -163,7 +163,7 @@ namespace VConfig.Data
 				match = false;
 				for(int i = 0; i < namedInstances.Count; i++)
 				{
-					if(valid_name == namedInstances[i] as string)
+					if(valid_name == namedInstances[i])
 					{
 						match = true;
 						object compObj = objs[i];

@@ -373,8 +373,7 @@ namespace VConfig.Data
 		public System.Type GetClassType()
 		{
 			Assembly myass = Assembly.Load(ClassAssemblyName);
-			Type returntype = myass.GetType(this.ClassTypeName);
-			return returntype;
+			return myass.GetType(this.ClassTypeName);
 		}
 
 		/// <summary>

@@ -76,7 +76,7 @@ namespace VConfig.Data
 			{
 				if ( var is VarInstanceComplexType )
 				{
-					WriteItem( writer, (VarInstance)var );
+					WriteItem( writer, var );
 				}
 				else
 				{

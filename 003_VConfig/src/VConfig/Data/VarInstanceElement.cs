@@ -48,8 +48,7 @@ namespace VConfig.Data
 		/// <returns>The element name</returns>
 		public static string Parse(string str) {
 
-			string s = str;
-			return s;
+			return str;
 		}
 		
 		public VarInstanceElement() {

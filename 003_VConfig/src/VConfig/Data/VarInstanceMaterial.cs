@@ -47,8 +47,7 @@ namespace VConfig.Data {
 		/// <param name="str">String holding the material name</param>
 		/// <returns>The material name</returns>
 		public static string Parse(string str) {
-			string s = str;
-			return s;
+			return str;
 		}
 
         public override IDomain Domain

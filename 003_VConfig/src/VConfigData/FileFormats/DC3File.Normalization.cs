@@ -31,8 +31,7 @@ namespace VConfigData.FileFormats
                     var bbmax = ToolsIO.GetVector3(geometry, "bbmax");
                     var dp = bbmax - bbmin;
                     var radius = Math.Max(dp.X, Math.Max(dp.Y, dp.Z))*0.5f;
-                    var extraData = new BoundingSphere((bbmax + bbmin) * 0.5f, radius);
-                    return extraData;
+                    return new BoundingSphere((bbmax + bbmin) * 0.5f, radius);
                 }
             }
             return null;

@@ -274,7 +274,7 @@ namespace VConfigData.FileFormats
 					}
 					else
 					{
-						bws[geocoord].BW.Write((int)array[i]);
+						bws[geocoord].BW.Write(array[i]);
 					}
 				}
 			}
@@ -730,7 +730,7 @@ namespace VConfigData.FileFormats
 				{
 					case EncoderHint.Int8x8:
 						{
-							int length = (int)data.Length;
+							int length = data.Length;
 							var membuf_8 = ((MemoryStream)data.BW.BaseStream).GetBuffer();
 							xw.WriteAttributeString("interleave8x8", "true");
 							byte[] tempcopy = new byte[length];
@@ -1124,7 +1124,7 @@ namespace VConfigData.FileFormats
 				{
 					for (int i = 0; i < entries; ++i)
 					{
-						result[i] = (int)br.ReadInt32();
+						result[i] = br.ReadInt32();
 					}
 				}
 				else if (format == "1i16")
