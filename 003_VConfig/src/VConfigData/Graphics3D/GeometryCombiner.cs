@@ -260,8 +260,7 @@ namespace VConfigData.Graphics3D
             }
             sw.SG = new SimpleGeo();
             sw.SG.Material = sg_first.Material;
-            ItemGeometry igneo = mb.ToItemGeometry();
-            sw.SG.Geometry = igneo;
+            sw.SG.Geometry = mb.ToItemGeometry();
             sw.SG.Geometry.GetOrCreateGPUMesh();
             sw.SG.ShaderParams = sg_first.ShaderParams;
             sw.SG.Transform = sg_first.Transform;
