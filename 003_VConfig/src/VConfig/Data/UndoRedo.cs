@@ -121,8 +121,7 @@ namespace VConfig.Data
 				PushCommand(command);
 				return;
 			} else {
-				if (DoCommand) macro.AddCommand(command);
-				else macro.AddCommand(command, false);
+				macro.AddCommand(command, DoCommand);
 			}
 		}
 		public static void Undo() {
@@ -160,6 +159,7 @@ namespace VConfig.Data
 			return commands.Count;
 		}
         public void AddCommand(Command command, bool do_it) {
+			if (do_it) command.Do();
 			commands.Add(command);
 		}
 		public void AddCommand(Command command) {
