@@ -1301,12 +1301,7 @@ namespace VConfigData.FileFormats
                                 ToolsIO.GetVector3(geo_node, "boundingcenter"),
                                 ToolsIO.GetFloatValue(geo_node, "boundingradius"));
                             if (ToolsIO.GetIntValue(shapeelement.OwnerDocument.SelectSingleNode("Scene"), "version") == 2)
-                            {
-                                Vector3 bbmin = ToolsIO.GetVector3(geo_node, "bbmin");
-                                Vector3 bbmax = ToolsIO.GetVector3(geo_node, "bbmax");
-                                Vector3 extent = bbmax - bbmin;
-                                boundingSphere = new BoundingSphere((bbmax + bbmin) * 0.5f, Math.Max(extent.X, Math.Max(extent.Y, extent.Z)) * 0.5f);
-                            }
+                                boundingSphere = ExtractNormalization(geo_node, RenderNode.CoordinateNormalization.BOUNDINGBOXMAXDIM).Value;
                             for (int i = 0; i < coorddata.Length; ++i)
                             {
                                 coorddata[i] = Vector3.TransformCoordinate(coorddata[i] * boundingSphere.Radius + boundingSphere.Center, parent);
