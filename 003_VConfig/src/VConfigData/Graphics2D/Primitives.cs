@@ -136,7 +136,7 @@ namespace VConfigData.Graphics2D
 			double en = endangle;
 			if (st >= en)
 				en += Math.PI*2;
-			int sweep = (st>=en) ? 0 : 1;
+			int sweep = 1;
 			int large = (Math.Abs(en-st)>Math.PI) ? 1 : 0;
 
 			double x = Math.Cos(st)*majorrad;
