@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Xml;
 using Calbedex.Graphics3D;
 using SlimDX;
 using VConfig.Data;
@@ -124,14 +123,6 @@ namespace Tests.Editor
 			Assert.Equal("new", File.ReadAllText(saved));
 		}
 
-		static XmlNode Saved(ISnapItem item)
-		{
-			XmlDocument doc = new XmlDocument();
-			using (XmlWriter writer = doc.CreateNavigator().AppendChild())
-				item.Save(writer);
-			return doc.DocumentElement;
-		}
-
 		[Fact]
 		public void SnapItemsKeepTheirKindAndAngleWhereCommasMarkDecimals()
 		{
@@ -140,10 +131,10 @@ namespace Tests.Editor
 			try
 			{
 				WallSnapItem wall = new WallSnapItem(null, 0);
-				wall.Load(Saved(new WallSnapItem(null, 0) { kind = WallSnapItem.Kind.Outside }));
+				wall.Load(Tests.Render.SceneGraphTests.SaveToNode(new WallSnapItem(null, 0) { kind = WallSnapItem.Kind.Outside }.Save));
 				Assert.Equal(WallSnapItem.Kind.Outside, wall.kind);
 				ArcSnapItem arc = new ArcSnapItem(null, 0);
-				arc.Load(Saved(new ArcSnapItem(null, 0) { angle = 1.5f }));
+				arc.Load(Tests.Render.SceneGraphTests.SaveToNode(new ArcSnapItem(null, 0) { angle = 1.5f }.Save));
 				Assert.Equal(1.5f, arc.angle);
 			}
 			finally

@@ -11,7 +11,7 @@ namespace Tests.Render
 {
 	public class SceneGraphTests
 	{
-		static XmlNode SaveToNode(System.Action<XmlWriter> save)
+		internal static XmlNode SaveToNode(System.Action<XmlWriter> save)
 		{
 			var sw = new StringWriter();
 			using (var xw = XmlWriter.Create(sw)) save(xw);
