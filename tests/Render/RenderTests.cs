@@ -154,7 +154,10 @@ namespace Tests.Render
 			Assert.False(gpu.Validate("POSITION,TEXCOORD"));
 
 			var ctx = DB.device.ImmediateContext;
-			FFHelpers.Draw(gpu, new FFHelpers.State() { Material = new FFHelpers.Material() });
+			SlimDX.Configuration.EnableObjectTracking = true;
+			FFHelpers.Draw(gpu, new FFHelpers.State() { Material = new FFHelpers.Material(), BlendState = new FFHelpers.BlendState() });
+			SlimDX.Configuration.EnableObjectTracking = false;
+			Assert.DoesNotContain(SlimDX.ObjectTable.Objects, o => o is RasterizerState || o is BlendState || o is DepthStencilState);	// the context holds the states it draws with
 			Assert.Equal(Format.R16_UInt, ctx.InputAssembler.IndexFormat);
 			Assert.NotNull(ctx.InputAssembler.InputLayout);
 			var vb = new SimpleVertexBuffer();

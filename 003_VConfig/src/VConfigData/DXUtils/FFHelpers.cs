@@ -148,6 +148,14 @@ namespace VConfigData.DXUtils
                 ctx.OutputMerger.BlendState = blend;
                 ctx.OutputMerger.DepthStencilState = depthstencil;
             }
+
+            // The device context keeps its own reference to the states it holds.
+            internal void Dispose()
+            {
+                rasterizer.Dispose();
+                if (blend != null) blend.Dispose();
+                depthstencil.Dispose();
+            }
         }
 
         public class State
@@ -376,18 +384,21 @@ namespace VConfigData.DXUtils
             if(SkipForFXOverride()) return;//this is not supported in advanced mode
             FFHelpers.StateBackup backup;
             mesh.Draw(state.Apply(context, false, out backup), context);
+            backup.Dispose();
         }
         public static void Draw(EasyMesh mesh, FFHelpers.State state, DeviceContext context)
         {
             if(SkipForFXOverride()) return;//this is not supported in advanced mode
             FFHelpers.StateBackup backup;
             mesh.Draw(state.Apply(context, mesh.CPU.Colors != null, out backup), context);
+            backup.Dispose();
         }
         public static void Draw(SimpleVertexBuffer buffer, FFHelpers.State state, PrimitiveMode mode, DeviceContext context)
         {
             if(SkipForFXOverride()) return;//this is not supported in advanced mode
             FFHelpers.StateBackup backup;
             buffer.Draw(mode, state.Apply(context, buffer.HasColors, out backup), context);
+            backup.Dispose();
         }
 
     }
