@@ -7,6 +7,14 @@ using Xunit;
 
 namespace Tests.Editor
 {
+	/// <summary>A global's rule that counts the instances placed in the scene it runs in.</summary>
+	public class PlacedCountPlugin : CountingPlugin
+	{
+		public int Placed;
+		public override bool VariablesUpdated(ClassInstance o, ItemClass c, System.Guid f, Scene s) { Placed = s.GetVarInstances().Count; return true; }
+		public override string GetName() { return "PlacedCount"; }
+	}
+
 	public class SceneEditingTests
 	{
 		/// <summary>A model with class "Table" holding the element "Box", and a new scene.</summary>
@@ -109,15 +117,30 @@ namespace Tests.Editor
 		{
 			ItemClassInitializer table = TableModel();
 			Scene scene = DB.CurrentScene;
-			UndoRedo.AddAndExecuteCommand(new CreateClass(scene, new Calbedex.SceneView3D(null), table, scene.item_class, new Vector3(0, 0, 0)));
-			scene.selection.LazyCallWaitingEvents();
-			Assert.Equal(1, scene.selection.Count);
-			int changes = 0;
-			scene.selection.SelectionChanged += delegate { changes++; };
-			UndoRedo.Undo();
-			scene.selection.LazyCallWaitingEvents();
-			Assert.Equal(0, scene.selection.Count);
-			Assert.Equal(1, changes);
+			PlacedCountPlugin plugin = new PlacedCountPlugin();
+			DB.plugin_manager.class_plugins.Add(plugin);
+			ItemGlobal counter = new ItemGlobal(true);
+			counter.Functions.Add(new FuncSpec(plugin.GetName(), counter));
+			scene.SceneGlobals.Add(counter.CreateInstance());
+			try
+			{
+				UndoRedo.AddAndExecuteCommand(new CreateClass(scene, new Calbedex.SceneView3D(null), table, scene.item_class, new Vector3(0, 0, 0)));
+				scene.selection.LazyCallWaitingEvents();
+				Assert.Equal(1, scene.selection.Count);
+				Assert.Equal(1, plugin.Placed);
+				int changes = 0;
+				scene.selection.SelectionChanged += delegate { changes++; };
+				UndoRedo.Undo();
+				scene.selection.LazyCallWaitingEvents();
+				Assert.Equal(0, scene.selection.Count);
+				Assert.Equal(1, changes);
+				// the globals run on the scene without the instance
+				Assert.Equal(0, plugin.Placed);
+			}
+			finally
+			{
+				DB.plugin_manager.class_plugins.Remove(plugin);
+			}
 		}
 
 		[Fact]

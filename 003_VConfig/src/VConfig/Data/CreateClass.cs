@@ -75,13 +75,14 @@ namespace VConfig.Data
         {
             bool undo_log_var_instances = UndoRedo.LogVarInstances;
             UndoRedo.LogVarInstances = false;
-            UndoRedo.LogVarInstances = undo_log_var_instances;
+
+            created_instance.ParentContainer = null;
 
             scene.ExecuteGlobals();
 
             scene.selection.SelectList(prev_selection);
 
-            created_instance.ParentContainer = null;
+            UndoRedo.LogVarInstances = undo_log_var_instances;
         }
 	}
 }
