@@ -166,6 +166,10 @@ namespace Tests.Editor
 			Assert.Equal(1f, markers[1].GetPosition().X, 4);
 			Assert.Equal(0.3f, markers[1].GetPosition().Z, 4);
 
+			// a ray picks its point on a snap line
+			LineSnapItem edge = new LineSnapItem(markers[0], 0) { start_point = new Vector3(0, 0, 0), end_point = new Vector3(4, 0, 0) };
+			Assert.Equal(1f, edge.CreateInstance(new Vector3(1, 5, 1), new Vector3(0, -1, -0.2f)).GetPosition().X, 4);
+
 			ItemViewPoint top = ItemViewPoint.VP_TopView(scene.folder_viewpoints);
 			top.ZoomAll(markers, 1f);
 			Vector3 dir, orig;

@@ -31,7 +31,7 @@ namespace Calbedex.Graphics3D
                 o,  dir,
                 start_point,    dif,
                 out outu, out outv);
-            return new LineSnapInstance(this, start_point * outv + dif);
+            return new LineSnapInstance(this, start_point + dif * outv);
 		}
 
         public IVisual GetIVisual()
@@ -154,7 +154,7 @@ namespace Calbedex.Graphics3D
             m_line = line;
             visual_name = line.GetIVisual().Name;
             visual_id = line.ID.ToString();
-            percent = 0.5f;
+            percent = (line.end_point - line.FindSnapPoint(point)).Length() / (line.end_point - line.start_point).Length();
         }
 
         public Vector3 GetPosition()
