@@ -353,7 +353,7 @@ namespace NavisworksPlugin.Wizard
                             {
                                 newList.Add(new ListElement
                                 {
-                                    Title = boxIdNavisworksNameDict[navisBoxUploadFile.ExternalID],
+                                    Title = boxIdNavisworksNameDict.TryGetValue(navisBoxUploadFile.ExternalID, out var drawingName) ? drawingName : navisBoxUploadFile.Name,
                                     FileName = navisBoxUploadFile.Name,
                                     ExternalID = navisBoxUploadFile.ExternalID,
                                     Path = navisBoxUploadFile.Path,
